@@ -1,0 +1,2 @@
+// Replacement for FishNet: placeholder until the replacement lands.
+namespace FishNet { }
