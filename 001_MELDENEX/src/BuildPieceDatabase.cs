@@ -3,12 +3,6 @@ using UnityEngine;
 
 namespace MELDENEX
 {
-    /// <summary>
-    /// Specials mark pieces that carry behaviour beyond plain structure; a piece with no Special
-    /// assigned takes the enum's default value, which is Door.
-    /// </summary>
-    public enum PieceSpecial { Door, Barricade, SpikeTrap, Campfire, Workbench, Storage, Bed, Satchel }
-
     /// <summary>All buildable pieces. Boxes are placeholder geometry.</summary>
     public static class BuildPieceDatabase
     {

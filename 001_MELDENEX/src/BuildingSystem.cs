@@ -128,7 +128,7 @@ namespace MELDENEX
                 for (int i = 0; i < 6; i++)
                 {
                     var tile = VisualFactory.Box(_ghost.transform, Vector3.zero, Vector3.one,
-                        Color.white, "StampCell", hasCollider: false);
+                        Color.white, "StampCell", collider: false);
                     // All tiles share one material, so setting _ghostMat.color tints the whole
                     // stamp at once.
                     tile.GetComponent<Renderer>().sharedMaterial = _ghostMat;
@@ -278,7 +278,7 @@ namespace MELDENEX
             _ghost = new GameObject("BuildGhost");
             _ghostMat = VisualFactory.GhostMat(Color.green);
             var box = VisualFactory.Box(_ghost.transform, Vector3.zero, Vector3.one,
-                                        Color.white, "Cell", hasCollider: false);
+                                        Color.white, "Cell", collider: false);
             box.GetComponent<Renderer>().sharedMaterial = _ghostMat;
             _gridGhostBox = box.transform;
             ApplyGridGhostShape();

@@ -333,7 +333,7 @@ namespace MELDENEX
             // float.MaxValue makes sure the satchel's own piece is destroyed before the blast is
             // raised.
             _structure.TakeDamage(float.MaxValue, null);
-            Explosion.ServerDetonate(at, 3.2f, 220, 90f);
+            Explosion.ServerDetonate(at, 3.2f, 220, 90f, GameConfig.SatchelKnockback);
         }
     }
 

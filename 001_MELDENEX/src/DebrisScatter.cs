@@ -513,8 +513,8 @@ namespace MELDENEX
 
             switch (s.DebrisMat)
             {
-                case CellMaterial.Wood:
-                case CellMaterial.Metal:
+                case CellMaterial.WoodHard:
+                case CellMaterial.MetalLight:
                     // Two readings at a distance: a long strut, or a short
                     // stubby offcut.
                     if (shape < 0.72f)
@@ -538,8 +538,8 @@ namespace MELDENEX
 
                     break;
 
-                case CellMaterial.Glass:
-                case CellMaterial.Tile:
+                case CellMaterial.Composite:
+                case CellMaterial.WoodSoft:
                     // Thin flat slivers lying almost flat.
                     half = new Vector3(
                         0.220f + (0.260f * a),

@@ -1,6 +1,5 @@
 namespace MELDENEX
 {
-    using ZG.Voxel;
     using UnityEngine;
 
     // Chunked procedural audio: fire crackle within 24 m, gusts during storm.

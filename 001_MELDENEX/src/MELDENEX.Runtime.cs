@@ -74,6 +74,7 @@ namespace MELDENEX
     /// </summary>
     public enum Sfx
     {
+        None = -1,
         UiClick, Pickup, Eat, Drink, Craft,
         MeleeSwing, MeleeHit, Gunshot, DryFire, Reload,
         Place, StructureBreak, Door,
@@ -166,6 +167,7 @@ namespace FishNet.Serializing.Generated
             // Each readable type must have a reader registered before its first broadcast arrives.
             GenericReader<global::MELDENEX.ProtocolHello>.SetRead(ReadProtocolHello);
             GenericReader<global::MELDENEX.ProtocolResult>.SetRead(ReadProtocolResult);
+            GenericReader<byte[]>.SetRead(ReadByteArray);
             GenericReader<global::MELDENEX.NetStructure>.SetRead(ReadNetStructure);
             GenericReader<global::MELDENEX.NetPickup>.SetRead(ReadNetPickup);
         }
@@ -194,6 +196,7 @@ namespace FishNet.Serializing.Generated
                 clientProtocol = reader.ReadInt32()
             };
         }
+        public static byte[] ReadByteArray(Reader reader) => reader.ReadArrayAllocated<byte>();
         /// <summary>
         /// The explicit cast throws if the reference resolves to a different behaviour type. A null
         /// reference stays null.

@@ -1,5 +1,6 @@
 using FishNet;
 using FishNet.Object;
+using FishNet.Object.Synchronizing;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

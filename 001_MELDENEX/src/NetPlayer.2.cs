@@ -183,9 +183,6 @@ namespace MELDENEX
             else RpcReload(slot);
         }
 
-        [ServerRpc]
-        private void RpcReload(int slot) => ServerReload(slot);
-
         private void ServerReload(int slot)
         {
             string itemId = PlayerCombat.SlotItemIdFor(slot, Character.Inv);
@@ -208,10 +205,6 @@ namespace MELDENEX
             else if (Owner != null) TargetReloadResult(Owner, mag + take);
         }
 
-        [TargetRpc]
-        private void TargetReloadResult(NetworkConnection conn, int magAmmo) =>
-            Player.Local?.Combat.OnReloadResult(magAmmo);
-
         // ---- find-based combat actions ------------------------------------
 
         /// <summary>Client reports which hotbar slot the held item lives in.</summary>
@@ -221,9 +214,6 @@ namespace MELDENEX
             else RpcReportEquipped(slot);
         }
 
-        [ServerRpc]
-        private void RpcReportEquipped(int slot) { if (Character != null) Character.EquippedSlot = slot; }
-
         /// <summary>Server-authoritative respawn: revive the character at the bed
         /// or spawn, push the fresh stats and tell the owner where it landed.</summary>
         public void CmdRespawn()
@@ -231,9 +221,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerRespawn();
             else RpcRespawn();
         }
-
-        [ServerRpc]
-        private void RpcRespawn() => ServerRespawn();
 
         private void ServerRespawn()
         {
@@ -259,10 +246,6 @@ namespace MELDENEX
             return WorldGenerator.Instance != null ? WorldGenerator.Instance.PlayerSpawn : Vector3.zero;
         }
 
-        [TargetRpc]
-        private void TargetRespawned(NetworkConnection conn, Vector3 pos, bool usedBed) =>
-            Player.Local?.ApplyLocalRespawn(pos, usedBed);
-
         // ---- owner feedback (called server-side from Character) -----------
 
         /// <summary>Stats are force-pushed at once and remote owners are told
@@ -274,18 +257,11 @@ namespace MELDENEX
             if (Owner != null && !Owner.IsLocalClient) TargetDamaged(Owner, amount);
         }
 
-        [TargetRpc]
-        private void TargetDamaged(NetworkConnection conn, float amount) =>
-            Player.Local?.OnWeaponDamageTaken(amount);
-
         public void ServerOnRemoteDied()
         {
             PushStats(force: true);
             if (Owner != null && !Owner.IsLocalClient) TargetDied(Owner);
         }
-
-        [TargetRpc]
-        private void TargetDied(NetworkConnection conn) => Player.Local?.OnNetDeath();
 
         // ---- smoke hook (only runs when MPSmokeHarness.IsRequested) -------
 
@@ -296,9 +272,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerSmokeKill();
             else RpcSmokeKill();
         }
-
-        [ServerRpc]
-        private void RpcSmokeKill() => ServerSmokeKill();
 
         private void ServerSmokeKill()
         {
@@ -332,9 +305,6 @@ namespace MELDENEX
             return true;
         }
 
-        [ServerRpc]
-        private void RpcDevGive(string itemId, int count) => ServerDevGive(itemId, count);
-
         private bool ServerDevGive(string itemId, int count)
         {
             if (DevDenied() || Character == null || Character.Inv == null) return false;
@@ -353,9 +323,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerDevKit(kitIndex);
             else RpcDevKit(kitIndex);
         }
-
-        [ServerRpc]
-        private void RpcDevKit(byte kitIndex) => ServerDevKit(kitIndex);
 
         private void ServerDevKit(byte kitIndex)
         {
@@ -376,9 +343,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerDevSetHour(hour);
             else RpcDevSetHour(hour);
         }
-
-        [ServerRpc]
-        private void RpcDevSetHour(float hour) => ServerDevSetHour(hour);
 
         private void ServerDevSetHour(float hour)
         {
@@ -401,9 +365,6 @@ namespace MELDENEX
             else RpcDevAdvanceDay();
         }
 
-        [ServerRpc]
-        private void RpcDevAdvanceDay() => ServerDevAdvanceDay();
-
         private void ServerDevAdvanceDay()
         {
             if (DevDenied()) return;
@@ -422,9 +383,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerDevJumpToStorm();
             else RpcDevJumpToStorm();
         }
-
-        [ServerRpc]
-        private void RpcDevJumpToStorm() => ServerDevJumpToStorm();
 
         private void ServerDevJumpToStorm()
         {
@@ -452,9 +410,6 @@ namespace MELDENEX
             RpcDevSpawnPale(variant);
             return true;
         }
-
-        [ServerRpc]
-        private void RpcDevSpawnPale(byte variant) => ServerDevSpawnPale(variant);
 
         private bool ServerDevSpawnPale(byte variant)
         {
@@ -486,9 +441,6 @@ namespace MELDENEX
             else RpcDevClearPale();
         }
 
-        [ServerRpc]
-        private void RpcDevClearPale() => ServerDevClearPale();
-
         private void ServerDevClearPale()
         {
             if (DevDenied()) return;
@@ -507,9 +459,6 @@ namespace MELDENEX
             else RpcDevAmbientPale(on);
         }
 
-        [ServerRpc]
-        private void RpcDevAmbientPale(bool on) => ServerDevAmbientPale(on);
-
         private void ServerDevAmbientPale(bool on)
         {
             if (DevDenied()) return;
@@ -525,9 +474,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerDevRestore();
             else RpcDevRestore();
         }
-
-        [ServerRpc]
-        private void RpcDevRestore() => ServerDevRestore();
 
         private void ServerDevRestore()
         {
@@ -549,9 +495,6 @@ namespace MELDENEX
             else RpcDevGodmode(on);
         }
 
-        [ServerRpc]
-        private void RpcDevGodmode(bool on) => ServerDevGodmode(on);
-
         private void ServerDevGodmode(bool on)
         {
             if (DevDenied() || Character == null) return;
@@ -569,9 +512,6 @@ namespace MELDENEX
             RpcDevTeleport(poi);
             return true;
         }
-
-        [ServerRpc]
-        private void RpcDevTeleport(byte poi) => ServerDevTeleport(poi);
 
         private bool ServerDevTeleport(byte poi)
         {

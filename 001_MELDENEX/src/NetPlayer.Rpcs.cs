@@ -38,7 +38,7 @@ namespace MELDENEX
         }
 
         [ServerRpc]
-        public void RpcCloseSession() => ServerCloseSession(notify: false);
+        public void RpcCloseSession() => ServerCloseSession(notifyOwner: false);
 
         [TargetRpc]
         void TargetSessionClosed(NetworkConnection conn)

@@ -232,8 +232,6 @@ namespace MELDENEX
             // The host writes the synced value itself. A client must ask the server to write it.
             if (IsServerInitialized) AnimState.Value = anim; else RpcAnimState(anim);
         }
-        [ServerRpc]
-        void RpcAnimState(byte b) { RpcWriter___Server_RpcAnimState___1246646286(b); }
         // Remote bodies have no CharacterController -- derive speed from how
         // fast the position sync actually moves, so their legs cycle with the
         // movement the owner's controller is producing.
@@ -295,11 +293,6 @@ namespace MELDENEX
             NoiseSystem.Emit(pos, radius, transform);
         }
         // ---------------- Identity & snapshots ----------------
-        [ServerRpc]
-        void RpcSetIdentity(string playerId)
-        {
-            RpcWriter___Server_RpcSetIdentity___3615296227(playerId);
-        }
         /// <summary>Position/vitals/inventory from a record (or fresh spawn).</summary>
         public void ServerApplyRecord(PlayerSave record, Vector3 fallbackSpawn)
         {
@@ -353,31 +346,6 @@ namespace MELDENEX
             _pushedDead = Character.IsDead;
             TargetStats(Owner, Character.Health, Character.Hunger, Character.Thirst, Character.IsDead);
         }
-        [TargetRpc]
-        void TargetInventory(NetworkConnection conn, string json)
-        {
-            RpcWriter___Target_TargetInventory___2971853958(conn, json);
-        }
-        [TargetRpc]
-        void TargetStats(NetworkConnection conn, float health, float hunger, float thirst, bool dead)
-        {
-            RpcWriter___Target_TargetStats___2097057978(conn, health, hunger, thirst, dead);
-        }
-        [TargetRpc]
-        void TargetLoadout(NetworkConnection conn, int equippedSlot, int magAmmo)
-        {
-            RpcWriter___Target_TargetLoadout___3470796954(conn, equippedSlot, magAmmo);
-        }
-        [TargetRpc]
-        void TargetPose(NetworkConnection conn, Vector3 pos, float yaw, float pitch, bool fromRecord)
-        {
-            RpcWriter___Target_TargetPose___1689167078(conn, pos, yaw, pitch, fromRecord);
-        }
-        [TargetRpc]
-        void TargetNotify(NetworkConnection conn, string message, int sfx)
-        {
-            RpcWriter___Target_TargetNotify___3905681115(conn, message, sfx);
-        }
         static void LocalNotify(string message, int sfx)
         {
             if (!string.IsNullOrEmpty(message)) HUDController.Instance?.PushMessage(message);
@@ -402,22 +370,12 @@ namespace MELDENEX
             if (Owner.IsLocalClient) LocalHasCompanion = has;
             else TargetCompanionFlag(Owner, has);
         }
-        [TargetRpc]
-        void TargetCompanionFlag(NetworkConnection conn, bool has)
-        {
-            RpcWriter___Target_TargetCompanionFlag___214505783(conn, has);
-        }
         void DenyOwner(string reason)
         {
             // LastDenyReason is set only on the host. A remote owner learns the reason through
             // TargetDenied.
             if (Owner != null && Owner.IsLocalClient) { LastDenyReason = reason; LocalNotify(reason, -1); }
             else if (Owner != null) TargetDenied(Owner, reason);
-        }
-        [TargetRpc]
-        void TargetDenied(NetworkConnection conn, string reason)
-        {
-            RpcWriter___Target_TargetDenied___2971853958(conn, reason);
         }
         public void CmdOpenContainer(string containerId)
         {
@@ -426,11 +384,6 @@ namespace MELDENEX
             LastDenyReason = null;
             if (IsServerInitialized) ServerOpenContainer(containerId);
             else RpcOpenContainer(containerId);
-        }
-        [ServerRpc]
-        void RpcOpenContainer(string containerId)
-        {
-            RpcWriter___Server_RpcOpenContainer___3615296227(containerId);
         }
         void ServerOpenContainer(string containerId)
         {
@@ -457,21 +410,11 @@ namespace MELDENEX
             if (Owner.IsLocalClient) UIManager.Instance?.OpenContainer(container);
             else TargetOpenContainer(Owner, containerId, container.Contents.ToNetJson());
         }
-        [TargetRpc]
-        void TargetOpenContainer(NetworkConnection conn, string containerId, string contentsJson)
-        {
-            RpcWriter___Target_TargetOpenContainer___3895153758(conn, containerId, contentsJson);
-        }
         public void CmdOpenCrate(NetStructure shell)
         {
             LastDenyReason = null;
             if (IsServerInitialized) ServerOpenCrate(shell);
             else RpcOpenCrate(shell);
-        }
-        [ServerRpc]
-        void RpcOpenCrate(NetStructure shell)
-        {
-            RpcWriter___Server_RpcOpenCrate___2921069202(shell);
         }
         void ServerOpenCrate(NetStructure shell)
         {
@@ -501,11 +444,6 @@ namespace MELDENEX
                 DenyOwner(deny); return;
             }
             UIManager.Instance?.OpenStorage(s.StorageInv, "Storage Crate");
-        }
-        [TargetRpc]
-        void TargetOpenCrate(NetworkConnection conn, NetStructure shell, string contentsJson)
-        {
-            RpcWriter___Target_TargetOpenCrate___3924274873(conn, shell, contentsJson);
         }
         /// <summary>
         /// Grants this player the server-side lock on an inventory. A prior holder
@@ -549,11 +487,6 @@ namespace MELDENEX
             }
             return true;
         }
-        [TargetRpc]
-        void TargetOtherInventory(NetworkConnection conn, string json)
-        {
-            RpcWriter___Target_TargetOtherInventory___2971853958(conn, json);
-        }
         /// <summary>Closes whatever one-off session this client has open.</summary>
         public void CmdCloseSession()
         {
@@ -563,11 +496,6 @@ namespace MELDENEX
                 _cliOtherInv = null;
                 RpcCloseSession();
             }
-        }
-        [ServerRpc]
-        void RpcCloseSession()
-        {
-            RpcWriter___Server_RpcCloseSession___2166136261();
         }
         void ServerCloseSession(bool notifyOwner)
         {
@@ -585,11 +513,6 @@ namespace MELDENEX
             if (notifyOwner && Owner != null && !Owner.IsLocalClient) TargetSessionClosed(Owner);
             // The host closes its own panels directly.
             else if (notifyOwner && Owner != null && Owner.IsLocalClient) UIManager.Instance?.CloseAll();
-        }
-        [TargetRpc]
-        void TargetSessionClosed(NetworkConnection conn)
-        {
-            RpcWriter___Target_TargetSessionClosed___328543758(conn);
         }
         public static void ServerCloseAllSessions()
         {
@@ -620,11 +543,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerTransferSlot(slotIndex, fromOther);
             else RpcTransferSlot(slotIndex, fromOther);
         }
-        [ServerRpc]
-        void RpcTransferSlot(int slotIndex, bool fromOther)
-        {
-            RpcWriter___Server_RpcTransferSlot___3658436649(slotIndex, fromOther);
-        }
         void ServerTransferSlot(int slotIndex, bool fromOther)
         {
             if (_srvOtherInv == null || Character == null) return;
@@ -645,11 +563,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerUseSlot(slotIndex);
             else RpcUseSlot(slotIndex);
         }
-        [ServerRpc]
-        void RpcUseSlot(int slotIndex)
-        {
-            RpcWriter___Server_RpcUseSlot___3316948804(slotIndex);
-        }
         void ServerUseSlot(int slotIndex)
         {
             var inv = Character.Inv;
@@ -667,20 +580,10 @@ namespace MELDENEX
             if (Owner != null && !Owner.IsLocalClient)
                 TargetConsumed(Owner, def.Id);
         }
-        [TargetRpc]
-        void TargetConsumed(NetworkConnection conn, string itemId)
-        {
-            RpcWriter___Target_TargetConsumed___2971853958(conn, itemId);
-        }
         public void CmdDropSlot(int slotIndex)
         {
             if (IsServerInitialized) ServerDropSlot(slotIndex);
             else RpcDropSlot(slotIndex);
-        }
-        [ServerRpc]
-        void RpcDropSlot(int slotIndex)
-        {
-            RpcWriter___Server_RpcDropSlot___3316948804(slotIndex);
         }
         void ServerDropSlot(int slotIndex)
         {
@@ -698,11 +601,6 @@ namespace MELDENEX
         {
             if (IsServerInitialized) ServerTakeWorldPickup(pickupId);
             else RpcTakeWorldPickup(pickupId);
-        }
-        [ServerRpc]
-        void RpcTakeWorldPickup(string pickupId)
-        {
-            RpcWriter___Server_RpcTakeWorldPickup___3615296227(pickupId);
         }
         void ServerTakeWorldPickup(string pickupId)
         {
@@ -734,11 +632,6 @@ namespace MELDENEX
             if (IsServerInitialized) ServerTakeNetPickup(pickup);
             else RpcTakeNetPickup(pickup);
         }
-        [ServerRpc]
-        void RpcTakeNetPickup(NetPickup pickup)
-        {
-            RpcWriter___Server_RpcTakeNetPickup___1377311255(pickup);
-        }
         void ServerTakeNetPickup(NetPickup pickup)
         {
             if (pickup == null || !pickup.IsSpawned) return;
@@ -755,11 +648,6 @@ namespace MELDENEX
         {
             if (IsServerInitialized) ServerHarvestDebris(debrisId);
             else RpcHarvestDebris(debrisId);
-        }
-        [ServerRpc]
-        void RpcHarvestDebris(string debrisId)
-        {
-            RpcWriter___Server_RpcHarvestDebris___3615296227(debrisId);
         }
         void ServerHarvestDebris(string debrisId)
         {
@@ -783,11 +671,6 @@ namespace MELDENEX
         {
             if (IsServerInitialized) ServerCollectWater();
             else RpcCollectWater();
-        }
-        [ServerRpc]
-        void RpcCollectWater()
-        {
-            RpcWriter___Server_RpcCollectWater___2166136261();
         }
         void ServerCollectWater()
         {
@@ -813,11 +696,6 @@ namespace MELDENEX
                     optimistic = CraftingSystem.CanCraft(hostRecipe, Player.Local, out _);
                 RpcCraft(recipeIndex); return optimistic;
             }
-        }
-        [ServerRpc]
-        void RpcCraft(int recipeIndex)
-        {
-            RpcWriter___Server_RpcCraft___3316948804(recipeIndex);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace MELDENEX
             // Parented without keeping world position so the twin takes the shell's position and
             // rotation.
             Twin.transform.SetParent(transform, false);
-            BuiltStructure.BuildVisual(Twin.transform, def, collidable: false);
+            BuiltStructure.BuildVisual(Twin.transform, def, ghost: false);
             AttachTwinAffordances(def);
         }
         public override void OnStopClient()
@@ -85,7 +85,7 @@ namespace MELDENEX
                     _twinDoor.CommandShell = this;
                     // Applies a door already open at spawn time, since the change callback fires
                     // only for later changes.
-                    if (DoorOpen.Value) _twinDoor.SetOpen(true, playSound: true);
+                    if (DoorOpen.Value) _twinDoor.SetOpen(true, fromSync: true);
                     DoorOpen.OnChange += OnDoorOpenChanged;
                     break;
                 case PieceSpecial.Campfire:  Twin.AddComponent<CampfireBehaviour>();  break;
@@ -103,7 +103,7 @@ namespace MELDENEX
         private void OnDoorOpenChanged(bool prev, bool next, bool asServer)
         {
             // Only the client callback drives the twin door; the server copy has no twin.
-            if (!asServer) _twinDoor?.SetOpen(next, playSound: true);
+            if (!asServer) _twinDoor?.SetOpen(next, fromSync: true);
         }
 
         public Inventory EnsureTwinStorage()

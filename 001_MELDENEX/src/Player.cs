@@ -78,7 +78,7 @@ namespace MELDENEX
 				false,
 				() => player.Controller != null ? player.Controller.GroundSpeed : 0f,
 				() => net != null ? net.LocalAnimByte : (byte)0,
-				isLocalOwn: true,
+				owner: true,
 				() => net != null ? net.Held.Value : (byte)0);
 			body.transform.SetParent(go.transform, false);
 			body.transform.localPosition = Vector3.zero;

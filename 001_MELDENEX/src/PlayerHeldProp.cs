@@ -60,7 +60,7 @@ namespace MELDENEX
             var go = new GameObject($"Held_{kind}");
             go.transform.SetParent(transform, false);
             Prop = go.transform;
-            PropLight = HeldItem.Build(Prop, kind, props: false);
+            PropLight = HeldItem.Build(Prop, kind, firstPerson: false);
             // The prop takes the player's layer so layer-based camera and physics rules treat it
             // like the body.
             VisualFactory.SetLayerRecursive(go, gameObject.layer);

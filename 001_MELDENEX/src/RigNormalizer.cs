@@ -395,7 +395,7 @@ namespace MELDENEX {
             if (s == 0f) s = -1f;
             var L = new Vector3(s, 0f, 0f);       // T-pose arm directions
             var R = -L;
-            var Up = Vector3.up, Down = Vector3.down;
+            Vector3 Up = Vector3.up, Down = Vector3.down;
 
             // Spine, neck and head as one straight upright chain.
             AlignChain(h, new[] { "Spine", "Chest", "UpperChest", "Neck", "Head" }, Up);

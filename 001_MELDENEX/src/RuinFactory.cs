@@ -134,12 +134,12 @@ namespace MELDENEX
             // boarded walls — two crossed boards on each of two sides
             for (int i = -1; i <= 1; i += 2)
             {
-                var b = VisualFactory.Box(hold.transform, new Vector3(0.5f, 1.55f, 3.1f), new Vector3(1.9f, 0.18f, 0.08f), WoodCol, "Board", interactable: false);
+                var b = VisualFactory.Box(hold.transform, new Vector3(0.5f, 1.55f, 3.1f), new Vector3(1.9f, 0.18f, 0.08f), WoodCol, "Board", collider: false);
                 b.transform.localRotation = Quaternion.Euler(0, 0, 25f * i);
             }
             for (int i = -1; i <= 1; i += 2)
             {
-                var b = VisualFactory.Box(hold.transform, new Vector3(4.1f, 1.55f, 0.5f), new Vector3(1.9f, 0.18f, 0.08f), WoodCol, "Board", interactable: false);
+                var b = VisualFactory.Box(hold.transform, new Vector3(4.1f, 1.55f, 0.5f), new Vector3(1.9f, 0.18f, 0.08f), WoodCol, "Board", collider: false);
                 b.transform.localRotation = Quaternion.Euler(0, 90, 25f * i);
             }
 
@@ -216,7 +216,7 @@ namespace MELDENEX
             for (int a = -1; a <= 1; a += 2)
                 for (int b = -1; b <= 1; b += 2)
                     VisualFactory.Box(car.transform, new Vector3(a * 0.95f, 0.3f, b * 1.5f), new Vector3(0.25f, 0.6f, 0.6f),
-                                      new Color(0.15f, 0.15f, 0.16f), "Wheel", interactable: false);
+                                      new Color(0.15f, 0.15f, 0.16f), "Wheel", collider: false);
             if (withTrunk)
                 Container(gen, car.transform, new Vector3(0, 0.9f, 1.6f), 0, "Car Trunk", "garage",
                           new Vector3(1.5f, 0.3f, 0.9f), hull * 0.7f);
@@ -271,7 +271,7 @@ namespace MELDENEX
             var sl = Room(parent, pos, yaw, "Streetlight");
             VisualFactory.Cylinder(sl.transform, new Vector3(0, 2.4f, 0), 0.18f, 4.8f, new Color(0.3f, 0.32f, 0.34f), "Pole");
             // the arm that reaches out over the road (purely cosmetic)
-            VisualFactory.Box(sl.transform, new Vector3(0.7f, 4.7f, 0), new Vector3(1.6f, 0.12f, 0.2f), new Color(0.3f, 0.32f, 0.34f), "Arm", interactable: false);
+            VisualFactory.Box(sl.transform, new Vector3(0.7f, 4.7f, 0), new Vector3(1.6f, 0.12f, 0.2f), new Color(0.3f, 0.32f, 0.34f), "Arm", collider: false);
         }
 
         // Survivor pond: a water surface (skipped on headless servers) and a box collider over the basin,

@@ -1,5 +1,5 @@
 using UnityEngine;
-using static VisualFactory;
+using static MELDENEX.VisualFactory;
 
 namespace MELDENEX
 {

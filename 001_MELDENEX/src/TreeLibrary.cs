@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static VisualFactory;
+using static MELDENEX.VisualFactory;
 
 namespace MELDENEX
 {

@@ -257,7 +257,7 @@ namespace MELDENEX
 
             foreach (var ru in plan.Ruins)
             {
-                float thick = ru.Condition == WorldBlueprints.RuinCondition.Burned ? 0.05f
+                float thick = ru.Condition == WorldBlueprints.RuinCondition.Collapsed ? 0.05f
                     : ru.Condition == WorldBlueprints.RuinCondition.Breached ? 0.16f : 0.26f;
                 for (int z = ru.Z; z < ru.Z + ru.D; z++)
                 for (int x = ru.X; x < ru.X + ru.W; x++)

@@ -464,8 +464,8 @@ namespace MELDENEX.Launcher
         // Resolves a manifest path under baseDir; it has to end up inside it.
         private static string Within(string baseDir, string relPath)
         {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
-            string full = Path.GetFullPath(Path.Combine(root, relPath.Replace('/', '\\')));
+            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(root, relPath.Replace('/', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new Exception(relPath + " is not a path inside " + baseDir);
             return full;

@@ -1,2 +1,0 @@
-// Replacement for FishNet: placeholder until the replacement lands.
-namespace FishNet { }

@@ -1,2 +1,0 @@
-// Stand-in for the Unity engine (UnityEngine.dll): placeholder until the engine stand-in lands.
-namespace UnityEngine { }

@@ -1,0 +1,35 @@
+// Stand-in for the Unity engine (UnityEngine.dll): TextMesh, Font and the text layout enums (data holders).
+using System;
+
+namespace UnityEngine
+{
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAlignment { Left, Center, Right }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    public sealed class Font : Object
+    {
+        public Material material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
+        public int fontSize;
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public static event Action<Font> textureRebuilt;
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
+        public static string[] GetOSInstalledFontNames() => new string[0];
+    }
+
+    public sealed class TextMesh : Component
+    {
+        public string text = "";
+        public Font font;
+        public int fontSize;
+        public float characterSize = 1f, lineSpacing = 1f, offsetZ;
+        public TextAnchor anchor = TextAnchor.UpperLeft;
+        public TextAlignment alignment = TextAlignment.Left;
+        public FontStyle fontStyle;
+        public Color color = Color.white;
+        public bool richText = true;
+    }
+}
