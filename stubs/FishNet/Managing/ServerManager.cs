@@ -51,6 +51,7 @@ namespace FishNet.Managing.Server
                 else conn.Disconnect(!sendDisconnectMessage);
             }
             foreach (var nob in _nm.SpawnedInOrder.Reverse()) Despawn(nob);
+            _nm.Spawned.Clear();
             Started = false;
             if (!quiet) OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopped, 0));
             return true;

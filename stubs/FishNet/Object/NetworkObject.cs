@@ -66,12 +66,22 @@ namespace FishNet.Object
         {
             foreach (var b in Behaviours)
             {
-                if (b == null) continue;
+                if (ReferenceEquals(b, null)) continue;
                 try { callback(b); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
 
         public void Despawn() => NetworkManager?.ServerManager.Despawn(this);
+
+        // Destroying a spawned object despawns it: its stop callbacks run and it leaves the spawned set.
+        void OnDestroy()
+        {
+            if (!IsSpawned || IsDeinitializing) return;
+            IsDeinitializing = true;
+            StopClientSide();
+            StopServerSide();
+            if (!ReferenceEquals(NetworkManager, null)) NetworkManager.Spawned.Remove(ObjectId);
+        }
     }
 }

@@ -34,6 +34,7 @@ namespace UnityEngine.Playables
     public struct PlayableGraph
     {
         internal GraphData g;
+        public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name) => new PlayableGraph { g = new GraphData { name = name } };
         public bool IsValid() => g != null && g.alive;
         public bool IsPlaying() => IsValid() && g.playing;

@@ -67,7 +67,7 @@ namespace UnityEngine
                         for (float k = 0f; k < drop && g == CollisionFlags.None; k += 0.05f)
                         {
                             down.y -= Math.Min(0.05f, drop - k);
-                            g = Resolve(ref down, near, off, seg, r, 0.05f, out _);
+                            g = Resolve(ref down, near, off, seg, r, 0.2f, out _);
                         }
                         if (g != CollisionFlags.None && down.y > prev.y + 1e-3f && down.y - prev.y <= stepOffset + 1e-3f) { pos = down; f = g | CollisionFlags.Below; }
                     }

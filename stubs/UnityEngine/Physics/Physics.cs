@@ -8,30 +8,18 @@ namespace UnityEngine
 {
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        internal static readonly Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        internal static bool queriesHitTriggers = true;
 
-        // --- Raycasts ---
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction, null, out _);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction, null, out hitInfo);
 
+        /// <summary>Every collider the ray meets, one hit each, in no particular order.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -45,50 +33,29 @@ namespace UnityEngine
             }
             return res.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        // --- Sweeps ---
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        /// <summary>A sphere swept along the direction; colliders it starts in give distance 0, point zero and normal -direction.</summary>
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Sweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+            => Sweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        // --- Overlaps ---
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(position, position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlap(position, position, radius, layerMask, queryTriggerInteraction), results);
+            => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(position, position, radius, layerMask, queryTriggerInteraction).Count > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(start, end, radius, layerMask, queryTriggerInteraction).Count > 0;
+            => Overlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Box(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
             int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Box(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Box(center, halfExtents, orientation, layermask, queryTriggerInteraction).Count > 0;
+        {
+            var found = Box(center, halfExtents, orientation, mask, queryTriggerInteraction);
+            int n = Math.Min(found.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = found[i];
+            return n;
+        }
 
         // --- Implementation ---
         private static List<Collider> Live => Collider.Live;
@@ -139,29 +106,14 @@ namespace UnityEngine
             return true;
         }
 
-        static bool First(List<RaycastHit> hits, out RaycastHit best)
-        {
-            best = default;
-            foreach (var h in hits) if (best.collider == null || h.distance < best.distance) best = h;
-            return hits.Count > 0;
-        }
-
-        static int Fill(List<Collider> found, Collider[] results)
-        {
-            int n = Math.Min(found.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = found[i];
-            return n;
-        }
-
-        /// <summary>Sphere (a == b) or capsule swept along dir by conservative advancement.</summary>
-        static List<RaycastHit> Sweep(Vector3 a, Vector3 b, float r, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool keepInitial)
+        /// <summary>Sphere sweep by conservative advancement: step by the gap until it closes.</summary>
+        static List<RaycastHit> Sweep(Vector3 a, float r, Vector3 dir, float max, int mask, QueryTriggerInteraction q)
         {
             var res = new List<RaycastHit>();
             Vector3 d = dir.normalized;
             if (d.sqrMagnitude < 0.5f) return res;
             float len = float.IsInfinity(max) ? 1e5f : max;
-            Vector3 e = new Vector3(r, r, r);
-            Vector3 mn = Geo.Min(Geo.Min(a, b), Geo.Min(a, b) + d * len) - e, mx = Geo.Max(Geo.Max(a, b), Geo.Max(a, b) + d * len) + e;
+            Vector3 e = new Vector3(r, r, r), mn = Geo.Min(a, a + d * len) - e, mx = Geo.Max(a, a + d * len) + e;
             foreach (var c in Live)
             {
                 if (!c.enabled) continue;
@@ -170,18 +122,13 @@ namespace UnityEngine
                 float t = 0f, cap = r + Math.Max(1f, r);
                 for (int it = 0; it < 96 && t <= len; it++)
                 {
-                    float dist = c.SegDist(a + d * t, b + d * t, cap, out var ps, out var pc);
+                    Vector3 p = a + d * t;
+                    float dist = c.SegDist(p, p, cap, out var ps, out var pc);
                     if (dist <= r + 1e-4f)
                     {
-                        if (it == 0 && dist < r - 1e-4f)
-                        {
-                            if (keepInitial) res.Add(Collider.MakeHit(c, Vector3.zero, -d, 0f));
-                        }
-                        else
-                        {
-                            Vector3 n = ps - pc;
-                            res.Add(Collider.MakeHit(c, pc, n.sqrMagnitude > 1e-12f ? n.normalized : -d, t));
-                        }
+                        Vector3 n = ps - pc;
+                        if (it == 0 && dist < r - 1e-4f) res.Add(Collider.MakeHit(c, Vector3.zero, -d, 0f));
+                        else res.Add(Collider.MakeHit(c, pc, n.sqrMagnitude > 1e-12f ? n.normalized : -d, t));
                         break;
                     }
                     t += Math.Max(dist - r, 1e-4f);
@@ -190,15 +137,15 @@ namespace UnityEngine
             return res;
         }
 
-        static List<Collider> Overlap(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q)
+        static List<Collider> Overlap(Vector3 a, float r, int mask, QueryTriggerInteraction q)
         {
             var res = new List<Collider>();
-            Vector3 e = new Vector3(r, r, r), mn = Geo.Min(a, b) - e, mx = Geo.Max(a, b) + e;
+            Vector3 e = new Vector3(r, r, r);
             foreach (var c in Live)
             {
                 if (!c.enabled) continue;
                 c.CachedAabb(out var cmn, out var cmx);
-                if (Geo.Overlap(mn, mx, cmn, cmx) && Pass(c, mask, q) && c.SegDist(a, b, r + 1f, out _, out _) <= r) res.Add(c);
+                if (Geo.Overlap(a - e, a + e, cmn, cmx) && Pass(c, mask, q) && c.SegDist(a, a, r + 1f, out _, out _) <= r) res.Add(c);
             }
             return res;
         }

@@ -31,5 +31,7 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public Color color = Color.white;
         public bool richText = true;
+        // A TextMesh always comes with the MeshRenderer that draws it.
+        internal override void OnEngineAttach() { if (gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
     }
 }
