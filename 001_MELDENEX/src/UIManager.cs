@@ -146,7 +146,7 @@ namespace MELDENEX
                 UIFactory.Button("Craft_" + r.Id, go.transform, name, new Vector2(0, 1), new Vector2(0, 1),
                     new Vector2(24, y), new Vector2(230, 36), () => Craft(r), 16);
                 var line = UIFactory.Label("Cost_" + r.Id, go.transform, "", 15, UIFactory.TextDim,
-                    new Vector2(0, 1), new Vector2(0, 1), new Vector2(270, y - 8), new Vector2(470, 26));
+                    new Vector2(0, 1), new Vector2(0, 1), new Vector2(270, y - 18), new Vector2(470, 18));
                 _craftLines.Add((r, line));
             }
             _craftStatus = UIFactory.Label("Status", go.transform, "", 15, UIFactory.AccentCold,

@@ -7,13 +7,15 @@ namespace FishNet.Connection
     public class NetworkConnection
     {
         public int ClientId { get; }
-        /// <summary>True for the client that runs in this same process as the server (a host's own client).</summary>
+        /// <summary>True for this process's own client: on a server, a host's own client; on a client, its own connection.</summary>
         public bool IsLocalClient { get; }
         public bool IsAuthenticated { get; internal set; }
         public bool IsActive { get; internal set; }
         /// <summary>Server: the client has loaded its start scenes and observes spawned objects.</summary>
         internal bool LoadedStartScenes;
         internal readonly NetworkManager NetworkManager;
+        /// <summary>The socket to the other process; null for a host's own client (its packets stay in the process).</summary>
+        internal Link Link;
 
         internal NetworkConnection(NetworkManager networkManager, int clientId, bool isLocalClient)
         {
@@ -28,7 +30,5 @@ namespace FishNet.Connection
             if (!immediately) NetworkManager.SendToClient(this, new[] { (byte)PacketId.Disconnect }, Channel.Reliable);
             NetworkManager.ServerManager.RemoveConnection(this);
         }
-
-        public override string ToString() => $"Id [{ClientId}]";
     }
 }

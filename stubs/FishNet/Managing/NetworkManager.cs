@@ -1,4 +1,4 @@
-// Stand-in for FishNet (FishNet.dll): NetworkManager, the hub that owns the server and client sides, the spawned objects and the packet routing.
+// Stand-in for FishNet (FishNet.dll): NetworkManager, the hub that owns the server and client sides, the spawned objects and the packet routing (in process or over Tugboat's sockets).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,12 +45,28 @@ namespace FishNet.Managing
 
         internal bool HasAuthenticator => GetComponent<Authenticator>() != null;
 
-        // A host's own client talks to the server through this queue, drained each frame like a transport.
-        internal void SendToServer(NetworkConnection conn, byte[] data, Channel channel) => Local.Enqueue((true, conn, data, channel));
-        internal void SendToClient(NetworkConnection conn, byte[] data, Channel channel) => Local.Enqueue((false, conn, data, channel));
+        // A host's own client talks to the server through this queue, drained each frame like a transport;
+        // a client in another process through its connection's socket.
+        internal void SendToServer(NetworkConnection conn, byte[] data, Channel channel)
+        {
+            if (conn?.Link != null) conn.Link.Send(data);
+            else Local.Enqueue((true, conn, data, channel));
+        }
+
+        internal void SendToClient(NetworkConnection conn, byte[] data, Channel channel)
+        {
+            if (conn?.Link != null) conn.Link.Send(data);
+            else Local.Enqueue((false, conn, data, channel));
+        }
+
+        /// <summary>Sockets of dropped clients that still send what was queued for them.</summary>
+        [NonSerialized] internal List<Link> Closing = new List<Link>();
 
         void Update()
         {
+            ServerManager.Poll();
+            ClientManager.Poll();
+            Closing.RemoveAll(link => { link.Poll(new List<byte[]>()); return !link.Alive; });
             while (Local.Count > 0)
             {
                 var (toServer, conn, data, channel) = Local.Dequeue();
@@ -63,12 +79,16 @@ namespace FishNet.Managing
             }
         }
 
+        // Changed SyncVars go to the remote clients once the frame's scripts have run.
+        void LateUpdate() => ServerManager.SendDirty();
+
         void OnDestroy()
         {
             // Tearing the hub down stops both sides without raising their state events.
             ClientManager.Shutdown();
             ServerManager.StopConnection(false, quiet: true);
             Local.Clear();
+            foreach (var link in Closing) link.Close(false);
         }
     }
 }

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace FishNet.Object
 {
-    public abstract class NetworkBehaviour : MonoBehaviour
+    public abstract partial class NetworkBehaviour : MonoBehaviour
     {
         NetworkObject _networkObject;
 
@@ -38,9 +38,13 @@ namespace FishNet.Object
         {
             _networkObject = networkObject;
             ComponentIndex = index;
+            Syncs.Clear();
             for (var t = GetType(); t != typeof(NetworkBehaviour); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (typeof(SyncBase).IsAssignableFrom(f.FieldType) && f.GetValue(this) is SyncBase sync) sync.Bind(this);
+                    if (typeof(SyncBase).IsAssignableFrom(f.FieldType) && f.GetValue(this) is SyncBase sync) { sync.Bind(this, (byte)Syncs.Count); Syncs.Add(sync); }
         }
+
+        /// <summary>This behaviour's SyncVars in field order (the spawn payload and changes follow it).</summary>
+        [System.NonSerialized] internal readonly System.Collections.Generic.List<SyncBase> Syncs = new System.Collections.Generic.List<SyncBase>();
     }
 }

@@ -2,6 +2,8 @@
 using System;
 using FishNet.Connection;
 using FishNet.Managing;
+using FishNet.Serializing;
+using FishNet.Transporting;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -74,11 +76,26 @@ namespace FishNet.Object
 
         public void Despawn() => NetworkManager?.ServerManager.Despawn(this);
 
+        /// <summary>What a remote client needs to make this object: id, prefab path, owner, pose, then every SyncVar in order.</summary>
+        internal byte[] SpawnPacket()
+        {
+            var w = new Writer();
+            w.WriteByte((byte)PacketId.Spawn);
+            w.WriteInt32(ObjectId);
+            w.WriteString(PrefabPath);
+            w.WriteInt32(Owner != null ? Owner.ClientId : -1);
+            Boxed.Write(w, typeof(Vector3), transform.position);
+            Boxed.Write(w, typeof(Quaternion), transform.rotation);
+            foreach (var b in Behaviours) foreach (var sync in b.Syncs) sync.Write(w);
+            return w.ToArray();
+        }
+
         // Destroying a spawned object despawns it: its stop callbacks run and it leaves the spawned set.
         void OnDestroy()
         {
             if (!IsSpawned || IsDeinitializing) return;
             IsDeinitializing = true;
+            if (IsServerInitialized && !ReferenceEquals(NetworkManager, null)) NetworkManager.ServerManager.SendDespawn(this);
             StopClientSide();
             StopServerSide();
             if (!ReferenceEquals(NetworkManager, null)) NetworkManager.Spawned.Remove(ObjectId);

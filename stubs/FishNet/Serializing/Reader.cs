@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Text;
+using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
 
@@ -14,6 +15,8 @@ namespace FishNet.Serializing
         public int Position;
         /// <summary>Resolves NetworkBehaviour references against this manager's spawned objects.</summary>
         public NetworkManager NetworkManager { get; }
+        /// <summary>Read by the server: client ids resolve against its clients, else against the client's view.</summary>
+        internal bool AsServer;
 
         public Reader(byte[] data, NetworkManager networkManager) : this(new ArraySegment<byte>(data), networkManager) { }
 
@@ -60,6 +63,14 @@ namespace FishNet.Serializing
             byte index = ReadByte();
             if (NetworkManager == null || !NetworkManager.Spawned.TryGetValue(id, out var nob) || nob == null) return null;
             return index < nob.Behaviours.Length ? nob.Behaviours[index] : null;
+        }
+
+        internal NetworkConnection ReadConnection()
+        {
+            int id = ReadInt32();
+            if (id < 0 || NetworkManager == null) return null;
+            if (!AsServer) return NetworkManager.ClientManager.ConnectionFor(id);
+            return NetworkManager.ServerManager.Clients.TryGetValue(id, out var conn) ? conn : null;
         }
 
         public T Read<T>()

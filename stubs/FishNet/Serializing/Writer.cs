@@ -59,8 +59,6 @@ namespace FishNet.Serializing
             write(this, value);
         }
 
-        public ArraySegment<byte> GetArraySegment() => new ArraySegment<byte>(_buffer, 0, Length);
-
         public byte[] ToArray()
         {
             var copy = new byte[Length];

@@ -30,5 +30,5 @@ namespace FishNet.Transporting
     }
 
     /// <summary>First byte of every packet the managers exchange.</summary>
-    internal enum PacketId : byte { Broadcast = 1, Authenticated, ScenesLoaded, Disconnect }
+    internal enum PacketId : byte { Broadcast = 1, Authenticated, ScenesLoaded, Disconnect, Welcome, Spawn, Despawn, SyncVar, Rpc, Transform }
 }

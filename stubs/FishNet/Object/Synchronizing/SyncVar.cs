@@ -1,6 +1,7 @@
-// Stand-in for FishNet (FishNet.dll): SyncVar<T> and its settings — a server-owned value with change callbacks.
+// Stand-in for FishNet (FishNet.dll): SyncVar<T> and its settings — a server-owned value with change callbacks, sent to remote clients when changed.
 using System;
 using System.Collections.Generic;
+using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
@@ -15,10 +16,17 @@ namespace FishNet.Object.Synchronizing
     {
         public SyncTypeSettings Settings { get; }
         internal NetworkBehaviour Behaviour;
+        /// <summary>Place among its behaviour's SyncVars (field order); a change crosses the wire by it.</summary>
+        internal byte Index;
+        internal float NextSend;
 
         protected SyncBase(SyncTypeSettings settings) { Settings = settings; }
 
-        internal void Bind(NetworkBehaviour behaviour) => Behaviour = behaviour;
+        internal void Bind(NetworkBehaviour behaviour, byte index) { Behaviour = behaviour; Index = index; }
+
+        internal abstract void Write(Writer writer);
+        /// <summary>Client: takes the server's value; raise is false for the spawn payload's initial values.</summary>
+        internal abstract void Read(Reader reader, bool raise);
     }
 
     public class SyncVar<T> : SyncBase
@@ -44,9 +52,21 @@ namespace FishNet.Object.Synchronizing
                 T prev = _value;
                 _value = value;
                 if (Behaviour == null || !Behaviour.IsServerInitialized) return;
+                Behaviour.NetworkManager.ServerManager.MarkDirty(this);
                 OnChange?.Invoke(prev, value, true);
                 if (Behaviour.IsClientInitialized) OnChange?.Invoke(prev, value, false);
             }
+        }
+
+        internal override void Write(Writer writer) => Boxed.Write(writer, typeof(T), _value);
+
+        internal override void Read(Reader reader, bool raise)
+        {
+            T next = (T)Boxed.Read(reader, typeof(T));
+            if (EqualityComparer<T>.Default.Equals(_value, next)) return;
+            T prev = _value;
+            _value = next;
+            if (raise) OnChange?.Invoke(prev, next, false);
         }
     }
 }
