@@ -72,9 +72,10 @@ namespace MELDENEX
                 new BuildPieceDef { Id="window_wall", Name="Window Wall", Desc="See them coming.",
                     Cost=new[]{ new Ingredient("wood_plank",2), new Ingredient("nails",2) }, MaxHp=150,
                     Snap=SnapKind.Edge, Size=new Vector3(S,H,0.18f), Tint=wood },
+                // A grid doorway is two 1-unit cells tall with the lintel at 2.0, so the leaf is 2.0 tall.
                 new BuildPieceDef { Id="door", Name="Wooden Door", Desc="Openable. Barrable. Yours.",
                     Cost=new[]{ new Ingredient("wood_plank",1), new Ingredient("scrap_metal",1) }, MaxHp=120,
-                    Snap=SnapKind.FreeSurface, Special=PieceSpecial.Door, Size=new Vector3(1.1f,2.1f,0.12f), Tint=woodDk },
+                    Snap=SnapKind.FreeSurface, Special=PieceSpecial.Door, Size=new Vector3(1.1f,2.0f,0.12f), Tint=woodDk },
                 new BuildPieceDef { Id="roof", Name="Roof Panel", Desc="Rain is the least of it.",
                     Cost=new[]{ new Ingredient("wood_plank",2), new Ingredient("nails",1) }, MaxHp=140,
                     Snap=SnapKind.TopGrid, Size=new Vector3(S,0.18f,S), Tint=woodDk },

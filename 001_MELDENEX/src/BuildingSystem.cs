@@ -77,6 +77,9 @@ namespace MELDENEX
         private Transform _gridGhostBox;
         private string _invalidReason = "";
         private float _navDirtyAt = -1f;
+        // The validated pose; a stamp kit's ghost root stays at the origin, so Place sends this.
+        private Vector3 _placePos;
+        private float _placeYaw;
 
         // Stamp kits ghost up to six grid cells.
         private readonly List<KitStamps.StampCell> _stampCells = new List<KitStamps.StampCell>(8);
@@ -373,6 +376,8 @@ namespace MELDENEX
             }
             else _ghost.transform.SetPositionAndRotation(pos, Quaternion.Euler(0f, yaw, 0f));
             Validate(pos, yaw, rh);
+            _placePos = pos;
+            _placeYaw = yaw;
 
             // Stamp kits are tinted by the best support any of their cells would receive.
             if (_valid && KitStamps.IsStamp(CurrentPiece.Id))
@@ -426,8 +431,9 @@ namespace MELDENEX
             for (int i = 0; i < 2; i++)
             {
                 float d = (new Vector3(p.x, levelY, p.z) - candidates[i]).sqrMagnitude;
-                // Strict less-than, so a tie keeps the X-tangent wall with yaw 0.
-                if (d < bestD) { bestD = d; best = candidates[i]; bestYaw = (i == 0) ? 0f : 90f; }
+                // Strict less-than, so a tie keeps the first candidate. Foundations are centred on
+                // even lines, so the first (x odd) lies on an edge running along Z: yaw 90.
+                if (d < bestD) { bestD = d; best = candidates[i]; bestYaw = (i == 0) ? 90f : 0f; }
             }
             return (best, bestYaw);
         }
@@ -567,10 +573,10 @@ namespace MELDENEX
         {
             int idx = BuildPieceDatabase.IndexOf(CurrentPiece);
             if (idx < 0 || Player.Local.Net == null) return;
-            bool sent = Player.Local.Net.CmdPlace(idx, _ghost.transform.position, _ghost.transform.eulerAngles.y);
+            bool sent = Player.Local.Net.CmdPlace(idx, _placePos, _placeYaw);
             if (!sent) return;
 
-            if (Net.ServerRole) ProceduralAudio.Play(Sfx.Place, _ghost.transform.position);
+            if (Net.ServerRole) ProceduralAudio.Play(Sfx.Place, _placePos);
 
             // Stay in build mode while materials last; leave once the last piece is used up.
             if (!Player.Local.Inventory.Has(CurrentPiece.Cost))

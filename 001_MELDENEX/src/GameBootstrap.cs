@@ -137,7 +137,7 @@ namespace MELDENEX
             _harnessesAdded = true;
             if (ArtScrubHarness.IsRequested) Keep("ArtScrubHarness").AddComponent<ArtScrubHarness>();
             if (GridPerfProbe.IsRequested) Keep("GridPerfProbe").AddComponent<GridPerfProbe>();
-            // -mpsmoke / -mpsmoke-wan: MPSmokeHarness (written by another helper) is added here.
+            if (MPSmokeHarness.IsRequested) Keep("MPSmokeHarness").AddComponent<MPSmokeHarness>();
         }
 
         GameObject Keep(string name)

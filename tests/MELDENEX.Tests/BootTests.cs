@@ -79,7 +79,9 @@ namespace MELDENEX.Tests
 
             public Game(string home, string args)
             {
-                var si = new ProcessStartInfo("mono", $"\"{typeof(GameBootstrap).Assembly.Location}\" {args}")
+                // CodeBase, not Location: the runner may run a shadow copy without the files beside it.
+                string exe = new Uri(typeof(GameBootstrap).Assembly.CodeBase).LocalPath;
+                var si = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
                 {
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 };

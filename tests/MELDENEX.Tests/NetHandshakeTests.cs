@@ -7,6 +7,7 @@ namespace MELDENEX.Tests
 {
     // The join handshake as a host runs it: the hub prefab's NetworkManager and ProtocolAuthenticator, the
     // local client's hello and the server's answer crossing as broadcasts (written and read back) in a hub frame.
+    [Collection("Net hub")]
     public class NetHandshakeTests
     {
         static NetworkManager Handshake(int claimedProtocol)

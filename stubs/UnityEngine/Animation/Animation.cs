@@ -21,11 +21,9 @@ namespace UnityEngine
         UpperChest, LastBone
     }
 
-    public class Motion : Object { }
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
-        public float length, frameRate = 60f;
-        public bool legacy;
+        public float length;
     }
     public class RuntimeAnimatorController : Object { }
 
@@ -69,8 +67,6 @@ namespace UnityEngine
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
-        public float speed = 1f;
-        public bool isHuman => avatar != null && avatar.isHuman;
 
         // Finds the transform the avatar maps the human bone to (finger bones are named with spaces, "Left Index Distal").
         public Transform GetBoneTransform(HumanBodyBones bone)
@@ -95,6 +91,5 @@ namespace UnityEngine
     {
         readonly bool[] _parts = Enumerable.Repeat(true, (int)AvatarMaskBodyPart.LastBodyPart).ToArray();
         public void SetHumanoidBodyPartActive(AvatarMaskBodyPart part, bool active) => _parts[(int)part] = active;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart part) => _parts[(int)part];
     }
 }

@@ -1,54 +1,37 @@
 // Stand-in for the Unity engine (UnityEngine.dll): Playables and animation playables (data holders: graphs, connections, weights, times and speeds are kept; nothing is evaluated).
 using System;
-using System.Collections.Generic;
 using UnityEngine.Playables;
 
 namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
-    public enum PlayState { Paused = 0, Playing = 1 }
 
     internal sealed class GraphData { public string name; public bool alive = true, playing; public DirectorUpdateMode mode = DirectorUpdateMode.GameTime; }
     internal sealed class PlayableNode
     {
-        public GraphData graph;
         public PlayableNode[] inputs;
         public float[] weights;
         public double time, speed = 1;
-        public PlayState state = PlayState.Playing;
+        public bool playing = true;
         public AnimationClip clip;
-        public PlayableNode(GraphData g, int inputCount) { graph = g; inputs = new PlayableNode[inputCount]; weights = new float[inputCount]; }
+        public PlayableNode(int inputCount) { inputs = new PlayableNode[inputCount]; weights = new float[inputCount]; }
     }
 
-    public struct PlayableHandle { internal PlayableNode node; internal bool IsValid() => node != null && node.graph.alive; }
+    public struct PlayableHandle { internal PlayableNode node; }
     public interface IPlayable { PlayableHandle GetHandle(); }
-
-    public struct Playable : IPlayable
-    {
-        internal PlayableHandle h;
-        public PlayableHandle GetHandle() => h;
-        public static Playable Null => default;
-        public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable { h = graph.NewNode(inputCount) };
-    }
 
     public struct PlayableGraph
     {
         internal GraphData g;
-        public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name) => new PlayableGraph { g = new GraphData { name = name } };
         public bool IsValid() => g != null && g.alive;
-        public bool IsPlaying() => IsValid() && g.playing;
         public void Play() { if (IsValid()) g.playing = true; }
-        public void Stop() { if (IsValid()) g.playing = false; }
         public void Destroy() { if (g != null) g.alive = false; }
-        public void Evaluate(float deltaTime = 0f) { }
         public void SetTimeUpdateMode(DirectorUpdateMode mode) => g.mode = mode;
-        public DirectorUpdateMode GetTimeUpdateMode() => g.mode;
-        public string GetEditorName() => g?.name;
         internal PlayableHandle NewNode(int inputCount)
         {
             if (!IsValid()) throw new ArgumentException("The PlayableGraph is invalid");
-            return new PlayableHandle { node = new PlayableNode(g, inputCount) };
+            return new PlayableHandle { node = new PlayableNode(inputCount) };
         }
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort) where U : struct, IPlayable where V : struct, IPlayable
         {
@@ -61,21 +44,13 @@ namespace UnityEngine.Playables
 
     public static class PlayableExtensions
     {
-        public static bool IsValid<U>(this U p) where U : struct, IPlayable => p.GetHandle().IsValid();
-        public static int GetInputCount<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.inputs.Length;
         public static void SetInputWeight<U>(this U p, int inputIndex, float weight) where U : struct, IPlayable => p.GetHandle().node.weights[inputIndex] = weight;
         public static float GetInputWeight<U>(this U p, int inputIndex) where U : struct, IPlayable => p.GetHandle().node.weights[inputIndex];
         public static void SetTime<U>(this U p, double value) where U : struct, IPlayable => p.GetHandle().node.time = value;
-        public static double GetTime<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.time;
         public static void SetSpeed<U>(this U p, double value) where U : struct, IPlayable => p.GetHandle().node.speed = value;
-        public static double GetSpeed<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.speed;
-        public static void Play<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.state = PlayState.Playing;
-        public static void Pause<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.state = PlayState.Paused;
-        public static PlayState GetPlayState<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.state;
+        public static void Play<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.playing = true;
+        public static void Pause<U>(this U p) where U : struct, IPlayable => p.GetHandle().node.playing = false;
     }
-
-    public interface IPlayableOutput { }
-    public struct PlayableOutput : IPlayableOutput { }
 }
 
 namespace UnityEngine.Animations
@@ -88,7 +63,6 @@ namespace UnityEngine.Animations
         public AnimationClip GetAnimationClip() => h.node.clip;
         public void SetApplyFootIK(bool value) { }
         public void SetApplyPlayableIK(bool value) { }
-        public static implicit operator Playable(AnimationClipPlayable p) => new Playable { h = p.h };
     }
 
     public struct AnimationMixerPlayable : IPlayable
@@ -96,7 +70,6 @@ namespace UnityEngine.Animations
         PlayableHandle h;
         public PlayableHandle GetHandle() => h;
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { h = graph.NewNode(inputCount) };
-        public static implicit operator Playable(AnimationMixerPlayable p) => new Playable { h = p.h };
     }
 
     public struct AnimationLayerMixerPlayable : IPlayable
@@ -106,13 +79,11 @@ namespace UnityEngine.Animations
         public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationLayerMixerPlayable { h = graph.NewNode(inputCount) };
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) { if (layerIndex >= h.node.inputs.Length) throw new ArgumentOutOfRangeException(nameof(layerIndex)); }
         public void SetLayerAdditive(uint layerIndex, bool value) { if (layerIndex >= h.node.inputs.Length) throw new ArgumentOutOfRangeException(nameof(layerIndex)); }
-        public static implicit operator Playable(AnimationLayerMixerPlayable p) => new Playable { h = p.h };
     }
 
-    public struct AnimationPlayableOutput : IPlayableOutput
+    public struct AnimationPlayableOutput
     {
-        internal Animator target;
-        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { target = target };
+        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => default;
         public void SetSourcePlayable<U>(U value) where U : struct, IPlayable { }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.dll): AssetBundle (no bundle can be read: loads answer null, as the engine does for a file it cannot open) and TextAsset.
 using System.IO;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -15,7 +14,6 @@ namespace UnityEngine
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(LoadFromFile(path));
         public Object[] LoadAllAssets() => new Object[0];
         public AssetBundleRequest LoadAllAssetsAsync() => new AssetBundleRequest(new Object[0]);
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     public class AssetBundleCreateRequest : AsyncOperation
@@ -32,10 +30,7 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
-        readonly byte[] _bytes;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { _bytes = Encoding.UTF8.GetBytes(text ?? ""); }
-        public string text => Encoding.UTF8.GetString(_bytes);
+        byte[] _bytes = new byte[0];
         public byte[] bytes => (byte[])_bytes.Clone();
     }
 }

@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-
     public sealed class AudioClip : Object
     {
         float[] _data = new float[0];
@@ -34,23 +32,14 @@ namespace UnityEngine
     public sealed class AudioSource : AudioBehaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, time;
-        public bool loop, playOnAwake = true, mute;
-        public AudioRolloffMode rolloffMode;
-        public int priority = 128;
+        public float volume = 1f, pitch = 1f, spatialBlend;
+        public bool loop;
         public bool isPlaying => false;
         public void Play() { }
         public void Stop() { }
-        public void Pause() { }
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 
-    public sealed class AudioListener : AudioBehaviour
-    {
-        public static float volume = 1f;
-        public static bool pause;
-    }
+    public sealed class AudioListener : AudioBehaviour { }
 }

@@ -204,12 +204,20 @@ namespace UnityEngine
                         if (c.enabled && c.attachedRigidbody == rb) bodies.Add((c, rb));
             foreach (var c in all)
                 if (c is CharacterController && c.Usable && c.attachedRigidbody == null) bodies.Add((c, null));
+            // Each body's bounds once per step: a trigger is tested only against bodies whose bounds it meets.
+            var boxes = new (Vector3, Vector3)[bodies.Count];
+            for (int i = 0; i < bodies.Count; i++) bodies[i].Item1.CachedAabb(out boxes[i].Item1, out boxes[i].Item2);
             foreach (var t in all)
             {
                 if (!t.isTrigger || !t.Usable) continue;
+                t.CachedAabb(out var t0, out var t1);
                 Rigidbody trb = t.attachedRigidbody;
-                foreach (var (b, brb) in bodies)
-                    if (b != t && (brb == null || brb != trb) && !(b.isTrigger && now.Contains((b, t))) && Touch(t, b)) now.Add((t, b));
+                for (int i = 0; i < bodies.Count; i++)
+                {
+                    var (b, brb) = bodies[i];
+                    if (Geo.Overlap(t0, t1, boxes[i].Item1, boxes[i].Item2) && b != t && (brb == null || brb != trb)
+                        && !(b.isTrigger && now.Contains((b, t))) && Touch(t, b)) now.Add((t, b));
+                }
             }
             foreach (var p in now)
                 Send(p.Item1, p.Item2, _pairs.Contains(p) ? "OnTriggerStay" : "OnTriggerEnter");

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [System.Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public class Camera : Behaviour
     {
@@ -12,27 +11,27 @@ namespace UnityEngine
         public Camera() { lock (Known) Known.Add(this); }
 
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth, orthographicSize = 5f;
-        public bool orthographic, allowHDR = true, allowMSAA = true, useOcclusionCulling = true;
+        public bool orthographic, allowHDR = true;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.192f, 0.302f, 0.475f, 0f);
         public int cullingMask = -1;
         public RenderTexture targetTexture;
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
-        public DepthTextureMode depthTextureMode;
         float _aspect = -1f;
 
-        // Cameras alive, enabled and on an active object, in the order they were made.
-        static List<Camera> Live()
+        // The first camera made that is alive, enabled, on an active object and tagged MainCamera.
+        public static Camera main
         {
-            lock (Known)
+            get
             {
-                Known.RemoveAll(c => c == null);
-                return Known.FindAll(c => c.enabled && c.gameObject.activeInHierarchy);
+                lock (Known)
+                {
+                    Known.RemoveAll(c => c == null);
+                    foreach (var c in Known) if (c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
+                }
+                return null;
             }
         }
-        public static Camera main { get { foreach (var c in Live()) if (c.CompareTag("MainCamera")) return c; return null; } }
-        public static Camera[] allCameras => Live().ToArray();
-        public static int allCamerasCount => Live().Count;
 
         public Rect pixelRect
         {
@@ -45,7 +44,6 @@ namespace UnityEngine
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
         public float aspect { get => _aspect > 0f ? _aspect : pixelHeight > 0 ? pixelRect.width / pixelRect.height : 1f; set => _aspect = value; }
-        public void ResetAspect() => _aspect = -1f;
 
         public void Render() { if (targetTexture != null) targetTexture.Fill(backgroundColor); }
 

@@ -18,7 +18,8 @@ namespace UnityEngine
         Bounds _b;
         Matrix4x4[] _bind = new Matrix4x4[0];
         public IndexFormat indexFormat = IndexFormat.UInt16;
-        public bool isReadable = true;
+        public bool isReadable { get; private set; } = true;
+        internal MeshFilter owner;
 
         public Mesh() { }
         public int vertexCount => _v.Length;
@@ -26,10 +27,8 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector4[] tangents { get => (Vector4[])_t.Clone(); set => _t = value == null ? new Vector4[0] : (Vector4[])value.Clone(); }
         public Vector2[] uv { get => UV2(0); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => UV2(1); set => SetUVs(1, value); }
         Vector2[] UV2(int ch) => (_uvs[ch] ?? new Vector4[0]).Select(v => new Vector2(v.x, v.y)).ToArray();
         public Color[] colors { get => (Color[])_c.Clone(); set => _c = value == null ? new Color[0] : (Color[])value.Clone(); }
-        public Color32[] colors32 { get => _c.Select(c => (Color32)c).ToArray(); set => _c = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray(); }
         public int[] triangles { get => _sub.SelectMany(s => s).ToArray(); set { _sub = new List<int[]> { value == null ? new int[0] : (int[])value.Clone() }; RecalculateBounds(); } }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bind.Clone(); set => _bind = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
         public Bounds bounds { get => _b; set => _b = value; }
@@ -40,12 +39,9 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => (int[])_sub[submesh].Clone();
-        public int[] GetIndices(int submesh) => (int[])_sub[submesh].Clone();
-        public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds, int baseVertex = 0) => SetSub(tris, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds, int baseVertex = 0) => SetSub(tris, submesh, calculateBounds, baseVertex);
-        public void SetIndices(int[] idx, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetSub(idx, submesh, calculateBounds, baseVertex);
         public void SetIndices(List<int> idx, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetSub(idx, submesh, calculateBounds, baseVertex);
         void SetSub(IEnumerable<int> idx, int submesh, bool calculateBounds, int baseVertex)
         {
@@ -59,23 +55,17 @@ namespace UnityEngine
         public void SetVertices(Vector3[] v) => _v = (Vector3[])v.Clone();
         public void SetNormals(List<Vector3> n) => _n = n.ToArray();
         public void SetNormals(Vector3[] n) => _n = (Vector3[])n.Clone();
-        public void SetTangents(List<Vector4> t) => _t = t.ToArray();
         public void SetColors(List<Color> c) => _c = c.ToArray();
-        public void SetColors(List<Color32> c) => _c = c.Select(x => (Color)x).ToArray();
-        public void SetColors(Color[] c) => _c = (Color[])c.Clone();
         public void SetColors(Color32[] c) => _c = c.Select(x => (Color)x).ToArray();
         // UV channels hold up to four components, as the engine keeps them.
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) { _uvs = (Vector4[][])_uvs.Clone(); _uvs[channel] = uvs?.Select(v => (Vector4)v).ToArray(); }
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector4[] uvs) { _uvs = (Vector4[][])_uvs.Clone(); _uvs[channel] = (Vector4[])uvs?.Clone(); }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(_v); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(_n); }
         public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(UV2(channel)); }
         public void GetUVs(int channel, List<Vector4> into) { into.Clear(); if (_uvs[channel] != null) into.AddRange(_uvs[channel]); }
 
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
             _v = new Vector3[0]; _n = new Vector3[0]; _t = new Vector4[0]; _uvs = new Vector4[8][]; _c = new Color[0];
             _sub = new List<int[]> { new int[0] }; _b = default;
@@ -102,10 +92,8 @@ namespace UnityEngine
             _n = n;
         }
 
-        public void RecalculateTangents() { }
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-        public void Optimize() { }
     }
 }
 

@@ -7,9 +7,8 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
-        public float priority, weight = 1f, blendDistance;
-        public VolumeProfile sharedProfile;
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
+        public float priority, weight = 1f;
+        public VolumeProfile profile;
     }
 
     public sealed class VolumeProfile : ScriptableObject
@@ -24,7 +23,6 @@ namespace UnityEngine.Rendering
             return c;
         }
         public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
-        public bool TryGet<T>(out T component) where T : VolumeComponent { component = components.Find(c => c is T) as T; return component != null; }
     }
 
     public abstract class VolumeComponent : ScriptableObject
@@ -70,9 +68,9 @@ namespace UnityEngine.Rendering.Universal
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f), hueShift = new ClampedFloatParameter(0f, -180f, 180f), saturation = new ClampedFloatParameter(0f, -100f, 100f);
+        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f), saturation = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white);
-        protected override IEnumerable<VolumeParameter> Parameters => new VolumeParameter[] { postExposure, contrast, colorFilter, hueShift, saturation };
+        protected override IEnumerable<VolumeParameter> Parameters => new VolumeParameter[] { postExposure, contrast, colorFilter, saturation };
     }
     public sealed class SplitToning : VolumeComponent
     {
@@ -82,9 +80,8 @@ namespace UnityEngine.Rendering.Universal
     }
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f), smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
-        protected override IEnumerable<VolumeParameter> Parameters => new VolumeParameter[] { color, intensity, smoothness };
+        protected override IEnumerable<VolumeParameter> Parameters => new VolumeParameter[] { intensity, smoothness };
     }
 
     public static class TemporalAA
@@ -94,7 +91,7 @@ namespace UnityEngine.Rendering.Universal
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        public bool renderPostProcessing, renderShadows = true, requiresDepthTexture;
+        public bool renderPostProcessing;
         public AntialiasingMode antialiasing;
         public AntialiasingQuality antialiasingQuality = AntialiasingQuality.High;
         public TemporalAA.Settings taaSettings { get; set; } = new TemporalAA.Settings { quality = TemporalAAQuality.High, baseBlendFactor = 0.9f, varianceClampScale = 0.9f, jitterScale = 1f, contrastAdaptiveSharpening = 0f };

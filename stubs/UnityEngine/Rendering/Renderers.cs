@@ -15,18 +15,10 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-        public int sortingOrder;
 
         public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { if (_mats.Length == 0) _mats = new Material[1]; else _mats = (Material[])_mats.Clone(); _mats[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = value == null ? new Material[0] : (Material[])value.Clone(); }
-        public Material material { get { var m = sharedMaterial; if (m == null || m.owner == this) return m; return sharedMaterial = Own(m); } set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { var a = (Material[])_mats.Clone(); for (int i = 0; i < a.Length; i++) if (a[i] != null && a[i].owner != this) a[i] = Own(a[i]); _mats = a; return (Material[])a.Clone(); }
-            set => sharedMaterials = value;
-        }
-        Material Own(Material m) => new Material(m) { name = m.name + " (Instance)", owner = this };
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
+        public Material material { get { var m = sharedMaterial; return m == null || m.owner == this ? m : sharedMaterial = new Material(m) { name = m.name + " (Instance)", owner = this }; } set => sharedMaterial = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -43,11 +35,10 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh _mesh; bool _own;
-        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _own = false; } }
+        public Mesh sharedMesh;
         public Mesh mesh
         {
-            get { if (_mesh != null && !_own) { _mesh = Instantiate(_mesh); _own = true; } return _mesh; }
+            get { if (sharedMesh != null && sharedMesh.owner != this) { sharedMesh = Instantiate(sharedMesh); sharedMesh.owner = this; } return sharedMesh; }
             set => sharedMesh = value;
         }
     }

@@ -12,12 +12,8 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public Material material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
-        public int fontSize;
         public Font() { }
-        public Font(string name) { this.name = name; }
-        public static event Action<Font> textureRebuilt;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new string[0];
+        public static event Action<Font> textureRebuilt { add { } remove { } }  // no font atlas is ever rebuilt
     }
 
     public sealed class TextMesh : Component
@@ -25,12 +21,10 @@ namespace UnityEngine
         public string text = "";
         public Font font;
         public int fontSize;
-        public float characterSize = 1f, lineSpacing = 1f, offsetZ;
+        public float characterSize = 1f;
         public TextAnchor anchor = TextAnchor.UpperLeft;
         public TextAlignment alignment = TextAlignment.Left;
-        public FontStyle fontStyle;
         public Color color = Color.white;
-        public bool richText = true;
         // A TextMesh always comes with the MeshRenderer that draws it.
         internal override void OnEngineAttach() { if (gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
     }

@@ -18,8 +18,8 @@ namespace UnityEngine
         // Pixels bottom row first, as the engine stores them.
         internal Color[] px = new Color[0];
         internal int w, h;
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public int width => w;
+        public int height => h;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
         public int anisoLevel = 1;
@@ -67,7 +67,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < px.Length; i++) px[i] = Store(colors[i]); }
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         // Copies from RenderTexture.active (nothing is drawn to the screen, so without one the texture keeps its pixels).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -112,16 +111,13 @@ namespace UnityEngine
         public int depth;
         public RenderTextureFormat format;
         public int antiAliasing = 1;
-        bool _created;
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             w = width; h = height; this.depth = depth; this.format = format; px = new Color[width * height];
         }
-        public bool Create() { _created = true; return true; }
-        public bool IsCreated() => _created;
-        public void Release() { _created = false; }
-        internal void Fill(Color c) { for (int i = 0; i < px.Length; i++) px[i] = c; _created = true; }
+        public bool Create() => true;
+        public void Release() { }
+        internal void Fill(Color c) { for (int i = 0; i < px.Length; i++) px[i] = c; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
         {

@@ -5,7 +5,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         Vector2 _aMin = new Vector2(0.5f, 0.5f), _aMax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f), _pos, _size = new Vector2(100f, 100f);
 
         public Vector2 anchorMin { get => _aMin; set { _aMin = value; Sync(); } }
@@ -13,16 +12,6 @@ namespace UnityEngine
         public Vector2 pivot { get => _pivot; set { _pivot = value; Sync(); } }
         public Vector2 anchoredPosition { get => _pos; set { _pos = value; Sync(); } }
         public Vector2 sizeDelta { get => _size; set { _size = value; Sync(); } }
-        public Vector2 offsetMin
-        {
-            get => new Vector2(_pos.x - _size.x * _pivot.x, _pos.y - _size.y * _pivot.y);
-            set { Vector2 d = value - offsetMin; _size -= d; _pos += new Vector2(d.x * (1f - _pivot.x), d.y * (1f - _pivot.y)); Sync(); }
-        }
-        public Vector2 offsetMax
-        {
-            get => new Vector2(_pos.x + _size.x * (1f - _pivot.x), _pos.y + _size.y * (1f - _pivot.y));
-            set { Vector2 d = value - offsetMax; _size += d; _pos += new Vector2(d.x * _pivot.x, d.y * _pivot.y); Sync(); }
-        }
 
         // The parent's rect; a screen-space canvas root spans the screen.
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
@@ -36,12 +25,6 @@ namespace UnityEngine
                 else { Rect pr = ParentRect; s = new Vector2(pr.width * (_aMax.x - _aMin.x) + _size.x, pr.height * (_aMax.y - _aMin.y) + _size.y); }
                 return new Rect(-_pivot.x * s.x, -_pivot.y * s.y, s.x, s.y);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect pr = ParentRect;
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size - pr.width * (_aMax.x - _aMin.x), _size.y) : new Vector2(_size.x, size - pr.height * (_aMax.y - _aMin.y));
         }
 
         // The pivot sits at the anchor reference point plus anchoredPosition, in the parent's space.
@@ -60,13 +43,11 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
         public bool overrideSorting, pixelPerfect;
-        public Camera worldCamera;
-        public float planeDistance = 100f, scaleFactor = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, blocksRaycasts = true;
     }
 }
