@@ -101,7 +101,7 @@ namespace MELDENEX
         {
             yield return new WaitForSecondsRealtime(420f);
             if (_finished) yield break;
-            s_results.errors.Add("watchdog: art scrub did not finish within 240s");
+            s_results.errors.Add("watchdog: art scrub did not finish within 420s");
             Finish();
         }
 
@@ -465,7 +465,7 @@ namespace MELDENEX
                 bool ready = true;
                 // Each body type is checked by its own handle. A player body counts once it has
                 // attached or fallen back.
-                foreach (var h in lineup.GetComponentsInChildren<PaleBodyHandle>()) if (h.Animator == null) ready = false;
+                foreach (var h in lineup.GetComponentsInChildren<PaleBodyHandle>()) if (h.Animator == null && !h.FellBack) ready = false;
                 foreach (var h in lineup.GetComponentsInChildren<PlayerBodyHandle>()) if (!h.Attached && !h.FellBack) ready = false;
                 if (ready) yield break;
                 yield return null;

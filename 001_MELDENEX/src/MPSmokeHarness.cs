@@ -160,7 +160,7 @@ namespace MELDENEX
                     Check("other players' bodies attached", others.TrueForAll(p => p.HasBodyVisual));
                 _step = "remote swing";
                 float end = Time.realtimeSinceStartup + 15f * _slack;
-                while (!others.Exists(p => p.RemoteSwingFxCount > 0) && Time.realtimeSinceStartup < end)
+                for (int n = 0; (n < 3 || !others.Exists(p => p.RemoteSwingFxCount > 0)) && Time.realtimeSinceStartup < end; n++)
                 {
                     me.CmdAttack(me.transform.position + Vector3.up * 1.6f, Vector3.up, -1);
                     yield return new WaitForSecondsRealtime(1f);
@@ -176,6 +176,9 @@ namespace MELDENEX
             if (Player.Local.IsDead)
             {
                 Check("smoke kill came back as death", true);
+                yield return Until("dead anim state", () => me.AnimState.Value == me.LocalAnimByte, 10f);
+                Check("dead pose came back in AnimState", me.AnimState.Value == me.LocalAnimByte && me.LocalAnimByte != 0,
+                    $"local={me.LocalAnimByte} synced={me.AnimState.Value}");
                 if (Net.ServerRole) Check("a dead player is not the nearest living", NetPlayer.NearestLiving(me.transform.position) != me);
                 me.CmdRespawn();
                 yield return Until("respawn", () => !Player.Local.IsDead, 10f);

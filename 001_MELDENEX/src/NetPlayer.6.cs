@@ -337,6 +337,24 @@ namespace MELDENEX
             if (InRange(doors[id].transform.position, 5.5f)) doors[id].Toggle();
         }
 
+        /// <summary>E at a burning grid cell: two beats put the flames out.</summary>
+        public void CmdDouseCell(int x, int y, int z)
+        {
+            if (IsServerInitialized) ServerDouseCell(x, y, z);
+            else RpcDouseCell(x, y, z);
+        }
+
+        [ServerRpc]
+        private void RpcDouseCell(int x, int y, int z) => ServerDouseCell(x, y, z);
+
+        private void ServerDouseCell(int x, int y, int z)
+        {
+            var grid = GridSystem.Instance;
+            if (grid == null || Character == null || Character.IsDead) return;
+            if (!InRange(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), 5.5f)) { DenyOwner("You're too far away."); return; }
+            if (grid.ServerTryDouseCell(x, y, z, out string message)) NotifyOwner(message);
+        }
+
         public void CmdCompanionToggle()
         {
             if (IsServerInitialized) ServerCompanionToggle();

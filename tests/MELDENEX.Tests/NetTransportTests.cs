@@ -12,6 +12,10 @@ namespace MELDENEX.Tests
 {
     // Two hubs of the game's prefab in this process, a server and a client that dials it on 127.0.0.1 through
     // Tugboat's port: the handshake, a spawn with its SyncVars and an RPC cross the socket as between two processes.
+    // The hub tests share the authenticator's counters and find their objects by type: they run alone.
+    [CollectionDefinition("Net hub", DisableParallelization = true)]
+    public class NetHubCollection { }
+
     [Collection("Net hub")]
     public class NetTransportTests
     {
@@ -36,8 +40,8 @@ namespace MELDENEX.Tests
             for (var until = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < until; Thread.Sleep(2))
                 foreach (var nm in new[] { server, client })
                 {
-                    nm.SendMessage("Update", null, SendMessageOptions.DontRequireReceiver);
-                    nm.SendMessage("LateUpdate", null, SendMessageOptions.DontRequireReceiver);
+                    nm.gameObject.SendMessage("Update", null, SendMessageOptions.DontRequireReceiver);
+                    nm.gameObject.SendMessage("LateUpdate", null, SendMessageOptions.DontRequireReceiver);
                 }
         }
 
@@ -95,6 +99,8 @@ namespace MELDENEX.Tests
                 server.ServerManager.Despawn(pickup.NetworkObject);
                 Run(() => !copy.IsSpawned, server, client);
                 Assert.False(copy.IsSpawned);
+                Object.DestroyImmediate(go);
+                Object.DestroyImmediate(copy.gameObject);
             });
         }
 
@@ -115,7 +121,7 @@ namespace MELDENEX.Tests
                 Assert.False(clientGrid.SnapshotComplete);
                 Run(() => clientGrid.SnapshotComplete, server, client);
                 Assert.True(clientGrid.SnapshotComplete);
-                Object.DestroyImmediate(grid.gameObject);
+                foreach (var o in new Component[] { grid, serverGrid, clientGrid }) Object.DestroyImmediate(o.gameObject);
             });
         }
 

@@ -44,7 +44,7 @@ namespace FishNet.Managing.Server
             if (tugboat != null)
             {
                 try { _listener = new Link.Listener(tugboat.GetPort()); }
-                catch (Exception e) { Debug.LogError($"[FishNet] Cannot listen on port {tugboat.GetPort()}: {e.Message}"); }
+                catch (Exception e) { Debug.LogWarning($"[FishNet] Cannot listen on port {tugboat.GetPort()} ({e.Message}): only this process's own client can play."); }
             }
             Started = true;
             OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Started, 0));

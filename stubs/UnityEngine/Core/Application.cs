@@ -110,6 +110,6 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        public static int vSyncCount { get; set; }
+        public static int vSyncCount { get; set; } = 1;
     }
 }

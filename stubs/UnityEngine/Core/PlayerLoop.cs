@@ -31,7 +31,9 @@ namespace UnityEngine
                 Safe(() => Frame(1f / fps));
                 next += 1.0 / fps;
                 double now = Time.realtimeSinceStartupAsDouble;
-                if (next > now) Thread.Sleep(TimeSpan.FromSeconds(next - now));
+                // No vsync and no frame cap: frames run back to back, as in a desktop player.
+                if (Application.targetFrameRate <= 0 && QualitySettings.vSyncCount == 0) next = now;
+                else if (next > now) Thread.Sleep(TimeSpan.FromSeconds(next - now));
                 else if (now - next > 0.25) next = now;
             }
             foreach (var b in MonoBehaviour.s_Live.ToArray())

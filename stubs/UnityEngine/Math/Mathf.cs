@@ -8,7 +8,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -50,7 +49,7 @@ namespace UnityEngine
             return d > 180f ? d - 360f : d;
         }
         public static bool Approximately(float a, float b) =>
-            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
+            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
 
         // Deterministic 2D gradient noise (Perlin's improved noise, fixed permutation), mapped into [0,1].
         static readonly int[] P = BuildPerm();
@@ -88,6 +87,6 @@ namespace UnityEngine
             float x2 = LerpUnclamped(Grad(ab, xf, yf - 1f), Grad(bb, xf - 1f, yf - 1f), u);
             return Clamp01((LerpUnclamped(x1, x2, v) + 1f) * 0.5f);
         }
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     }
 }

@@ -68,10 +68,8 @@ namespace UnityEngine
         public int x, y, z;
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
         public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
-        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-        public bool Equals(Vector3Int o) => this == o;
-        public override bool Equals(object o) => o is Vector3Int v && this == v;
+        public bool Equals(Vector3Int o) => x == o.x && y == o.y && z == o.z;
+        public override bool Equals(object o) => o is Vector3Int v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 4) ^ (y.GetHashCode() >> 28) ^ (z.GetHashCode() >> 4) ^ (z.GetHashCode() << 28);
         public override string ToString() => $"({x}, {y}, {z})";
     }
