@@ -90,7 +90,7 @@ namespace MELDENEX
             int claim = Net.ProtocolOverride;
             if (claim > 0)
             {
-                yield return Until("rejected dial", () => ProtocolAuthenticator.LastResult != null, 40f);
+                yield return Until("rejected dial", () => ProtocolAuthenticator.LastResult != null || SessionWatch.LastEnd != null, 40f);
                 var r = ProtocolAuthenticator.LastResult;
                 Check($"protocol p{claim} rejected", r != null && !r.Value.passed && r.Value.clientProtocol == claim,
                     r != null ? ProtocolAuthenticator.LastResultText : "no answer");
@@ -105,15 +105,17 @@ namespace MELDENEX
                 dials = 2;
             }
 
-            yield return Until("accepted dial", () => ProtocolAuthenticator.LastResult != null, 40f);
+            // A client's dial also ends on a session result (CannotReach after 15 s).
+            yield return Until("accepted dial", () => ProtocolAuthenticator.LastResult != null || SessionWatch.LastEnd != null, 40f);
             var ok = ProtocolAuthenticator.LastResult;
             Check("protocol p1 accepted", ok != null && ok.Value.passed && ok.Value.serverProtocol == 1,
-                ok != null ? ProtocolAuthenticator.LastResultText : "no answer");
+                ok != null ? ProtocolAuthenticator.LastResultText : SessionWatch.LastEnd != null ? $"{SessionWatch.LastEnd}: {SessionWatch.LastText}" : "no answer");
             Check($"one hello per dial ({dials})", ProtocolAuthenticator.HelloCount == dials, $"HelloCount={ProtocolAuthenticator.HelloCount}");
             // The server's counters live in this process only on a host.
             if (Net.ServerRole)
                 Check("server counted the answers", ProtocolAuthenticator.AcceptCount == 1 && ProtocolAuthenticator.RejectCount == dials - 1,
                     $"accept={ProtocolAuthenticator.AcceptCount} reject={ProtocolAuthenticator.RejectCount}");
+            if (ok == null || !ok.Value.passed) { Finish(); yield break; }
 
             yield return Until("loading card", () => Player.Local != null && Player.Local.Net != null && LoadingScreen.Dismissed, 60f);
             Check("loading card shown and brought down by its chain", LoadingScreen.EverShown && LoadingScreen.Dismissed && !LoadingScreen.DismissedByCap,
@@ -176,7 +178,7 @@ namespace MELDENEX
             if (Player.Local.IsDead)
             {
                 Check("smoke kill came back as death", true);
-                yield return Until("dead anim state", () => me.AnimState.Value == me.LocalAnimByte, 10f);
+                yield return Until("dead anim state", () => me.LocalAnimByte != 0 && me.AnimState.Value == me.LocalAnimByte, 10f);
                 Check("dead pose came back in AnimState", me.AnimState.Value == me.LocalAnimByte && me.LocalAnimByte != 0,
                     $"local={me.LocalAnimByte} synced={me.AnimState.Value}");
                 if (Net.ServerRole) Check("a dead player is not the nearest living", NetPlayer.NearestLiving(me.transform.position) != me);

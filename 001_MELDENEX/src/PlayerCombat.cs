@@ -93,12 +93,12 @@ namespace MELDENEX
         public void OnAttackResult(byte result, string detail)
         {
             var outcome = (NetPlayer.AttackOutcome)result;
-            Debug.Log($"[PlayerCombat] attack: {outcome}{(detail != null ? " - " + detail : "")} (mag {MagAmmo})");
             // A client's magazine count follows the server's; the host's is the server's own.
             bool client = _player != null && _player.Net != null && !_player.Net.IsServerInitialized;
             if (client && (outcome == NetPlayer.AttackOutcome.Fired || outcome == NetPlayer.AttackOutcome.FiredHit))
                 MagAmmo = Mathf.Max(0, MagAmmo - 1);
             if (client && outcome == NetPlayer.AttackOutcome.NoAmmo) MagAmmo = 0;
+            Debug.Log($"[PlayerCombat] attack: {outcome}{(detail != null ? " - " + detail : "")} (mag {MagAmmo})");
             if (outcome == NetPlayer.AttackOutcome.Hit || outcome == NetPlayer.AttackOutcome.FiredHit)
                 ProceduralAudio.PlayUI(Sfx.MeleeHit, 0.5f);
             if (outcome == NetPlayer.AttackOutcome.NoAmmo) HUDController.Instance?.PushMessage("Empty. R to reload.");
