@@ -68,16 +68,17 @@ namespace UnityEngine
 
         static void Click(string label)
         {
-            int n = 0;
+            // The topmost matching button on the screen takes the click.
+            UnityEngine.UI.Button hit = null;
             foreach (var b in Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
             {
                 if (!b.isActiveAndEnabled || !b.interactable) continue;
                 var t = b.GetComponentInChildren<UnityEngine.UI.Text>();
                 if (t == null || (t.text ?? "").Trim() != label) continue;
-                n++;
-                EngineLoop.Safe(() => b.onClick.Invoke());
+                if (hit == null || b.transform.position.y > hit.transform.position.y) hit = b;
             }
-            if (n == 0) Console.Out.WriteLine("[input] no active button \"" + label + "\"");
+            if (hit == null) Console.Out.WriteLine("[input] no active button \"" + label + "\"");
+            else EngineLoop.Safe(() => hit.onClick.Invoke());
         }
 
         static void PrintScreen()
