@@ -51,7 +51,7 @@ namespace MELDENEX
             {
                 case DialogueAction.OpenTrade:
                     End();
-                    if (npc != null && npc.TraderStock != null) UIManager.Instance?.OpenStorage(npc.TraderStock, SpeakerName);
+                    player?.Net?.CmdOpenTradeLocal(npc);
                     return;
                 case DialogueAction.GiveFoodAndRecruit:
                     string food = FoodIn(player != null ? player.Inventory : null);

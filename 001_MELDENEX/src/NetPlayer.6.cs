@@ -193,6 +193,18 @@ namespace MELDENEX
             if (!grid.ServerTryUpgradeCell(x, y, z, Character, out string reason)) DenyOwner("Can't reinforce: " + reason + ".");
         }
 
+        /// <summary>Host alone: opens a trader's stock through the same lock as a crate.</summary>
+        public void CmdOpenTradeLocal(SurvivorNPC trader)
+        {
+            LastDenyReason = null;
+            if (!IsServerInitialized || trader == null || trader.TraderStock == null) return;
+            if (!ServerTryLockOther(trader.TraderStock, trader, out string deny))
+            {
+                DenyOwner(deny); return;
+            }
+            UIManager.Instance?.OpenStorage(trader.TraderStock, trader.DisplayName);
+        }
+
         // ---- Beds and sleep --------------------------------------------------
 
         public void CmdClaimBed(NetStructure shell)

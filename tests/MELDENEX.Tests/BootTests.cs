@@ -51,7 +51,7 @@ namespace MELDENEX.Tests
         public void SaveThenLoadBringsTheClockBackAndTheNextRunContinues()
         {
             string save = Path.Combine(_home, "MELDENEX", "ZombieGame", "boot.json");
-            using (var g = new Game(_home, "-solo -port 7796 -save boot.json"))
+            using (var g = new Game(_home, "-solo -port 7796 -save boot.json", terminal: true))
             {
                 g.WaitFor("[Boot] local player spawned");
                 g.Send("F5");
@@ -61,7 +61,14 @@ namespace MELDENEX.Tests
                 g.WaitFor("[Clock] Day 1  ·  22:00");
                 g.Send("F9");
                 g.WaitFor("[HUD] Save loaded.");
-                Assert.StartsWith("[Clock] Day 1  ·  08:", g.WaitFor("[Clock]"));
+                Assert.Contains("[Clock] Day 1  ·  08:", g.WaitFor("[Clock]"));
+
+                // Ctrl-C in the terminal closes the game as its window would: the quit saves the world.
+                File.Delete(save);
+                g.CtrlC();
+                g.WaitFor("[SaveManager] Saved to");
+                Assert.True(g.Exited());
+                Assert.True(File.Exists(save));
             }
             using (var g = new Game(_home, "-solo -port 7796 -save boot.json"))
             {
@@ -77,11 +84,13 @@ namespace MELDENEX.Tests
             readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
             string _seen = "";
 
-            public Game(string home, string args)
+            // terminal: the game runs in a terminal of its own (script's), as when a user starts it.
+            public Game(string home, string args, bool terminal = false)
             {
                 // CodeBase, not Location: the runner may run a shadow copy without the files beside it.
                 string exe = new Uri(typeof(GameBootstrap).Assembly.CodeBase).LocalPath;
-                var si = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
+                var si = new ProcessStartInfo(terminal ? "script" : "mono",
+                    terminal ? $"-qfec \"mono '{exe}' {args}\" /dev/null" : $"\"{exe}\" {args}")
                 {
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 };
@@ -105,6 +114,11 @@ namespace MELDENEX.Tests
                 }
                 throw new Xunit.Sdk.XunitException($"no line with \"{text}\" in:\n{_seen}");
             }
+
+            // Ctrl-C typed in the terminal, with no Enter after it.
+            public void CtrlC() { _p.StandardInput.Write('\u0003'); _p.StandardInput.Flush(); }
+
+            public bool Exited() => _p.WaitForExit(30000);
 
             public void Dispose()
             {

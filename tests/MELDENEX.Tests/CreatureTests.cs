@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using FishNet.Managing;
+using FishNet.Object;
 using FishNet.Transporting.Tugboat;
 using UnityEngine;
 using Xunit;
@@ -79,6 +81,49 @@ namespace MELDENEX.Tests
             // Recruited by someone else: the stranger's opening no longer offers to join.
             Dialogue.StartDialogue("dev", "dev", "Dev", canRecruit: false, canLeadCrew: true);
             Assert.Equal(new[] { "I'll leave you be." }, Labels());
+        }
+
+        [Fact]
+        public void LetsTradeOpensTheStockSoAStackMovesIntoTheBagAndBack()
+        {
+            // A host as NetBoot starts one: the hub's server and local client, the player spawned for that client.
+            foreach (string n in new[] { "GeneratedWriters___Internal", "GeneratedReaders___Internal" })
+                typeof(ProtocolHello).Assembly.GetType("FishNet.Serializing.Generated." + n)
+                    .GetMethod("InitializeOnce", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            var hub = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Net/ZG_NetworkHub"));
+            hub.GetComponent<Tugboat>().SetPort(7798);
+            var nm = hub.GetComponent<NetworkManager>();
+            nm.ServerManager.StartConnection();
+            nm.ClientManager.StartConnection();
+            hub.SendMessage("Update", null, SendMessageOptions.DontRequireReceiver);
+            var petra = SurvivorNPC.Create("maria", "Petra", new Vector3(320f, 0f, 300f), Faction.Traders, "maria", Color.white, Color.white, isTrader: true);
+            var go = new GameObject("Host");
+            try
+            {
+                go.AddComponent<NetworkObject>();
+                var net = go.AddComponent<NetPlayer>();
+                nm.ServerManager.Spawn(go, nm.ServerManager.Clients.Values.Single());
+                petra.Interact(Player.Local);
+                Pick("Let's trade.");
+                int slot = petra.TraderStock.Slots.ToList().FindIndex(s => s != null && s.itemId == "gunpowder");
+                net.CmdTransferSlot(slot, fromOther: true);
+                Assert.Equal(6, Player.Local.Inventory.CountOf("gunpowder"));
+                Assert.Equal(0, petra.TraderStock.CountOf("gunpowder"));
+                net.CmdTransferSlot(Player.Local.Inventory.Slots.ToList().FindIndex(s => s != null && s.itemId == "gunpowder"), fromOther: false);
+                Assert.Equal(6, petra.TraderStock.CountOf("gunpowder"));
+
+                // Closing the panel ends the session: nothing more moves.
+                net.CmdCloseSession();
+                net.CmdTransferSlot(slot, fromOther: true);
+                Assert.Equal(0, Player.Local.Inventory.CountOf("gunpowder"));
+            }
+            finally
+            {
+                nm.ServerManager.StopConnection(false);
+                UnityEngine.Object.DestroyImmediate(hub);
+                UnityEngine.Object.DestroyImmediate(go);
+                UnityEngine.Object.DestroyImmediate(petra.gameObject);
+            }
         }
 
         [Fact]

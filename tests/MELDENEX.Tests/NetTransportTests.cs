@@ -110,7 +110,8 @@ namespace MELDENEX.Tests
             Join(7872, 0, (server, client) =>
             {
                 var grid = new GameObject("GridSystem").AddComponent<GridSystem>();
-                Assert.True(grid.ServerTryPlace(30, 0, 30, CellClass.Block, CellMaterial.Stone, 0, null, null, out string reason), reason);
+                // A cell no other test builds on: their effects keep colliders until a frame (none here) removes them.
+                Assert.True(grid.ServerTryPlace(70, 0, 30, CellClass.Block, CellMaterial.Stone, 0, null, null, out string reason), reason);
                 var conn = server.ServerManager.Clients.Values.Single();
                 server.ServerManager.Spawn(Object.Instantiate(Resources.Load<GameObject>("Net/ZG_NetGrid")));
                 NetGrid serverGrid = null, clientGrid = null;

@@ -32,7 +32,8 @@ namespace UnityEngine
             if (s_Reader != null) return;
             s_Reader = new Thread(() =>
             {
-                try { string l; while ((l = Console.In.ReadLine()) != null) s_Lines.Enqueue(l); } catch (Exception) { }
+                // The raw stream, not Console.In: in a terminal, Console.In's driver probes the cursor and can hold up the quit.
+                try { string l; var input = new System.IO.StreamReader(Console.OpenStandardInput()); while ((l = input.ReadLine()) != null) s_Lines.Enqueue(l); } catch (Exception) { }
             }) { IsBackground = true, Name = "stdin" };
             s_Reader.Start();
         }

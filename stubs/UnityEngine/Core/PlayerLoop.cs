@@ -23,6 +23,8 @@ namespace UnityEngine
         {
             Application.s_Args = args ?? new string[0];
             Input.StartReader();
+            // Ctrl-C stands for closing the player's window: the loop ends as after Application.Quit().
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; s_Quit = true; };
             RunInitializers(game);
             double next = Time.realtimeSinceStartupAsDouble;
             while (!s_Quit)
