@@ -61,7 +61,7 @@ namespace MELDENEX.Tests
                 g.WaitFor("[Clock] Day 1  ·  22:00");
                 g.Send("F9");
                 g.WaitFor("[HUD] Save loaded.");
-                Assert.Contains("[Clock] Day 1  ·  08:", g.WaitFor("[Clock]"));
+                Assert.StartsWith("[Clock] Day 1  ·  08:", g.WaitFor("[Clock]"));
 
                 // Ctrl-C in the terminal closes the game as its window would: the quit saves the world.
                 File.Delete(save);
