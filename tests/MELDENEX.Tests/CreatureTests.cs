@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Transporting.Tugboat;
@@ -87,15 +86,7 @@ namespace MELDENEX.Tests
         public void LetsTradeOpensTheStockSoAStackMovesIntoTheBagAndBack()
         {
             // A host as NetBoot starts one: the hub's server and local client, the player spawned for that client.
-            foreach (string n in new[] { "GeneratedWriters___Internal", "GeneratedReaders___Internal" })
-                typeof(ProtocolHello).Assembly.GetType("FishNet.Serializing.Generated." + n)
-                    .GetMethod("InitializeOnce", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-            var hub = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Net/ZG_NetworkHub"));
-            hub.GetComponent<Tugboat>().SetPort(7798);
-            var nm = hub.GetComponent<NetworkManager>();
-            nm.ServerManager.StartConnection();
-            nm.ClientManager.StartConnection();
-            hub.SendMessage("Update", null, SendMessageOptions.DontRequireReceiver);
+            NetworkManager nm = NetHandshakeTests.Handshake(0);
             var petra = SurvivorNPC.Create("maria", "Petra", new Vector3(320f, 0f, 300f), Faction.Traders, "maria", Color.white, Color.white, isTrader: true);
             var go = new GameObject("Host");
             try
@@ -120,7 +111,7 @@ namespace MELDENEX.Tests
             finally
             {
                 nm.ServerManager.StopConnection(false);
-                UnityEngine.Object.DestroyImmediate(hub);
+                UnityEngine.Object.DestroyImmediate(nm.gameObject);
                 UnityEngine.Object.DestroyImmediate(go);
                 UnityEngine.Object.DestroyImmediate(petra.gameObject);
             }

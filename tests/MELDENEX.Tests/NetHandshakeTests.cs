@@ -10,7 +10,7 @@ namespace MELDENEX.Tests
     [Collection("Net hub")]
     public class NetHandshakeTests
     {
-        static NetworkManager Handshake(int claimedProtocol)
+        internal static NetworkManager Handshake(int claimedProtocol)
         {
             // What the engine's load hooks do at start: the game's generated writers and readers are registered.
             foreach (string n in new[] { "GeneratedWriters___Internal", "GeneratedReaders___Internal" })

@@ -232,38 +232,39 @@ namespace MELDENEX.Tests
             finally { nm.ServerManager.StopConnection(false); }
         }
 
+        // A player the server holds 2 m from a workbench they built at (100, 0, z), with the given scrap left for
+        // the nail recipe.
+        NetPlayer AtWorkbench(float z, int scrap)
+        {
+            Ground(new Vector3(100f, 0f, z));
+            var bs = Add<BuildingSystem>();
+            var net = ServerPlayer(new Vector3(100f, 0f, z - 2f));
+            foreach (var (id, n) in new[] { ("wood_plank", 4), ("scrap_metal", scrap), ("nails", 4) }) net.Character.Inv.Add(id, n);
+            Assert.True(bs.ServerPlace(BuildPieceDatabase.Get("workbench"), new Vector3(100f, 0f, z), 0f, net.Character, "p", out string reason), reason);
+            return net;
+        }
+
+        static Recipe Nails => RecipeDatabase.All.Single(r => r.Id == "r_nails");
+
         [Fact]
         public void CraftingAtAWorkbenchTurnsIngredientsIntoTheProduct()
         {
-            Ground(new Vector3(100f, 0f, 180f));
-            var bs = Add<BuildingSystem>();
-            var net = ServerPlayer(new Vector3(100f, 0f, 178f));
-            var who = net.Character;
-            foreach (var (id, n) in new[] { ("wood_plank", 4), ("scrap_metal", 3), ("nails", 4) }) who.Inv.Add(id, n);
-            Assert.True(bs.ServerPlace(BuildPieceDatabase.Get("workbench"), new Vector3(100f, 0f, 180f), 0f, who, "p", out string reason), reason);
-
-            var nails = RecipeDatabase.All.Single(r => r.Id == "r_nails");
-            Assert.True(CraftingSystem.ServerCraft(nails, who, out reason), reason);
+            var who = AtWorkbench(180f, 3).Character;
+            Assert.True(CraftingSystem.ServerCraft(Nails, who, out string reason), reason);
             Assert.Equal((0, 4), (who.Inv.CountOf("scrap_metal"), who.Inv.CountOf("nails")));
         }
 
         [Fact]
         public void CraftIsRefusedWithoutIngredientsOrAwayFromTheStationAndTakesNothing()
         {
-            Ground(new Vector3(100f, 0f, 200f));
-            var bs = Add<BuildingSystem>();
-            var net = ServerPlayer(new Vector3(100f, 0f, 198f));
+            var net = AtWorkbench(200f, 2);
             var who = net.Character;
-            foreach (var (id, n) in new[] { ("wood_plank", 4), ("scrap_metal", 2), ("nails", 4) }) who.Inv.Add(id, n);
-            Assert.True(bs.ServerPlace(BuildPieceDatabase.Get("workbench"), new Vector3(100f, 0f, 200f), 0f, who, "p", out string reason), reason);
-
-            var nails = RecipeDatabase.All.Single(r => r.Id == "r_nails");
-            Assert.False(CraftingSystem.ServerCraft(nails, who, out reason));
+            Assert.False(CraftingSystem.ServerCraft(Nails, who, out string reason));
             Assert.Equal("missing materials", reason);
 
             who.Inv.Add("scrap_metal", 1);
             net.transform.position = new Vector3(100f, 0f, 205f);
-            Assert.False(CraftingSystem.ServerCraft(nails, who, out reason));
+            Assert.False(CraftingSystem.ServerCraft(Nails, who, out reason));
             Assert.Equal("needs a workbench", reason);
             Assert.Equal((1, 0), (who.Inv.CountOf("scrap_metal"), who.Inv.CountOf("nails")));
         }
