@@ -784,9 +784,9 @@ namespace MELDENEX
                     if (bed != null) BedBehaviour.RespawnBed = bed;
                 }
             }
-            // The remap is kept only when some stamp row was handed back; otherwise
-            // StructureAtSavedIndex counts live structures directly.
-            if (unknown.Count > 0) _legacySavedIndexRemap = remap;
+            // The remap is kept only when some row was dropped (a stamp row handed back or an
+            // unknown piece id); otherwise StructureAtSavedIndex counts live structures directly.
+            if (valid < saves.Count) _legacySavedIndexRemap = remap;
             return unknown.Count > 0 ? unknown : null;
         }
 

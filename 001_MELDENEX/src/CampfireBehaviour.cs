@@ -9,7 +9,8 @@ namespace MELDENEX
             // Registering before the headless check keeps AnyNear working on machines that never
             // render, where the return below skips only the light.
             All.Add(this);
-            if (Net.Headless) return;
+            // A re-enabled campfire keeps the light it made the first time.
+            if (Net.Headless || transform.Find("FireLight") != null) return;
             var fire = new UnityEngine.GameObject("FireLight");
             fire.transform.SetParent(transform, false);
             fire.transform.localPosition = new UnityEngine.Vector3(0f, 0.7f, 0f);

@@ -423,6 +423,8 @@ namespace MELDENEX
             }
 
             Mesh mesh = new Mesh { name = "ZG_DebrisChunk" };
+            // Dense rubble can pass the 16-bit index range.
+            if (this._pos.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(this._pos);
             mesh.SetNormals(this._nrm);
             mesh.subMeshCount = used;

@@ -64,7 +64,7 @@ namespace MELDENEX
 
         public void Toggle() => this.SetOpen(!this.IsOpen, false);
 
-        public void SetOpen(bool open, bool fromSync = false)
+        public void SetOpen(bool open, bool fromSync = false, bool quiet = false)
         {
             if (this.IsOpen == open)
             {
@@ -73,7 +73,8 @@ namespace MELDENEX
 
             this.IsOpen = open;
             this._targetAngle = this.IsOpen ? 105f : 0f;
-            ProceduralAudio.Play(Sfx.Door, this.transform.position, 0.6f);
+            // A state that was already there when this side learned it makes no sound.
+            if (!quiet) ProceduralAudio.Play(Sfx.Door, this.transform.position, 0.6f);
             if (this._obstacle != null)
             {
                 // Carving is on only while shut, so an open door no longer blocks the nav mesh.

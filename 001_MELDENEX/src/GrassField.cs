@@ -230,7 +230,7 @@ namespace MELDENEX
 
         private void EmitTuft(int gx, int gz, Vector3 root, ScatterField.Sample s, float vigour, VisualFactory.GrassProfile look)
         {
-            float u12 = ScatterField.Roll(_seed, gx, gz, 412247); // height u: vigour
+            float u12 = ScatterField.Roll(_seed, gx, gz, 412251); // height u: vigour
             float u13 = ScatterField.Roll(_seed, gx, gz, 412248); // clump size u
             float u14 = ScatterField.Roll(_seed, gx, gz, 412249); // radial spread u
             float u15 = ScatterField.Roll(_seed, gx, gz, 412250); // per-PATCH wind u

@@ -59,8 +59,8 @@ namespace MELDENEX
             res.build = Application.version + " " + (Net.Headless ? "headless" : "client");
             // Real-town baseline first
             res.realNavBakeMs = BuildingSystem.LastNavBakeMs;
-            gs.Grid.CountCells(out long realNonAir, out _);
-            res.realCells = realNonAir;
+            gs.Grid.CountCells(out _, out long realStructural);
+            res.realCells = realStructural;
             gs.Solver.ResetStats();
             int realFailedBefore = gs.Solver.CellsFailed;
             var swReal = Stopwatch.StartNew();

@@ -202,6 +202,8 @@ namespace MELDENEX
             var stack = SelectedStack();
             if (stack == null) { _detailText.text = "Select an item."; _useButton.interactable = false; _dropButton.interactable = false; return; }
             var def = ItemDatabase.Get(stack.itemId);
+            // An item with no definition shows its id and can only be dropped.
+            if (def == null) { _detailText.text = $"<b>{stack.itemId}</b>"; _useButton.interactable = false; _dropButton.interactable = true; return; }
             // The effect line appears only for consumables and the damage line only for weapons.
             _detailText.text = $"<b>{def.Name}</b>\n\n{def.Desc}\n\nValue: {def.ScrapValue} scrap"
                                + (def.IsConsumable ? EffectLine(def) : "")
@@ -235,7 +237,7 @@ namespace MELDENEX
             var def = ItemDatabase.Get(stack.itemId);
             // Checked again on the click because the stack in the slot may have changed since the
             // button was enabled.
-            if (!def.IsConsumable) return;
+            if (def == null || !def.IsConsumable) return;
             Player.Local.Net?.CmdUseSlot(_selectedSlot);
         }
 

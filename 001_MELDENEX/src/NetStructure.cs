@@ -85,7 +85,7 @@ namespace MELDENEX
                     _twinDoor.CommandShell = this;
                     // Applies a door already open at spawn time, since the change callback fires
                     // only for later changes.
-                    if (DoorOpen.Value) _twinDoor.SetOpen(true, fromSync: true);
+                    if (DoorOpen.Value) _twinDoor.SetOpen(true, fromSync: true, quiet: true);
                     DoorOpen.OnChange += OnDoorOpenChanged;
                     break;
                 case PieceSpecial.Campfire:  Twin.AddComponent<CampfireBehaviour>();  break;

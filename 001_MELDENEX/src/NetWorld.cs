@@ -129,7 +129,7 @@ namespace MELDENEX
                 var pile = wg.FindDebris(save.id);
                 if (pile != null) pile.SetUsesFromSave(save.usesLeft);
             }
-            foreach (int id in d.openWorldDoors) wg.ApplyWorldDoor(id, true);
+            foreach (int id in d.openWorldDoors) wg.ApplyWorldDoor(id, true, quiet: true);
             Debug.Log($"[NetWorld] World diff applied: {d.takenPickups.Count} pickups taken, {d.debris.Count} debris records.");
         }
         /// <summary>

@@ -310,7 +310,12 @@ namespace MELDENEX {
             // Every missing bone is reported in one message, so a single run shows everything
             // BoneTable lacks.
             if (missing.Count > 0)
+            {
+                // The rebuilt copy is dropped, so a failed run leaves nothing under the holder.
+                UnityEngine.Object.Destroy(preview);
+                UnityEngine.Object.Destroy(clean);
                 throw new InvalidOperationException($"[RigNormalizer] {body.Model}: human bones unmapped: {string.Join(",", missing)} (extend RigNormalizer.BoneTable)");
+            }
 
             // ---- 6. Capture the authored rest pose BEFORE anything touches it.
             var realLocal = new Dictionary<Transform, (Vector3, Quaternion)>();

@@ -101,10 +101,10 @@ namespace MELDENEX
                 float sx = i == 0 ? -3.5f : 3.5f;
                 var tent = VisualFactory.Box(camp.transform, new Vector3(sx - 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
                                              new Color(0.35f, 0.32f, 0.28f), "TentA");
-                tent.transform.localRotation = Quaternion.Euler(0, 0, 35);
+                tent.transform.localRotation = Quaternion.Euler(0, 0, -35);
                 var tent2 = VisualFactory.Box(camp.transform, new Vector3(sx + 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
                                               new Color(0.33f, 0.3f, 0.26f), "TentB");
-                tent2.transform.localRotation = Quaternion.Euler(0, 0, -35);
+                tent2.transform.localRotation = Quaternion.Euler(0, 0, 35);
             }
 
             Container(gen, camp.transform, new Vector3(0, 0, -4f), 0, "Bandit Stash", "stash",

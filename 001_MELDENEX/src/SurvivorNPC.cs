@@ -187,9 +187,9 @@ namespace MELDENEX
         {
             var (dmgTarget, tRoot, tPos) = FindNearestHostile(HasRanged ? 20f : 12f);
             if (dmgTarget != null) { EngageTarget(dmgTarget, tRoot, tPos); return; }
-            // Squared 6 allows drift of about 2.45 units from home before walking back, which also
-            // pulls wanderers inside the radius back.
-            if ((transform.position - HomePos).sqrMagnitude > 6f) { MoveTo(HomePos, 3f); return; }
+            // Squared 6 allows drift of about 2.45 units from home before walking back; a wanderer
+            // may also reach the corner of its square, the wander radius times root 2.
+            if ((transform.position - HomePos).sqrMagnitude > Mathf.Max(6f, 2f * _wanderRadius * _wanderRadius)) { MoveTo(HomePos, 3f); return; }
             if (_wanderRadius > 0.5f)
             {
                 _wanderTimer -= Time.deltaTime;

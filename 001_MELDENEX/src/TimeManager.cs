@@ -120,11 +120,12 @@ namespace MELDENEX
         /// <summary>Skip straight to the next morning (player slept through the night).</summary>
         public void SleepUntilMorning()
         {
-            // Before 05:30 the day has already rolled over at midnight, so only the day number
-            // stays the same. OnNewDay still fires either way.
-            if (Hour >= 5.5f) Day++;
+            // Before 05:30 the day has already rolled over at midnight, and OnNewDay with it, so
+            // only a sleep begun before midnight starts a new day here.
+            bool newDay = Hour >= 5.5f;
+            if (newDay) Day++;
             Hour = 6f;
-            OnNewDay?.Invoke();
+            if (newDay) OnNewDay?.Invoke();
             ApplyLighting();
         }
 

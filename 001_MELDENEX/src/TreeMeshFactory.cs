@@ -77,9 +77,9 @@ namespace MELDENEX
         {
             Shape sp    = ShapeOf(species);
             bool near   = lod == VisualFactory.TreeLod.Near;
-            // lod is part of the seed, so the near and far models of one variant draw different
-            // random values.
-            uint  seed  = ((uint)species * 131u + (uint)variant) * 17u + (uint)lod;
+            // lod is not part of the seed, so the near and far models of one variant draw the same
+            // random values and lean and branch alike.
+            uint  seed  = ((uint)species * 131u + (uint)variant) * 17u;
 
             // These lists are shared static buffers. One Build must finish before another starts,
             // or the two would interleave vertices. The mesh copies them in via SetVertices and
@@ -265,12 +265,13 @@ namespace MELDENEX
             for (int c = 0; c < hUnit; c++)
             {
                 int a = ring0 + r * q + c, b = a + 1, d = a + q, e = d + 1;
+                // Rows run down from the top pole, so the winding a, b, d faces outward.
                 // Row 0 collapses to the top pole, so the first triangle there would be degenerate
                 // and is skipped.
-                if (r != 0)        { Leaf.Add(a); Leaf.Add(d); Leaf.Add(b); }
+                if (r != 0)        { Leaf.Add(a); Leaf.Add(b); Leaf.Add(d); }
                 // Likewise the second triangle on the last row touches the bottom pole and is
                 // skipped.
-                if (r != vUnit - 1){ Leaf.Add(b); Leaf.Add(d); Leaf.Add(e); }
+                if (r != vUnit - 1){ Leaf.Add(b); Leaf.Add(e); Leaf.Add(d); }
             }
         }
 

@@ -130,7 +130,7 @@ namespace MELDENEX
             int n = Mathf.CeilToInt(radius * 2f / spacing);
             float x0 = -radius;
 
-            // Each sweep has its own salt base and uses salt, salt+1, salt+2 and salt+2..salt+7 in
+            // Each sweep has its own salt base and uses salt, salt+1, salt+2 and salt+3..salt+8 in
             // Compose. Keeping the bases far apart stops grown trees and saplings from sharing
             // draws in the same cell.
             uint salt = wood ? 0x7EE00U : 0x5A9100U;
@@ -153,7 +153,7 @@ namespace MELDENEX
                 // keeps its tree about half the time.
                 if (ScatterField.Roll(seed, gx, gz, salt) > y) continue;  // a thin field thins the crop
 
-                var t = Compose(seed, gx, gz, sx, sz, s, wood, salt + 2);
+                var t = Compose(seed, gx, gz, sx, sz, s, wood, salt + 3);
                 if (t.Height <= 0f) continue;
                 into.Add(t);
             }

@@ -85,11 +85,11 @@ namespace MELDENEX
             WorldDoors.Add(door);
         }
 
-        public void ApplyWorldDoor(int id, bool open)
+        public void ApplyWorldDoor(int id, bool open, bool quiet = false)
         {
             // Unknown ids and destroyed doors are ignored.
             if (id < 0 || id >= WorldDoors.Count || WorldDoors[id] == null) return;
-            WorldDoors[id].SetOpen(open, true);
+            WorldDoors[id].SetOpen(open, true, quiet);
         }
 
         public LootContainer FindContainer(string id)

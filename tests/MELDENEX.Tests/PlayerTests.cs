@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -122,6 +123,25 @@ namespace MELDENEX.Tests
             Assert.Equal(100f, c.Health);
             net.CmdUseSlot(3);   // not a consumable
             Assert.Equal(1, c.Inv.CountOf("scrap"));
+        }
+
+        [Fact]
+        public void BagSelectsAStackWhoseItemItDoesNotKnowAndWillNotUseIt()
+        {
+            var go = Keep(new GameObject("NetPlayer"));
+            go.AddComponent<NetPlayer>();
+            var player = Player.AttachLocalRig(go);
+            // An item this build has no definition for, as a server's bag snapshot can hold.
+            player.Inventory.ApplyNetJson("{\"slots\":[{\"itemId\":\"rope_ladder\",\"count\":2}]}");
+            var canvas = Keep(UIFactory.CreateCanvas("BagCanvas", 1));
+            new InventoryUI(canvas.transform).OpenPlayerOnly();
+            Button Named(string name) => canvas.GetComponentsInChildren<Button>().First(b => b.name == name);
+
+            Named("Slot0").onClick.Invoke();
+            Assert.Contains("rope_ladder", canvas.GetComponentsInChildren<Text>().First(t => t.name == "Detail").text);
+            Assert.False(Named("Use").interactable);
+            Named("Use").onClick.Invoke();
+            Assert.Equal(2, player.Inventory.CountOf("rope_ladder"));
         }
 
         [Fact]

@@ -200,7 +200,7 @@ namespace MELDENEX.Tests
         }
 
         [Fact]
-        public void ClaimedBedIsWhereThePlayerRespawns()
+        public void ClaimedBedIsSleptInAndIsWhereThePlayerRespawns()
         {
             var hub = Object.Instantiate(Resources.Load<GameObject>("Net/ZG_NetworkHub"));
             _made.Add(hub);
@@ -223,6 +223,20 @@ namespace MELDENEX.Tests
 
                 net.CmdClaimBedLocal(bs.Placed.Single());
                 Assert.Same(bs.Placed.Single(), c.Bed);
+
+                // Asleep before midnight, the night ends on the next day; after midnight the day
+                // has already begun, so morning comes on it with no second new day.
+                var tm = Add<TimeManager>();
+                int newDays = 0;
+                tm.OnNewDay += () => newDays++;
+                foreach (var (day, hour, morning, days) in new[] { (1, 23f, 2, 1), (3, 2f, 3, 0) })
+                {
+                    tm.SetTime(day, hour);
+                    newDays = 0;
+                    net.CmdSleepLocal(bs.Placed.Single());
+                    NetPlayer.ServerTrySleepCycle();
+                    Assert.Equal((morning, 6f, days), (tm.Day, tm.Hour, newDays));
+                }
                 c.Damage(500f);
                 Assert.True(c.IsDead);
                 net.CmdRespawn();
@@ -230,6 +244,44 @@ namespace MELDENEX.Tests
                 Assert.Equal(new Vector3(100f, 1.2f, 140.8f), net.ServerRespawnPosition());
             }
             finally { nm.ServerManager.StopConnection(false); }
+        }
+
+        [Fact]
+        public void DebrisChunkOnADenseRubbleFieldDrawsEveryPiece()
+        {
+            var grid = Add<GridSystem>();
+            for (int x = 100; x < 120; x++)
+                for (int z = 100; z < 120; z++)
+                    grid.Grid.Set(x, 0, z, Cell.Make(CellClass.Rubble, CellMaterial.Concrete));
+            var scatter = DebrisScatter.Create(null, 1337);
+            _made.Add(scatter.gameObject);
+            // Chunk (5, 5) spans x and z 100 to 120, all rubble.
+            var chunk = typeof(DebrisScatter).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scatter, new object[] { 5, 5 });
+            var mesh = (Mesh)chunk.GetType().GetField("Mesh").GetValue(chunk);
+            Assert.True(mesh.vertexCount > 65535);
+            Assert.Equal((int)chunk.GetType().GetField("Tris").GetValue(chunk), mesh.triangles.Length / 3);
+        }
+
+        [Fact]
+        public void TreeLodsOfOneVariantLeanAlikeAndTheirFoliageFacesOut()
+        {
+            // The centre of the trunk's top ring (5 rings of 6 sides near, 3 of 4 far) is the lean.
+            Vector3 Top(Mesh m, int sides, int rings)
+            {
+                var v = m.vertices;
+                return Enumerable.Range(rings * (sides + 1), sides).Aggregate(Vector3.zero, (a, i) => a + v[i]) / sides;
+            }
+            var near = TreeMeshFactory.Build(VisualFactory.TreeSpecies.Willow, VisualFactory.TreeLod.Near, 1);
+            var far = TreeMeshFactory.Build(VisualFactory.TreeSpecies.Willow, VisualFactory.TreeLod.Far, 1);
+            Assert.True((Top(near, 6, 5) - Top(far, 4, 3)).magnitude < 0.01f);
+            foreach (var m in new[] { near, far })
+            {
+                var v = m.vertices;
+                var n = m.normals;
+                var t = m.GetTriangles(1);
+                for (int i = 0; i < t.Length; i += 3)
+                    Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]] + n[t[i + 1]] + n[t[i + 2]]) > 0f);
+            }
         }
 
         // A player the server holds 2 m from a workbench they built at (100, 0, z), with the given scrap left for
