@@ -46,10 +46,11 @@ namespace UnityEngine
         void SetSub(IEnumerable<int> idx, int submesh, bool calculateBounds, int baseVertex)
         {
             if (submesh >= _sub.Count) throw new IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range. Must be less than subMeshCount (" + _sub.Count + ").");
+            var set = idx == null ? new int[0] : idx.Select(i => i + baseVertex).ToArray();
             // A 16-bit mesh cannot take an index past 65535: the engine refuses the whole set.
-            if (indexFormat == IndexFormat.UInt16 && idx != null && idx.Any(i => i + baseVertex > 65535)) { Debug.LogError("Mesh.SetIndices: index out of range for the 16-bit index format."); return; }
+            if (indexFormat == IndexFormat.UInt16 && set.Any(i => i > 65535)) { Debug.LogError("Mesh.SetIndices: index out of range for the 16-bit index format."); return; }
             _sub = new List<int[]>(_sub);
-            _sub[submesh] = idx == null ? new int[0] : idx.Select(i => i + baseVertex).ToArray();
+            _sub[submesh] = set;
             if (calculateBounds) RecalculateBounds();
         }
 
