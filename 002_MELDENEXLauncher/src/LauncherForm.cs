@@ -51,7 +51,7 @@ namespace MELDENEX.Launcher
             _localManifestPath = Path.Combine(_root, "manifest.json");
             _logPath = Path.Combine(_root, "launcher.log");
 
-            Text = "Zombie Game";
+            Text = Program.GameName;
             BackColor = Bg;
             ForeColor = Bone;
             ClientSize = new Size(560, 250);
@@ -148,9 +148,9 @@ namespace MELDENEX.Launcher
             if (_opts.Answers.Count > 0)
             {
                 string a = _opts.Answers.Dequeue();
-                bool first2 = a == "update" || a == "yes" || a == "first" || a == "1" || a == "retry";
-                Log("harness answer: " + a + " -> " + (first2 ? firstLabel : secondLabel));
-                Button btn = first2 ? _first : _second;
+                bool pickFirst = a == "update" || a == "yes" || a == "first" || a == "1" || a == "retry";
+                Log("harness answer: " + a + " -> " + (pickFirst ? firstLabel : secondLabel));
+                Button btn = pickFirst ? _first : _second;
                 BeginInvoke((Action)delegate { btn.PerformClick(); });
             }
         }
@@ -172,7 +172,7 @@ namespace MELDENEX.Launcher
             Progress(0);
 
             Manifest local = Manifest.TryLoad(_localManifestPath);
-            bool installed = File.Exists(Path.Combine(_appDir, "ZombieGame.exe"));
+            bool installed = File.Exists(Path.Combine(_appDir, Program.GameExe));
             Log("installed=" + installed + " local=" + (local != null ? "v" + local.Version + " p" + local.Protocol : "none"));
 
             Manifest remote = null;
@@ -304,7 +304,7 @@ namespace MELDENEX.Launcher
                         if (!File.Exists(p)) throw new Exception("the new install is missing " + f.Path);
                         if (new FileInfo(p).Length != f.Size) throw new Exception("the new install has a wrong-sized " + f.Path);
                     }
-                    if (!File.Exists(Path.Combine(updDir, "ZombieGame.exe"))) throw new Exception("the new install has no ZombieGame.exe");
+                    if (!File.Exists(Path.Combine(updDir, Program.GameExe))) throw new Exception("the new install has no ZombieGame.exe");
 
                     // The swap: two renames.
                     Status("Installing...");
@@ -325,7 +325,7 @@ namespace MELDENEX.Launcher
                 Log("update FAILED: " + e.Message);
                 try { if (Directory.Exists(updDir)) Directory.Delete(updDir, true); } catch { }
                 RemoveEmptyUpdateDir();
-                bool installed = File.Exists(Path.Combine(_appDir, "ZombieGame.exe"));
+                bool installed = File.Exists(Path.Combine(_appDir, Program.GameExe));
                 string msg = "Update failed: " + e.Message + (installed ? "\r\nThe installed game is untouched." : "");
                 if (installed)
                     Prompt(msg, "Retry", async delegate { await Update(remote, firstInstall, null); },
@@ -349,7 +349,7 @@ namespace MELDENEX.Launcher
         private void Launch(string flag)
         {
             if (InvokeRequired) { BeginInvoke((Action<string>)Launch, flag); return; }
-            string exe = Path.Combine(_appDir, "ZombieGame.exe");
+            string exe = Path.Combine(_appDir, Program.GameExe);
             if (!File.Exists(exe))
             {
                 Prompt("The game is not installed (" + exe + " is missing).", "Retry", Run, "Quit", Quit);
@@ -392,9 +392,9 @@ namespace MELDENEX.Launcher
         private static Manifest FetchManifest(string url)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
-            req.Timeout = 5000;
-            req.ReadWriteTimeout = 5000;
-            req.UserAgent = "Zombie Game launcher";
+            req.Timeout = Program.ManifestTimeoutMs;
+            req.ReadWriteTimeout = Program.ManifestTimeoutMs;
+            req.UserAgent = Program.GameName + " launcher";
             req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -407,7 +407,7 @@ namespace MELDENEX.Launcher
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = 30000;
             req.ReadWriteTimeout = 30000;
-            req.UserAgent = "Zombie Game launcher";
+            req.UserAgent = Program.GameName + " launcher";
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (Stream stream = resp.GetResponseStream())
             using (var outFile = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
@@ -434,10 +434,8 @@ namespace MELDENEX.Launcher
         private List<ManifestFile> ChangedFiles(Manifest remote)
         {
             var changed = new List<ManifestFile>();
-            int n = 0;
             foreach (ManifestFile f in remote.Files)
             {
-                n++;
                 string dest = Within(_appDir, f.Path);
                 if (!File.Exists(dest)) { changed.Add(f); continue; }
                 var info = new FileInfo(dest);
