@@ -1140,18 +1140,18 @@ namespace MELDENEX
             Destroy(f1);
             // Motion pair, same composition, clock still frozen: approach from a
             // pose pulled back by 2 m along the view axis over 20 frames.
-            Vector3 back = eye - (look - eye).normalized * 2f;
+            Vector3 back = eye - (look - eye).normalized * MotionDollyMetres;
             _cam.transform.position = back;
             _cam.transform.LookAt(look);
             GrassField.Instance?.Warm(back);
             DebrisScatter.Instance?.Warm(back);
             TreeScatter.Instance?.Warm(back);
             for (int i = 0; i < settle; i++) yield return null;
-            for (int i = 1; i <= 20; i++)
+            for (int i = 1; i <= MotionDollySteps; i++)
             {
                 // At i = 20 the lerp factor is exactly 1, so the last rendered frame is at the
                 // same pose as f0.
-                _cam.transform.position = Vector3.Lerp(back, eye, i / 20f);
+                _cam.transform.position = Vector3.Lerp(back, eye, (float)i / MotionDollySteps);
                 _cam.transform.LookAt(look);
                 yield return new WaitForEndOfFrame();
             }
