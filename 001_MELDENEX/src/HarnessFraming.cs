@@ -19,30 +19,30 @@ namespace MELDENEX
             toward.y = 0f;
             // Bodies are left out of the mask for the ray and sphere tests, so the capsule check
             // below cannot see a body on that layer.
-            int m = ~(1 << GameConfig.LayerCharacters);   // no body can block a clear line
+            int mask = ~(1 << GameConfig.LayerCharacters);   // no body can block a clear line
             // Pass -1 tries the side facing from; passes 0..7 step through directions every 45
             // degrees.
-            for (int a = -1; a < 8; a++)
+            for (int pass = -1; pass < 8; pass++)
             {
                 Vector3 dir;
-                if (a < 0)
+                if (pass < 0)
                 {
                     // Skips the facing pass when from is almost straight above or on the subject
                     // (less than 0.1 m horizontally).
                     if (toward.sqrMagnitude < 0.01f) continue;
                     dir = toward.normalized;
                 }
-                else dir = Quaternion.Euler(0f, a * 45f, 0f) * Vector3.forward;
+                else dir = Quaternion.Euler(0f, pass * 45f, 0f) * Vector3.forward;
                 Vector3 eye = subjectFeet + dir * distance + Vector3.up * eyeHeight;
                 Vector3 d = target - eye;
                 // The ray stops 0.3 m short of the target so that the subject's own geometry does
                 // not count as a block.
-                if (Physics.Raycast(eye, d.normalized, d.magnitude - 0.3f, m, QueryTriggerInteraction.Ignore)) continue;
-                if (Physics.CheckSphere(eye, 0.45f, m, QueryTriggerInteraction.Ignore)) continue;
-                bool building = false;
-                foreach (var c in Physics.OverlapSphere(eye, 2.2f, m, QueryTriggerInteraction.Ignore))
-                    if (c is CapsuleCollider) { building = true; break; }
-                if (building) continue;
+                if (Physics.Raycast(eye, d.normalized, d.magnitude - 0.3f, mask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.CheckSphere(eye, 0.45f, mask, QueryTriggerInteraction.Ignore)) continue;
+                bool capsuleNear = false;
+                foreach (var c in Physics.OverlapSphere(eye, 2.2f, mask, QueryTriggerInteraction.Ignore))
+                    if (c is CapsuleCollider) { capsuleNear = true; break; }
+                if (capsuleNear) continue;
                 how = $"dir=({dir.x:0.00},{dir.z:0.00}) eye={eye}";
                 return eye;
             }
