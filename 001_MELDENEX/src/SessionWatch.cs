@@ -32,7 +32,7 @@ namespace MELDENEX
 		/// <summary>
 		/// Update measures the 15 s connect window from this value.
 		/// </summary>
-		float _dialT = -1f;                 // when the current client dial was started; -1 = not dialing
+		float _dialStart = -1f;             // when the current client dial was started; -1 = not dialing
 
 		void Awake()
 		{
@@ -53,7 +53,7 @@ namespace MELDENEX
 			_authenticated = true;
 			// Once authenticated the connect timeout no longer applies, and a later Stopped counts
 			// as Lost rather than unreachable.
-			_dialT = -1f;
+			_dialStart = -1f;
 		}
 
 		void OnState(ClientConnectionStateArgs args)
@@ -61,7 +61,7 @@ namespace MELDENEX
 			// Starting restarts the window each time, so a redial gets a fresh 15 s.
 			if (args.ConnectionState == LocalConnectionState.Starting)
 			{
-				_dialT = Time.realtimeSinceStartup;
+				_dialStart = Time.realtimeSinceStartup;
 				return;
 			}
 			if (args.ConnectionState != LocalConnectionState.Stopped) return;
@@ -85,13 +85,13 @@ namespace MELDENEX
 
 		void Update()
 		{
-			if (_ended || _authenticated || _dialT < 0f) return;
-			if (Time.realtimeSinceStartup - _dialT < 15f) return;
+			if (_ended || _authenticated || _dialStart < 0f) return;
+			if (Time.realtimeSinceStartup - _dialStart < GameConfig.ConnectTimeoutSeconds) return;
 			// Cleared before StopConnection so the stop is requested only once; the resulting
 			// Stopped event goes through OnState and ends the session as CannotReach.
-			_dialT = -1f;
+			_dialStart = -1f;
 			Debug.Log($"[Net] no answer from {Net.ConnectAddress}:{Net.Port} " +
-				$"after {15f:0} s - giving up.");
+				$"after {GameConfig.ConnectTimeoutSeconds:0} s - giving up.");
 			_nm.ClientManager.StopConnection();
 		}
 
