@@ -110,7 +110,7 @@ namespace MELDENEX
             float t = Time.realtimeSinceStartup - _t0;
             // The minimum time the card stays up defaults to 0.75s and is only applied once every
             // other phase has finished.
-            float floor = MinSecondsOverride >= 0 ? MinSecondsOverride : 0.75f;
+            float floor = MinSecondsOverride >= 0 ? MinSecondsOverride : GameConfig.LoadingMinSeconds;
             bool asClient = Net.Mode == NetMode.Client;
             NetworkManager mgr = NetBoot.Manager;
             Player me = Player.Local;
@@ -181,7 +181,7 @@ namespace MELDENEX
 
             // The 40s cap applies only once a local player exists, so a connect or world phase
             // that stalls before that keeps the card up.
-            if (me != null && t > 40f)
+            if (me != null && t > GameConfig.LoadingCapSeconds)
             {
                 Debug.LogWarning($"[Loading] cap: {t:0.0}s up with a rig present, still in '{phase}' - dropping the card ({PhaseLog})");
                 DismissedByCap = true;
@@ -199,14 +199,14 @@ namespace MELDENEX
         private bool ScatterSettled(Vector3 pos)
         {
             // Passed to every Pump call unchanged.
-            float hold = 30f;
-            int returned = 0;
-            if (TreeScatter.Instance != null) returned += TreeScatter.Instance.Pump(pos, hold);
-            if (GrassField.Instance != null) returned += GrassField.Instance.Pump(pos, hold);
-            if (DebrisScatter.Instance != null) returned += DebrisScatter.Instance.Pump(pos, hold);
+            float budgetMs = GameConfig.LoadingStreamBudgetMs;
+            int built = 0;
+            if (TreeScatter.Instance != null) built += TreeScatter.Instance.Pump(pos, budgetMs);
+            if (GrassField.Instance != null) built += GrassField.Instance.Pump(pos, budgetMs);
+            if (DebrisScatter.Instance != null) built += DebrisScatter.Instance.Pump(pos, budgetMs);
             // Any frame where work was reported resets the count, so three consecutive idle frames
             // are needed.
-            _settledFrames = returned == 0 ? _settledFrames + 1 : 0;
+            _settledFrames = built == 0 ? _settledFrames + 1 : 0;
             return _settledFrames >= 3;
         }
 
@@ -236,7 +236,7 @@ namespace MELDENEX
         private void Fade()
         {
             // The fade takes 0.6s; halfway through, at 0.3s, alpha is 0.5.
-            float k = (Time.realtimeSinceStartup - _fadeT0) / Mathf.Max(0.01f, 0.6f);
+            float k = (Time.realtimeSinceStartup - _fadeT0) / Mathf.Max(0.01f, GameConfig.LoadingFadeSeconds);
             _group.alpha = 1f - Mathf.Clamp01(k);
             if (k >= 1f)
             {
