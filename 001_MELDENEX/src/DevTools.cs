@@ -2,7 +2,7 @@ namespace MELDENEX
 {
     using UnityEngine;
 
-    // Real logic behind the DevCheats buttons (no Unity objects—F5).
+    // Real logic behind the DevCheats buttons (no Unity objects).
     public static class DevTools
     {
         // ---- Which storm is coming? (deterministic via Weather.StormOnDay) ----
@@ -54,12 +54,12 @@ namespace MELDENEX
             int seed = TimeManager.WorldSeedSafe;
             if (Weather.StormOnDay(seed, t.Day))
             {
-                float s0 = Weather.StormStartHour(seed, t.Day);
+                float start = Weather.StormStartHour(seed, t.Day);
                 // Storm length is taken as three hours after its start.
-                float e0 = s0 + 3f;
-                if (t.StormActive) return "STORM NOW — until " + FmtHour(e0);
+                float end = start + GameConfig.StormDurationHours;
+                if (t.StormActive) return "STORM NOW — until " + FmtHour(end);
                 // A storm already over today falls through to the next-day search.
-                if (t.Hour < s0) return "Storm today " + FmtHour(s0) + "–" + FmtHour(e0);
+                if (t.Hour < start) return "Storm today " + FmtHour(start) + "–" + FmtHour(end);
             }
             int d = NextStormDay(seed, t.Day);
             // The 60-day text matches the default horizon of NextStormDay.
