@@ -79,14 +79,14 @@ namespace MELDENEX
             y -= 48f;
 
             Header(panel, "THE PALE", x2, y); y -= 26f;
-            var halues = new[] { "Common", "Fresh", "Withered" };
+            var variantNames = new[] { "Common", "Fresh", "Withered" };
             for (int p = 0; p < 3; p++)
             {
                 // The loop index is copied per iteration so each spawn button sends its own
-                // variant index, 0 to 2, matching its position in halues.
-                byte half = (byte)p;
-                UIFactory.Button("Pale" + p, panel.transform, halues[p], TL(), TL(), new Vector2(x2 + p * 104f, y), new Vector2(96, 34),
-                    () => Np?.CmdDevSpawnPale(half), 14);
+                // variant index, 0 to 2, matching its position in variantNames.
+                byte variant = (byte)p;
+                UIFactory.Button("Pale" + p, panel.transform, variantNames[p], TL(), TL(), new Vector2(x2 + p * 104f, y), new Vector2(96, 34),
+                    () => Np?.CmdDevSpawnPale(variant), 14);
             }
             y -= 40f;
             UIFactory.Button("ClearPale", panel.transform, "Clear all", TL(), TL(), new Vector2(x2, y), new Vector2(148, 34), () => Np?.CmdDevClearPale(), 14);
