@@ -7,7 +7,7 @@ using UnityEngine;
 namespace MELDENEX
 {
     /// <summary>
-    /// R1: headless stress launch (`-gridperf`). Re-solves the real town and tears part of it down, then builds a
+    /// Headless stress launch (`-gridperf`). Re-solves the real town and tears part of it down, then builds a
     /// synthetic town of 289 houses, runs the initial full solve, removes the ground-floor walls of the central
     /// houses and records per-tick solver cost. Writes results.json under persistentDataPath/gridperf (override
     /// with -gridperfout DIR) and quits with exit code 0 on pass, 1 on fail.
