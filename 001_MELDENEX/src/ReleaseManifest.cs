@@ -80,7 +80,7 @@ namespace MELDENEX
             if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
             var m = new ReleaseManifest
             {
-                game = "Zombie Game",
+                game = GameConfig.VisibleName,
                 version = gameVersion,
                 protocol = protocolVersion,
                 server = liveServer,
