@@ -1127,7 +1127,7 @@ namespace MELDENEX
                 Sphere(head.transform, new Vector3(0.2f, 0.1f, 0.4f), 0.15f, eye, "EyeR");
             }
             // Every humanoid part goes on layer 8. Children added later need the same call.
-            SetLayerRecursive(root, 8);
+            SetLayerRecursive(root, GameConfig.LayerCharacters);
             return root;
         }
 
@@ -1254,7 +1254,7 @@ namespace MELDENEX
                 handle.Configure(variant, sex, speed, state);
                 handle.TryAttach();
             }
-            SetLayerRecursive(root, 8);
+            SetLayerRecursive(root, GameConfig.LayerCharacters);
             return root;
         }
 
@@ -1276,7 +1276,7 @@ namespace MELDENEX
             var eye = new Color(0.34f, 0.34f, 0.32f);
             Sphere(h.transform, new Vector3(-0.2f, 0.1f, 0.4f), 0.15f, eye, "EyeL");
             Sphere(h.transform, new Vector3(0.2f, 0.1f, 0.4f), 0.15f, eye, "EyeR");
-            SetLayerRecursive(look, 8);
+            SetLayerRecursive(look, GameConfig.LayerCharacters);
         }
 
         /// <summary>
@@ -1318,7 +1318,7 @@ namespace MELDENEX
 
             var pa = rig.AddComponent<PaleAnimator>();
             pa.SetupClips(animator, body, variant);
-            SetLayerRecursive(rig, 8);
+            SetLayerRecursive(rig, GameConfig.LayerCharacters);
             return pa;
         }
 
@@ -1364,7 +1364,7 @@ namespace MELDENEX
                 // The local owner gets no held-prop component; only remote players show one.
                 if (held != null && !owner) root.AddComponent<PlayerHeldProp>().Configure(held);
             }
-            SetLayerRecursive(root, 8);
+            SetLayerRecursive(root, GameConfig.LayerCharacters);
             return root;
         }
 
@@ -1440,7 +1440,7 @@ namespace MELDENEX
                 Object.Destroy(rig);
                 return null;
             }
-            SetLayerRecursive(rig, 8);
+            SetLayerRecursive(rig, GameConfig.LayerCharacters);
             return pa;
         }
 
