@@ -408,14 +408,14 @@ namespace MELDENEX
             // All six textures must resolve before anything binds. If even one is missing, the
             // ground stays fully procedural, and the call can simply be retried.
             if (Net.Headless || _groundMat == null || GroundTextured) return;
-            var grass  = CharacterLibrary.FindTexture(GroundLayers[0] + "_Color");
-            var gnorm  = CharacterLibrary.FindTexture(GroundLayers[0] + "_Normal");
-            var soil   = CharacterLibrary.FindTexture(GroundLayers[1] + "_Color");
-            var snorm  = CharacterLibrary.FindTexture(GroundLayers[1] + "_Normal");
-            var grav   = CharacterLibrary.FindTexture(GroundLayers[2] + "_Color");
-            var rnorm  = CharacterLibrary.FindTexture(GroundLayers[2] + "_Normal");
-            if (grass == null || gnorm == null || soil == null || snorm == null
-                || grav == null || rnorm == null) return;
+            var grass      = CharacterLibrary.FindTexture(GroundLayers[0] + "_Color");
+            var grassNorm  = CharacterLibrary.FindTexture(GroundLayers[0] + "_Normal");
+            var soil       = CharacterLibrary.FindTexture(GroundLayers[1] + "_Color");
+            var soilNorm   = CharacterLibrary.FindTexture(GroundLayers[1] + "_Normal");
+            var gravel     = CharacterLibrary.FindTexture(GroundLayers[2] + "_Color");
+            var gravelNorm = CharacterLibrary.FindTexture(GroundLayers[2] + "_Normal");
+            if (grass == null || grassNorm == null || soil == null || soilNorm == null
+                || gravel == null || gravelNorm == null) return;
             LoadTemplates();
             if (_texturedTemplate == null)
             {
@@ -434,9 +434,9 @@ namespace MELDENEX
             m.SetFloat("_TexTiling", 3.5f);
             m.SetFloat("_TexGain", 1.5f);
             m.SetFloat("_TexNormalStrength", 1f);
-            m.SetTexture("_TexA", grass);  m.SetTexture("_NrmA", gnorm);
-            m.SetTexture("_TexB", soil);   m.SetTexture("_NrmB", snorm);
-            m.SetTexture("_TexC", grav);   m.SetTexture("_NrmC", rnorm);
+            m.SetTexture("_TexA", grass);  m.SetTexture("_NrmA", grassNorm);
+            m.SetTexture("_TexB", soil);   m.SetTexture("_NrmB", soilNorm);
+            m.SetTexture("_TexC", gravel); m.SetTexture("_NrmC", gravelNorm);
             // Profile values stand for the no-paint fallback; over paint they are toned down.
             m.SetFloat("_MacroAmount", 0.22f);
             m.SetFloat("_DetailAmount", 0.05f);
@@ -551,12 +551,12 @@ namespace MELDENEX
             smesh.RecalculateNormals(); smesh.RecalculateBounds();
 
             go.AddComponent<MeshFilter>().sharedMesh = smesh;
-            var r2 = go.AddComponent<MeshRenderer>();
-            r2.sharedMaterial = mat;
-            r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            r2.receiveShadows = true;
-            r2.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-            r2.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
+            var mr = go.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = mat;
+            mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            mr.receiveShadows = true;
+            mr.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
+            mr.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
             return go;
         }
 
@@ -1118,7 +1118,7 @@ namespace MELDENEX
             var root = new GameObject(name);
             root.transform.position = position;
 
-            var body = Capsule(root.transform, new Vector3(0f, 1.0f, 0f), 0.72f, 1.55f, bodyColor, "Body");
+            Capsule(root.transform, new Vector3(0f, 1.0f, 0f), 0.72f, 1.55f, bodyColor, "Body");
             var head = Sphere(root.transform, new Vector3(0f, 1.85f, 0f), 0.42f, headColor, "Head", collider: true);
             if (matteEyes)
             {
@@ -1200,10 +1200,9 @@ namespace MELDENEX
             // return the first material.
             if (ItemMatCache.TryGetValue(model, out var cached)) return cached;
             LoadTemplates();
-            Color bake = Color.white;
             // White gained in linear space. The default 2.4 gives a tint above 1, which brightens
             // the albedo.
-            var tint = (bake.linear * valueGain).gamma;
+            var tint = (Color.white.linear * valueGain).gamma;
             Material m;
             if (_litTemplate != null)
             {
@@ -1379,12 +1378,12 @@ namespace MELDENEX
             var root = Humanoid(position, bodyColor, headColor, false, name);
             if (!Net.Headless && !string.IsNullOrEmpty(model))
             {
-                var pop = new List<Renderer>();
+                var proxyRenderers = new List<Renderer>();
                 // The primitive's renderers are passed in, so the handle can hide them when the
                 // model appears.
-                foreach (var r in root.GetComponentsInChildren<Renderer>()) pop.Add(r);
+                foreach (var r in root.GetComponentsInChildren<Renderer>()) proxyRenderers.Add(r);
                 var handle = root.AddComponent<PlayerBodyHandle>();
-                handle.ConfigureNpc(model, speed, state, held, pop.ToArray());
+                handle.ConfigureNpc(model, speed, state, held, proxyRenderers.ToArray());
                 handle.TryAttach();
                 if (held != null) root.AddComponent<PlayerHeldProp>().Configure(held);
             }
