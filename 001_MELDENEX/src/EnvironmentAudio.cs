@@ -40,8 +40,8 @@ namespace MELDENEX
                 if (storm)
                 {
                     // Gust comes from a random bearing 6 m out and 3 m up around the camera.
-                    var ang = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * 6f;
-                    ProceduralAudio.Play(Sfx.WindGust, cam.transform.position + ang + Vector3.up * 3f, 0.8f);
+                    var offset = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * 6f;
+                    ProceduralAudio.Play(Sfx.WindGust, cam.transform.position + offset + Vector3.up * 3f, 0.8f);
                 }
             }
         }
