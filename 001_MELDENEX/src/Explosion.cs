@@ -42,14 +42,14 @@ namespace MELDENEX
                     continue;
                 }
 
-                float att = Explosion.att(z.transform.position, ref blast);
-                if (att <= 0f)
+                float falloff = Falloff(z.transform.position, ref blast);
+                if (falloff <= 0f)
                 {
                     continue;
                 }
 
-                z.AddKnockback(KnockbackVector(z.transform.position, blast.center, knockback * att));
-                z.TakeDamage(splashDamage * att, null);
+                z.AddKnockback(KnockbackVector(z.transform.position, blast.center, knockback * falloff));
+                z.TakeDamage(splashDamage * falloff, null);
             }
 
             // NPCs and structures take damage without knockback.
@@ -60,10 +60,10 @@ namespace MELDENEX
                     continue;
                 }
 
-                float att = Explosion.att(npc.transform.position, ref blast);
-                if (att > 0f)
+                float falloff = Falloff(npc.transform.position, ref blast);
+                if (falloff > 0f)
                 {
-                    npc.TakeDamage(splashDamage * att, null);
+                    npc.TakeDamage(splashDamage * falloff, null);
                 }
             }
 
@@ -75,10 +75,10 @@ namespace MELDENEX
                     {
                         continue;
                     }
-                    float att = Explosion.att(st.transform.position, ref blast);
-                    if (att > 0f)
+                    float falloff = Falloff(st.transform.position, ref blast);
+                    if (falloff > 0f)
                     {
-                        st.TakeDamage(splashDamage * att, null);
+                        st.TakeDamage(splashDamage * falloff, null);
                     }
                 }
             }
@@ -91,10 +91,10 @@ namespace MELDENEX
                     continue;
                 }
 
-                float att = Explosion.att(np.transform.position, ref blast);
-                if (att > 0f)
+                float falloff = Falloff(np.transform.position, ref blast);
+                if (falloff > 0f)
                 {
-                    np.ServerApplyKnockback(KnockbackVector(np.transform.position, blast.center, knockback * att));
+                    np.ServerApplyKnockback(KnockbackVector(np.transform.position, blast.center, knockback * falloff));
                 }
             }
 
@@ -126,7 +126,7 @@ namespace MELDENEX
             return (away.normalized * power) + (Vector3.up * (power * 0.35f));
         }
 
-        private static float att(Vector3 pos, ref Blast blast)
+        private static float Falloff(Vector3 pos, ref Blast blast)
         {
             float distance = Vector3.Distance(pos, blast.center);
             // Linear falloff: at half the reach the factor is 0.5, and at the reach or beyond it
