@@ -89,17 +89,17 @@ namespace MELDENEX
             if (chunk.IsHomogeneous)
             {
                 ushort v = chunk.HomValue;
-                for (int pz = 0; pz < 16; pz++)
-                    for (int px = 0; px < 16; px++)
-                        for (int py = 0; py < 16; py++)
-                            Pad[PadIdx(py, pz, px)] = v;
+                for (int y = 0; y < 16; y++)
+                    for (int z = 0; z < 16; z++)
+                        for (int x = 0; x < 16; x++)
+                            Pad[PadIdx(x, y, z)] = v;
             }
             else
             {
                 for (int idx = 0; idx < 4096; idx++)
                 {
-                    int lx = idx & 15, ly = (idx >> 4) & 15, lz = (idx >> 8) & 15;
-                    Pad[PadIdx(lx, lz, ly)] = chunk.Get(idx); // note: PadIdx takes (x,y,z)
+                    int lx = idx & 15, lz = (idx >> 4) & 15, ly = (idx >> 8) & 15;
+                    Pad[PadIdx(lx, ly, lz)] = chunk.Get(idx); // note: PadIdx takes (x,y,z)
                 }
             }
             // Sample the 6 outer faces of the padded cube from neighbours.
@@ -127,13 +127,13 @@ namespace MELDENEX
             GreedyDirection(2, -1); // -Z
             // Sheets and rubble are not blocks. They never get greedy faces and do not hide their
             // neighbours' faces, so they are drawn as separate boxes here.
-            for (int z = 0; z < 16; z++)
-                for (int x = 0; x < 16; x++)
-                    for (int y = 0; y < 16; y++)
+            for (int y = 0; y < 16; y++)
+                for (int z = 0; z < 16; z++)
+                    for (int x = 0; x < 16; x++)
                     {
-                        ushort cell = Pad[PadIdx(y, z, x)];
-                        if (Cell.IsSheet(cell)) EmitSheet(y, z, x, cell);
-                        else if (Cell.IsRubble(cell)) EmitRubble(y, z, x, cell);
+                        ushort cell = Pad[PadIdx(x, y, z)];
+                        if (Cell.IsSheet(cell)) EmitSheet(x, y, z, cell);
+                        else if (Cell.IsRubble(cell)) EmitRubble(x, y, z, cell);
                     }
 
             // A chunk with cells but no exposed faces and no sheets or rubble yields no mesh.
