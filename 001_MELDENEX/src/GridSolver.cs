@@ -274,10 +274,10 @@ namespace MELDENEX
         // band's equivalent.
         int SeededIntegrity(int x, int y, int z, ushort v, int max)
         {
-            int e = GetIntegrity(x, y, z);
+            int recorded = GetIntegrity(x, y, z);
             // A zero reading cannot tell "never recorded" from zero, which is why live cells keep
             // at least 1 while a failure is pending.
-            return e == 0 ? IntegrityFromState(v, max) : e;
+            return recorded == 0 ? IntegrityFromState(v, max) : recorded;
         }
 
         /// <summary>Server-side damage to a structural cell. Returns the new integrity

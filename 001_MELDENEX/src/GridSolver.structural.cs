@@ -64,34 +64,34 @@ namespace MELDENEX
                 // Cells are handled in ascending support, so a child, which has lower support, is
                 // done before any parent it passes load to.
                 int idx = keyed[i] & 0xFFF;
-                int lx = ox + (idx & 15), lz = oz + ((idx >> 4) & 15), ly = oy + ((idx >> 8) & 15);
+                int x = ox + (idx & 15), z = oz + ((idx >> 4) & 15), y = oy + ((idx >> 8) & 15);
                 ushort v = _solveChunk.Get(idx);
                 int load = MaterialDatabase.Weight(v) + accum[idx];
                 int cap = MaterialDatabase.Capacity(v);
-                int st0 = st.Support[idx];
+                int support = st.Support[idx];
                 int packedLoad = load > LoadMask ? LoadMask : load;
                 byte band = 0;
                 // Unsupported cells are already in fails from SolveRegion, so the overload check
                 // below skips them to avoid adding them twice.
-                if (st0 == 0) band = StressDoomed;
+                if (support == 0) band = StressDoomed;
                 else if (load > cap) band = StressDoomed;
-                else if (load * 10 > cap * 9 || st0 < 12) band = StressUnstable;
+                else if (load * 10 > cap * 9 || support < 12) band = StressUnstable;
                 else if (load * 4 > cap * 3) band = StressStressed;
                 st.Load[idx] = (ushort)(packedLoad | (band << 14));
 
                 // A failing cell passes nothing on, so its children's load does not flow further
                 // down.
-                if (load > cap && st0 != 0) { fails.Add(CellGrid.Key(lx, ly, lz)); continue; }
+                if (load > cap && support != 0) { fails.Add(CellGrid.Key(x, y, z)); continue; }
 
-                if (_grid.IsGrounded(lx, ly, lz)) continue;
+                if (_grid.IsGrounded(x, y, z)) continue;
                 // Reads through RegionGet so the center chunk's own cells are taken from the chunk
                 // being solved.
-                if (Cell.IsStructural(RegionGet(lx, ly - 1, lz)))
+                if (Cell.IsStructural(RegionGet(x, y - 1, z)))
                 {
                     // Resting on the cell below: it takes the whole load (tracked only
                     // when it is inside the region).
-                    if (CellGrid.KeyOfCell(lx, ly - 1, lz) == regionKey)
-                        accum[CellGrid.IdxOfCell(lx, ly - 1, lz)] += load;
+                    if (CellGrid.KeyOfCell(x, y - 1, z) == regionKey)
+                        accum[CellGrid.IdxOfCell(x, y - 1, z)] += load;
                     continue;
                 }
                 // Distribute across parents: structural neighbors with strictly higher
@@ -99,11 +99,11 @@ namespace MELDENEX
                 int count = 0, firstParent = -1;
                 for (int k = 0; k < 8; k++)
                 {
-                    int px = lx + ParentDx[k], py = ly + ParentDy[k], pz = lz + ParentDz[k];
+                    int px = x + ParentDx[k], py = y + ParentDy[k], pz = z + ParentDz[k];
                     if (!Cell.IsStructural(RegionGet(px, py, pz))) continue;
                     // A parent must have strictly higher support. This rules out load flowing in a
                     // cycle between cells of equal support.
-                    if (SupportOfAny(regionKey, st, px, py, pz) <= st0) continue;
+                    if (SupportOfAny(regionKey, st, px, py, pz) <= support) continue;
                     if (firstParent < 0) firstParent = k;
                     count++;
                 }
@@ -113,9 +113,9 @@ namespace MELDENEX
                 int share = load / count, rem = load % count;
                 for (int k = 0; k < 8; k++)
                 {
-                    int px = lx + ParentDx[k], py = ly + ParentDy[k], pz = lz + ParentDz[k];
+                    int px = x + ParentDx[k], py = y + ParentDy[k], pz = z + ParentDz[k];
                     if (!Cell.IsStructural(RegionGet(px, py, pz))) continue;
-                    if (SupportOfAny(regionKey, st, px, py, pz) <= st0) continue;
+                    if (SupportOfAny(regionKey, st, px, py, pz) <= support) continue;
                     // Outside parents are still counted in the divisor, so their share is dropped
                     // here rather than handed to the parents inside.
                     if (CellGrid.KeyOfCell(px, py, pz) != regionKey) continue; // outside
@@ -143,9 +143,9 @@ namespace MELDENEX
             if (childLoad == 0) return 0;
             // A child resting on the cell below gives it its full load and nothing to
             // other parents; otherwise the load is split across its parents.
-            bool catch_ = Cell.IsStructural(_grid.Get(cx, cy - 1, cz));
-            if (aboveChild) return catch_ ? childLoad : 0;
-            if (catch_) return 0;
+            bool restsOnBelow = Cell.IsStructural(_grid.Get(cx, cy - 1, cz));
+            if (aboveChild) return restsOnBelow ? childLoad : 0;
+            if (restsOnBelow) return 0;
             int childSupport = GetSupport(cx, cy, cz);
             int parentCount = 0, firstParent = -1;
             for (int k = 0; k < 8; k++)
@@ -159,15 +159,15 @@ namespace MELDENEX
             if (parentCount == 0) return 0;
             // Works out which parent slot the target occupies, so the remainder goes only to the
             // first parent, matching the split in LoadPass.
-            int tk = -1;
+            int targetSlot = -1;
             for (int k = 0; k < 8; k++)
                 if (cx + ParentDx[k] == tx && cy + ParentDy[k] == ty && cz + ParentDz[k] == tz)
-                { tk = k; break; }
-            if (tk < 0) return 0;
+                { targetSlot = k; break; }
+            if (targetSlot < 0) return 0;
             if (!Cell.IsStructural(_grid.Get(tx, ty, tz))) return 0;
             if (GetSupport(tx, ty, tz) <= childSupport) return 0;
             int share = childLoad / parentCount;
-            if (tk == firstParent) share += childLoad % parentCount;
+            if (targetSlot == firstParent) share += childLoad % parentCount;
             return share;
         }
 
@@ -213,9 +213,9 @@ namespace MELDENEX
                 ushort v = _grid.Get(x, y, z);
                 if (!Cell.IsStructural(v) || Cell.State(v) != StressDoomed) continue;
                 int max = MaterialDatabase.MaxIntegrity(v);
-                int e = GetIntegrity(x, y, z);
+                int recorded = GetIntegrity(x, y, z);
                 // With no recorded integrity the cell goes back to stable, not to a seeded band.
-                byte band = e == 0 ? StressStable : StateForIntegrity(e, max);
+                byte band = recorded == 0 ? StressStable : StateForIntegrity(recorded, max);
                 _writesScratch.Add(new CellWrite { X = x, Y = y, Z = z,
                     Value = Cell.WithState(v, band), Kind = WriteState });
             }
@@ -305,13 +305,13 @@ namespace MELDENEX
         {
             int ny = y;
             while (ny > 0 && !Cell.IsSolid(EffGet(x, ny - 1, z))) ny--;
-            ushort below = EffGet(x, ny, z);
+            ushort landing = EffGet(x, ny, z);
             // Rubble never lands in a cell already occupied by rubble or solid, and never stacks
             // on rubble, so falls in one batch never duplicate it.
-            if (Cell.IsRubble(below)) return;
-            if (Cell.IsSolid(below)) return;
-            ushort atSource = ny > 0 ? EffGet(x, ny - 1, z) : (ushort)0;
-            if (Cell.IsRubble(atSource)) return;
+            if (Cell.IsRubble(landing)) return;
+            if (Cell.IsSolid(landing)) return;
+            ushort underneath = ny > 0 ? EffGet(x, ny - 1, z) : (ushort)0;
+            if (Cell.IsRubble(underneath)) return;
             _writesScratch.Add(new CellWrite { X = x, Y = ny, Z = z,
                 Value = Cell.Make(CellClass.Rubble, mat, 0, 0), Kind = WriteRubble });
         }
@@ -379,12 +379,12 @@ namespace MELDENEX
                     else
                     {
                         st.Integrity[idx] = (ushort)cur;
-                        byte nb = StateForIntegrity(cur, max);
-                        if (nb != Cell.State(v)) // Doomed is never overwritten; bands only worsen here
+                        byte newBand = StateForIntegrity(cur, max);
+                        if (newBand != Cell.State(v)) // Doomed is never overwritten; bands only worsen here
                         {
-                            if (Cell.State(v) != StressDoomed && nb > Cell.State(v))
+                            if (Cell.State(v) != StressDoomed && newBand > Cell.State(v))
                                 _writesScratch.Add(new CellWrite { X = x, Y = y, Z = z,
-                                    Value = Cell.WithState(v, nb), Kind = WriteState });
+                                    Value = Cell.WithState(v, newBand), Kind = WriteState });
                         }
                     }
                 }

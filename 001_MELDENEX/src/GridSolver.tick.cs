@@ -255,9 +255,9 @@ namespace MELDENEX
             }
 
             // Multi-source flood in strictly decreasing support order from a bucket queue.
-            for (int v = SupportMax; v >= 1; v--)
+            for (int level = SupportMax; level >= 1; level--)
             {
-                var bucket = _buckets[v];
+                var bucket = _buckets[level];
                 if (bucket == null) continue;
                 for (int i = 0; i < bucket.Count; i++)
                 {
@@ -265,17 +265,17 @@ namespace MELDENEX
                     CellGrid.UnKey(key, out int x, out int y, out int z);
                     // The cell's support has risen since this entry was pushed, so a higher-level
                     // entry already spread from it.
-                    if (st.Support[CellGrid.IdxOfCell(x, y, z)] != v) continue; // superseded
+                    if (st.Support[CellGrid.IdxOfCell(x, y, z)] != level) continue; // superseded
                     // Support spreads upward and sideways only; it never spreads down.
-                    SpreadTo(centerKey, x, y + 1, z, v, LinkVertical, Push);
-                    SpreadTo(centerKey, x + 1, y, z, v, LinkLateral, Push);
-                    SpreadTo(centerKey, x - 1, y, z, v, LinkLateral, Push);
-                    SpreadTo(centerKey, x, y, z + 1, v, LinkLateral, Push);
-                    SpreadTo(centerKey, x, y, z - 1, v, LinkLateral, Push);
-                    SpreadTo(centerKey, x + 1, y + 1, z, v, LinkDiagonal, Push);
-                    SpreadTo(centerKey, x - 1, y + 1, z, v, LinkDiagonal, Push);
-                    SpreadTo(centerKey, x, y + 1, z + 1, v, LinkDiagonal, Push);
-                    SpreadTo(centerKey, x, y + 1, z - 1, v, LinkDiagonal, Push);
+                    SpreadTo(centerKey, x, y + 1, z, level, LinkVertical, Push);
+                    SpreadTo(centerKey, x + 1, y, z, level, LinkLateral, Push);
+                    SpreadTo(centerKey, x - 1, y, z, level, LinkLateral, Push);
+                    SpreadTo(centerKey, x, y, z + 1, level, LinkLateral, Push);
+                    SpreadTo(centerKey, x, y, z - 1, level, LinkLateral, Push);
+                    SpreadTo(centerKey, x + 1, y + 1, z, level, LinkDiagonal, Push);
+                    SpreadTo(centerKey, x - 1, y + 1, z, level, LinkDiagonal, Push);
+                    SpreadTo(centerKey, x, y + 1, z + 1, level, LinkDiagonal, Push);
+                    SpreadTo(centerKey, x, y + 1, z - 1, level, LinkDiagonal, Push);
                 }
             }
         }
