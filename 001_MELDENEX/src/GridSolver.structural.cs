@@ -75,8 +75,8 @@ namespace MELDENEX
                 // below skips them to avoid adding them twice.
                 if (support == 0) band = StressDoomed;
                 else if (load > cap) band = StressDoomed;
-                else if (load * 10 > cap * 9 || support < 12) band = StressUnstable;
-                else if (load * 4 > cap * 3) band = StressStressed;
+                else if (load * GameConfig.UnstableLoadDen > cap * GameConfig.UnstableLoadNum || support < GameConfig.CriticalSupport) band = StressUnstable;
+                else if (load * GameConfig.StressLoadDen > cap * GameConfig.StressLoadNum) band = StressStressed;
                 st.Load[idx] = (ushort)(packedLoad | (band << 14));
 
                 // A failing cell passes nothing on, so its children's load does not flow further
@@ -233,7 +233,7 @@ namespace MELDENEX
                 if (!_cascadeSet.Add(key)) continue; // already pending — no tick reset
                 // The 12-tick delay gives a re-solve time to cancel a soft doom before anything is
                 // removed.
-                _cascade.Enqueue(new PendingFail { Cell = key, DueTick = _tick + 12 });
+                _cascade.Enqueue(new PendingFail { Cell = key, DueTick = _tick + GameConfig.CascadeStepTicks });
                 CellGrid.UnKey(key, out int x, out int y, out int z);
                 ushort v = _grid.Get(x, y, z);
                 if (Cell.IsStructural(v) && Cell.State(v) != StressDoomed)
@@ -249,7 +249,7 @@ namespace MELDENEX
             _writesScratch.Clear();
             int done = 0;
             // At most 64 failures run per tick; anything still due waits for the next tick.
-            while (_cascade.Count > 0 && done < 64)
+            while (_cascade.Count > 0 && done < GameConfig.CascadeMaxCellsPerTick)
             {
                 if (_cascade.Peek().DueTick > _tick) break;
                 long key = _cascade.Dequeue().Cell;
@@ -365,9 +365,9 @@ namespace MELDENEX
                     if (cur == 0) cur = IntegrityFromState(v, max);
                     // One step is max/12, at least 1, and four times that for unstable cells: with
                     // max 90, a stressed cell loses 7 a pass and an unstable one 28.
-                    int drain = max / 12;
+                    int drain = max / GameConfig.StressDrainFractionDen;
                     if (drain < 1) drain = 1;
-                    if (band == StressUnstable) drain *= 4; // unstable cells drain four times faster
+                    if (band == StressUnstable) drain *= GameConfig.UnstableDrainMult; // unstable cells drain four times faster
                     cur -= drain;
                     if (cur <= 0)
                     {

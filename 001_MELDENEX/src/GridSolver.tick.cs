@@ -15,7 +15,7 @@ namespace MELDENEX
         public void Tick(double budgetMs, float deltaSeconds)
         {
             // Idle: nothing queued and the drain is not due — only advance the drain timer.
-            if (!HasWork && (_passive || _drainTimer + deltaSeconds < 20f))
+            if (!HasWork && (_passive || _drainTimer + deltaSeconds < GameConfig.StressDrainSeconds))
             {
                 // The timer still advances while idle, so the 20 second drain cadence keeps
                 // running through idle ticks.
@@ -64,7 +64,7 @@ namespace MELDENEX
             if (!_passive)
             {
                 _drainTimer += deltaSeconds;
-                if (_drainTimer >= 20f)
+                if (_drainTimer >= GameConfig.StressDrainSeconds)
                 {
                     _drainTimer = 0;
                     // The drain can schedule failures; they run on a later tick, after their
