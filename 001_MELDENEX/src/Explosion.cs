@@ -100,7 +100,7 @@ namespace MELDENEX
 
             // The noise is a THING that happens, so the world hears one even
             // if every client were headless.
-            NoiseSystem.Emit(blast.center, 70f, null);
+            NoiseSystem.Emit(blast.center, GameConfig.ExplosionNoiseRadius, null);
 
             if (!Net.Headless)
             {
