@@ -79,7 +79,7 @@ public class GridSystem : MonoBehaviour
         {
             // A frozen world skips the solver, fire and stats, unless the perf probe is active.
             if (Net.WorldFrozen && !GridPerfProbe.Active) return;   // frozen world, unless the perf probe runs
-            Solver.Tick(2d, Time.deltaTime);
+            Solver.Tick(GameConfig.GridSolverBudgetMs, Time.deltaTime);
             ServerFireTick(Time.deltaTime);
             // Once the solver is idle, the collapse salvage cap resets.
             if (!Solver.HasWork) _collapseYielded = 0;   // quiet — the next collapse may drop fresh materials
@@ -96,7 +96,7 @@ public class GridSystem : MonoBehaviour
         else
         {
             // Single player and clients: the local grid view solves loose blocks.
-            Solver.Tick(2d, Time.deltaTime);
+            Solver.Tick(GameConfig.GridSolverBudgetMs, Time.deltaTime);
         }
     }
 
@@ -120,7 +120,7 @@ public class GridSystem : MonoBehaviour
         if (cls == CellClass.Sheet && orient >= 3) { reason = "bad orientation"; return false; }
         if (y < 0 || y >= MaxBuildHeight) { reason = "out of range"; return false; }
         // No building outside the playable area.
-        if (Mathf.Abs(x + 0.5f) > 185f || Mathf.Abs(z + 0.5f) > 185f) { reason = "outside the playable area"; return false; }
+        if (Mathf.Abs(x + 0.5f) > GameConfig.PlayableRadius || Mathf.Abs(z + 0.5f) > GameConfig.PlayableRadius) { reason = "outside the playable area"; return false; }
         // Any non-air value blocks placement, including ground and rubble.
         if (Grid.Get(x, y, z) != 0) { reason = "occupied"; return false; }
         // The solver must see prospective support for the new cell.
@@ -153,7 +153,7 @@ public class GridSystem : MonoBehaviour
         CellMaterial mat = Cell.Mat(value);
         byte orient = Cell.Orient(value);
         if (y < 0 || y >= MaxBuildHeight) { reason = "out of range"; return false; }
-        if (Mathf.Abs(x + 0.5f) > 185f || Mathf.Abs(z + 0.5f) > 185f) { reason = "outside the playable area"; return false; }
+        if (Mathf.Abs(x + 0.5f) > GameConfig.PlayableRadius || Mathf.Abs(z + 0.5f) > GameConfig.PlayableRadius) { reason = "outside the playable area"; return false; }
         ushort occupying = Grid.Get(x, y, z);
         if (occupying != 0)
         {
@@ -257,7 +257,7 @@ public class GridSystem : MonoBehaviour
             reason = Grid.HasSolidNeighbor(blame.X, blame.Y, blame.Z) ? "too far from support" : "needs support";
             return false;
         }
-        NoiseSystem.Emit(KitStamps.CenterOf(_stampScratch), 22f);
+        NoiseSystem.Emit(KitStamps.CenterOf(_stampScratch), GameConfig.NoiseBuildPlace);
         reason = null;
         return true;
     }
@@ -321,7 +321,7 @@ public class GridSystem : MonoBehaviour
         // otherwise go negative.
         half = Vector3.Max(half, Vector3.one * 0.01f);
         int count = Physics.OverlapBoxNonAlloc(center, half, OverlapScratch, Quaternion.identity,
-            ~(1 << 8), QueryTriggerInteraction.Ignore);
+            ~(1 << GameConfig.LayerCharacters), QueryTriggerInteraction.Ignore);
         for (int i = 0; i < count; i++)
         {
             Collider c = OverlapScratch[i];
@@ -351,7 +351,7 @@ public class GridSystem : MonoBehaviour
         // Solves the placed cell's chunk at once, so the result does not wait for the next Update
         // tick.
         Solver.SolveChunkNow(CellGrid.KeyOfCell(x, y, z));   // immediate local result
-        NoiseSystem.Emit(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), 22f);
+        NoiseSystem.Emit(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), GameConfig.NoiseBuildPlace);
         return true;
     }
 
@@ -491,7 +491,7 @@ public class GridSystem : MonoBehaviour
         if (!MaterialDatabase.Flammable(value)) return false;
         // Caps the number of burning cells at 96. New ignitions fail once it is reached, which
         // also bounds spread.
-        if (_fire.Count >= 96) return false;
+        if (_fire.Count >= GameConfig.FireMaxBurningCells) return false;
         ServerApplyCell(x, y, z, Cell.WithBurning(value, true), Grid.GetOwner(x, y, z), navDirty: false);
         // Fuel comes from the material. Age and beat-out hits start at zero.
         _fire[CellGrid.Key(x, y, z)] = new FireCell { Fuel = MaterialDatabase.BurnFuelTicks(value), Age = 0, DouseHits = 0 };
@@ -526,7 +526,7 @@ public class GridSystem : MonoBehaviour
         fc.DouseHits++;
         // Two beat-out hits put the fire out. The first only records the hit, since FireCell is a
         // struct copy that must be written back.
-        bool out_ = fc.DouseHits >= 2;
+        bool out_ = fc.DouseHits >= GameConfig.FireDouseHits;
         if (out_)
         {
             ServerExtinguishCell(x, y, z);
@@ -546,7 +546,7 @@ public class GridSystem : MonoBehaviour
     public int ServerMolotovStrike(Vector3 center)
     {
         if (!Net.ServerRole) return 0;
-        float r = 2.1f;
+        float r = GameConfig.MolotovRadius;
         int minX = Mathf.FloorToInt(center.x - r), maxX = Mathf.FloorToInt(center.x + r);
         // Only y is clamped at 0. x and z range freely around the blast.
         int minY = Mathf.Max(0, Mathf.FloorToInt(center.y - r)), maxY = Mathf.FloorToInt(center.y + r);
@@ -564,7 +564,7 @@ public class GridSystem : MonoBehaviour
             if (!Cell.IsStructural(value)) continue;
             // Damage goes in before the ignition attempt, so a cell destroyed by the blast is not
             // set alight.
-            ServerDamageCell(x, y, z, 40f, DamageType.Fire);
+            ServerDamageCell(x, y, z, GameConfig.MolotovBaseDamage, DamageType.Fire);
             if (ServerTryIgniteCell(x, y, z)) caught++;
         }
         return caught;
@@ -576,7 +576,7 @@ public class GridSystem : MonoBehaviour
         // before its first tick.
         if (_fire.Count == 0) { _fireTimer = 0f; return; }
         _fireTimer += dt;
-        if (_fireTimer < 2f) return;
+        if (_fireTimer < GameConfig.FireTickSeconds) return;
         _fireTimer = 0f;
         RunFireTickNow();
     }
@@ -616,9 +616,9 @@ public class GridSystem : MonoBehaviour
                 FireCell fc = _fire[key];
                 fc.Age++;
                 // The burn itself: integrity chips away every tick.
-                ServerDamageCell(x, y, z, 16f, DamageType.Fire);
+                ServerDamageCell(x, y, z, GameConfig.FireBaseDamagePerTick, DamageType.Fire);
                 // From its second tick on, a burning cell spreads to its neighbours.
-                if (fc.Age >= 2)
+                if (fc.Age >= GameConfig.FireSpreadDelayTicks)
                     for (int n = 0; n < 10; n++)
                         ServerTryIgniteCell(x + FireDx[n], y + FireDy[n], z + FireDz[n]);
                 fc.Fuel--;
@@ -630,7 +630,7 @@ public class GridSystem : MonoBehaviour
             // One noise is emitted at the mean position of the cells still burning, not one per
             // cell.
             if (burning > 0)
-                NoiseSystem.Emit(new Vector3(cx / burning, cy / burning, cz / burning), 14f);
+                NoiseSystem.Emit(new Vector3(cx / burning, cy / burning, cz / burning), GameConfig.FireNoiseRadius);
     }
 
     /// <summary>True if no solid anywhere above (x,y,z) up to the world top — the
@@ -698,7 +698,7 @@ public class GridSystem : MonoBehaviour
     {
         if (!Net.ServerRole) return 0;
         // Seed 1337 stands in when there is no world generator, so storm days stay deterministic.
-        int seed = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : 1337;
+        int seed = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : GameConfig.DefaultSeed;
         int result = RunWeatherDayOn(Grid, Solver, seed, elapsedDay, _weatherTops, _weatherCols);
         if (result > 0) Debug.Log($"[Weather] Day {elapsedDay} wore on {result} exposed cells{(Weather.StormOnDay(seed, elapsedDay) ? " (storm ×4)" : "")}.");
         return result;
@@ -711,7 +711,7 @@ public class GridSystem : MonoBehaviour
     public static int RunWeatherDayOn(CellGrid grid, GridSolver solver, int seed, int elapsedDay,
         Dictionary<long, int> topsScratch = null, List<long> colsScratch = null)
     {
-        int mult = Weather.StormOnDay(seed, elapsedDay) ? 4 : 1;
+        int mult = Weather.StormOnDay(seed, elapsedDay) ? GameConfig.StormWeatherMult : 1;
         // The top solid of every occupied (x,z) column, in one pass over the
         // grid: only that cell is open to the sky.
         var tops = topsScratch ?? new Dictionary<long, int>(256);
@@ -869,7 +869,7 @@ public class GridSystem : MonoBehaviour
             }
             if (fired == 0) return;
             Vector3 center = new Vector3(cx / fired, cy / fired, cz / fired);
-            NoiseSystem.Emit(center, 30f);
+            NoiseSystem.Emit(center, GameConfig.CollapseNoiseRadius);
             // One pickup bundle per distinct material, a quarter of the sheets
             // fallen (at least one), capped per collapse wave so a massive
             // collapse can't flood the item pool.
@@ -877,10 +877,10 @@ public class GridSystem : MonoBehaviour
             {
                 // At most 12 bundles per collapse wave. Update resets the count once the solver
                 // has no work, so a long cascade across many batches shares one cap.
-                if (_collapseYielded >= 12) break;
+                if (_collapseYielded >= GameConfig.CollapseYieldCapPerEpisode) break;
                 // A quarter of the fallen sheets per material, at least one. For example, 10
                 // fallen sheets give 2 and 3 give 1.
-                int n = Mathf.Max(1, salv.Value / 4);
+                int n = Mathf.Max(1, salv.Value / GameConfig.CollapseYieldDiv);
                 NetPickup.ServerSpawn(center + Vector3.up * 0.5f, salv.Key, n);
                 _collapseYielded++;
             }
@@ -980,7 +980,7 @@ public class GridSystem : MonoBehaviour
             _flushScratch.Add(key);
             // The budget check runs after each rebuild, so at least one chunk is rebuilt per frame
             // even when one rebuild takes more than 3 ms.
-            if (sw.Elapsed.TotalMilliseconds >= 3.0) break;
+            if (sw.Elapsed.TotalMilliseconds >= GameConfig.GridRemeshBudgetMs) break;
         }
         // Keys are removed after the loop, since the set cannot be modified while it is being
         // enumerated.
