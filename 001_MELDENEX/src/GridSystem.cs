@@ -241,8 +241,8 @@ public class GridSystem : MonoBehaviour
                     // Rebuilds the prior cell's damage from its state alone. State 1 restores to
                     // 3/5 of max and state 2 to 3/10. With max 100, that damages it by 40 or 70.
                     // Any exact integrity below the state's band is not kept.
-                    int want = Cell.State(prior) == 1 ? max * 3 / 5
-                            : Cell.State(prior) == 2 ? max * 3 / 10 : max;
+                    int want = Cell.State(prior) == Cell.StateDamaged ? max * 3 / 5
+                            : Cell.State(prior) == Cell.StateCritical ? max * 3 / 10 : max;
                     if (want < max) Solver.ServerDamageCell(cell.X, cell.Y, cell.Z, max - want);
                 }
                 else Solver.OnCellRemoved(cell.X, cell.Y, cell.Z);
@@ -385,7 +385,7 @@ public class GridSystem : MonoBehaviour
         ushort value = Grid.Get(x, y, z);
         if (!Cell.IsStructural(value)) { message = "nothing there to repair"; return CellRepairResult.Invalid; }
         // State 3 cells cannot be repaired, and no materials are taken.
-        if (Cell.State(value) == 3)
+        if (Cell.State(value) == Cell.StateCollapsing)
         { message = "Too far gone — clear of it!"; return CellRepairResult.Invalid; }
         CellMaterial mat = Cell.Mat(value);
         Solver.GetIntegrityView(x, y, z, out int integrity, out int max);
@@ -419,7 +419,7 @@ public class GridSystem : MonoBehaviour
     {
         ushort value = Grid.Get(x, y, z);
         if (!Cell.IsStructural(value)) { reason = "nothing there to reinforce"; return false; }
-        if (Cell.State(value) == 3) { reason = "too far gone"; return false; }
+        if (Cell.State(value) == Cell.StateCollapsing) { reason = "too far gone"; return false; }
         CellMaterial mat = Cell.Mat(value);
         CellMaterial? next = MaterialDatabase.UpgradeTargetOf(mat);
         if (!next.HasValue) { reason = $"{Cell.MatName(mat)} is as strong as it gets"; return false; }
@@ -837,19 +837,19 @@ public class GridSystem : MonoBehaviour
                 GridSolver.CellWrite w = writes[i];
                 ushort oldValue = Grid.Get(w.X, w.Y, w.Z);
                 // Kind 0 keeps the cell's owner. Kinds 1 and 2 clear it.
-                byte owner = w.Kind == 0 ? Grid.GetOwner(w.X, w.Y, w.Z) : (byte)0;
+                byte owner = w.Kind == GridSolver.WriteState ? Grid.GetOwner(w.X, w.Y, w.Z) : (byte)0;
                 ServerApplyCell(w.X, w.Y, w.Z, w.Value, owner, navDirty: true);   // broadcast each one immediately
                 // At most three creak or groan cues per batch. Only kind-0 writes that worsen the
                 // state play one.
-                if (!Net.Headless && w.Kind == 0 && collapseFx < 3 && Cell.State(w.Value) > Cell.State(oldValue))
+                if (!Net.Headless && w.Kind == GridSolver.WriteState && collapseFx < 3 && Cell.State(w.Value) > Cell.State(oldValue))
                 {
                     collapseFx++;
                     Vector3 fxp = new Vector3(w.X + 0.5f, w.Y + 0.5f, w.Z + 0.5f);
-                    if (Cell.State(w.Value) == 3) ProceduralAudio.Play(Sfx.CollapseGroan, fxp, 0.9f);
+                    if (Cell.State(w.Value) == Cell.StateCollapsing) ProceduralAudio.Play(Sfx.CollapseGroan, fxp, 0.9f);
                     else ProceduralAudio.Play(Sfx.Creak, fxp, 0.7f);
                 }
                 // Only solid cells that fall count toward the collapse centre and salvage.
-                if (w.Kind == 1 && Cell.IsSolid(oldValue))
+                if (w.Kind == GridSolver.WriteFail && Cell.IsSolid(oldValue))
                 {
                     fired++;
                     cx += w.X + 0.5f; cy += w.Y + 0.5f; cz += w.Z + 0.5f;
@@ -864,7 +864,7 @@ public class GridSystem : MonoBehaviour
                     }
                     if (!Net.Headless) VisualFactory.CellCollapseFx(new Vector3(w.X, w.Y, w.Z), firedMat);
                 }
-                else if (w.Kind == 2 && Cell.IsRubble(w.Value) && !Net.Headless)
+                else if (w.Kind == GridSolver.WriteRubble && Cell.IsRubble(w.Value) && !Net.Headless)
                     VisualFactory.CellDustFx(new Vector3(w.X + 0.5f, w.Y + 0.5f, w.Z + 0.5f), Cell.Mat(w.Value));
             }
             if (fired == 0) return;
@@ -920,7 +920,7 @@ public class GridSystem : MonoBehaviour
             {
                 cue++;
                 Vector3 p = new Vector3(wx + 0.5f, wy + 0.5f, wz + 0.5f);
-                if (Cell.State(a.New) == 3) ProceduralAudio.Play(Sfx.CollapseGroan, p, 0.9f);
+                if (Cell.State(a.New) == Cell.StateCollapsing) ProceduralAudio.Play(Sfx.CollapseGroan, p, 0.9f);
                 else ProceduralAudio.Play(Sfx.Creak, p, 0.7f);
             }
         }
