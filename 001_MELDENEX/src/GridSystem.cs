@@ -469,7 +469,7 @@ public class GridSystem : MonoBehaviour
         return true;
     }
 
-    // --- Fire (Ch.47) -----------------------------------------------------------
+    // --- Fire -------------------------------------------------------------------
 
     /// <summary>Per burning cell: fuel remaining (ticks), age in ticks, beat-out hits
     /// landed. The burning state rides the cell's own Burning bit; these exist server-side.</summary>
@@ -634,7 +634,7 @@ public class GridSystem : MonoBehaviour
     }
 
     /// <summary>True if no solid anywhere above (x,y,z) up to the world top — the
-    /// open-sky test storm weathering uses (Ch.47 slice 3).</summary>
+    /// open-sky test storm weathering uses.</summary>
     public bool IsExposedToSky(int x, int y, int z) => ExposedToSky(Grid, x, y, z);
 
     /// <summary>Grid-parameterised for the headless GridWorldTest.</summary>
