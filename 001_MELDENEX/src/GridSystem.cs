@@ -526,8 +526,7 @@ public class GridSystem : MonoBehaviour
         fc.DouseHits++;
         // Two beat-out hits put the fire out. The first only records the hit, since FireCell is a
         // struct copy that must be written back.
-        bool out_ = fc.DouseHits >= GameConfig.FireDouseHits;
-        if (out_)
+        if (fc.DouseHits >= GameConfig.FireDouseHits)
         {
             ServerExtinguishCell(x, y, z);
             message = "Flames beaten out.";
@@ -720,8 +719,8 @@ public class GridSystem : MonoBehaviour
         {
             GridChunk chunk = kvp.Value;
             if (chunk.NonAir == 0) continue;
-            CellGrid.UnKey(kvp.Key, out int chcx, out int chcy, out int chcz);
-            int baseX = chcx * 16, baseY = chcy * 16, baseZ = chcz * 16;
+            CellGrid.UnKey(kvp.Key, out int cx, out int cy, out int cz);
+            int baseX = cx * 16, baseY = cy * 16, baseZ = cz * 16;
             for (int i = 0; i < 4096; i++)
             {
                 if (!Cell.IsSolid(chunk.Get(i))) continue;
@@ -829,9 +828,9 @@ public class GridSystem : MonoBehaviour
     /// with FX and salvage); Kind 2 may leave rubble; Kind 0 keeps the cell's owner.</summary>
     private void ApplySolverWrites(List<GridSolver.CellWrite> writes)
     {
-            int fired = 0; float cx = 0f, cy = 0f, cz = 0f;
+            int fallen = 0; float cx = 0f, cy = 0f, cz = 0f;
             _salvageCounts.Clear();
-            int collapseFx = 0;
+            int cues = 0;
             for (int i = 0; i < writes.Count; i++)
             {
                 GridSolver.CellWrite w = writes[i];
@@ -841,9 +840,9 @@ public class GridSystem : MonoBehaviour
                 ServerApplyCell(w.X, w.Y, w.Z, w.Value, owner, navDirty: true);   // broadcast each one immediately
                 // At most three creak or groan cues per batch. Only kind-0 writes that worsen the
                 // state play one.
-                if (!Net.Headless && w.Kind == GridSolver.WriteState && collapseFx < 3 && Cell.State(w.Value) > Cell.State(oldValue))
+                if (!Net.Headless && w.Kind == GridSolver.WriteState && cues < 3 && Cell.State(w.Value) > Cell.State(oldValue))
                 {
-                    collapseFx++;
+                    cues++;
                     Vector3 fxp = new Vector3(w.X + 0.5f, w.Y + 0.5f, w.Z + 0.5f);
                     if (Cell.State(w.Value) == Cell.StateCollapsing) ProceduralAudio.Play(Sfx.CollapseGroan, fxp, 0.9f);
                     else ProceduralAudio.Play(Sfx.Creak, fxp, 0.7f);
@@ -851,24 +850,24 @@ public class GridSystem : MonoBehaviour
                 // Only solid cells that fall count toward the collapse centre and salvage.
                 if (w.Kind == GridSolver.WriteFail && Cell.IsSolid(oldValue))
                 {
-                    fired++;
+                    fallen++;
                     cx += w.X + 0.5f; cy += w.Y + 0.5f; cz += w.Z + 0.5f;
-                    CellMaterial firedMat = Cell.Mat(oldValue);
+                    CellMaterial fallenMat = Cell.Mat(oldValue);
                     if (Cell.IsSheet(oldValue))
                     {
                         // Only fallen sheets count toward salvage, so the yield
                         // scales with walls down, not with hillside depth.
-                        string salvage = MaterialDatabase.SalvageOf(firedMat);
+                        string salvage = MaterialDatabase.SalvageOf(fallenMat);
                         if (salvage != null)
                             _salvageCounts[salvage] = _salvageCounts.TryGetValue(salvage, out int c) ? c + 1 : 1;
                     }
-                    if (!Net.Headless) VisualFactory.CellCollapseFx(new Vector3(w.X, w.Y, w.Z), firedMat);
+                    if (!Net.Headless) VisualFactory.CellCollapseFx(new Vector3(w.X, w.Y, w.Z), fallenMat);
                 }
                 else if (w.Kind == GridSolver.WriteRubble && Cell.IsRubble(w.Value) && !Net.Headless)
                     VisualFactory.CellDustFx(new Vector3(w.X + 0.5f, w.Y + 0.5f, w.Z + 0.5f), Cell.Mat(w.Value));
             }
-            if (fired == 0) return;
-            Vector3 center = new Vector3(cx / fired, cy / fired, cz / fired);
+            if (fallen == 0) return;
+            Vector3 center = new Vector3(cx / fallen, cy / fallen, cz / fallen);
             NoiseSystem.Emit(center, GameConfig.CollapseNoiseRadius);
             // One pickup bundle per distinct material, a quarter of the sheets
             // fallen (at least one), capped per collapse wave so a massive
