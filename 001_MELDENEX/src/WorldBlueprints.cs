@@ -454,13 +454,13 @@ namespace MELDENEX
                         int reach = 2 + rng.Next(2);
                         // Corner indices run 0 = (0,0), 1 = (W-1,0), 2 = (W-1,D-1) and 3 =
                         // (0,D-1).
-                        int far = notch == 1 || notch == 2 ? s.W - 1 : 0;
-                        int fard = notch >= 2 ? s.D - 1 : 0;
+                        int cornerI = notch == 1 || notch == 2 ? s.W - 1 : 0;
+                        int cornerJ = notch >= 2 ? s.D - 1 : 0;
                         for (int ci = 0; ci < s.W; ci++)
                             for (int cj = 0; cj < s.D; cj++)
                             {
                                 if (!IsPerimeter(s, ci, cj)) continue;
-                                if (System.Math.Abs(ci - far) + System.Math.Abs(cj - fard) > reach) continue;
+                                if (System.Math.Abs(ci - cornerI) + System.Math.Abs(cj - cornerJ) > reach) continue;
                                 if (s.Door[ci, cj]) continue;   // never demolish a blueprint door
                                 // Height 1 makes a stub. EmitShell then gives it StubDam and
                                 // StubCrit instead of the condition's weathering.
@@ -469,9 +469,9 @@ namespace MELDENEX
                                 // Spill target is one cell inward from the edge. Corner cells move
                                 // diagonally, and non-perimeter targets are marked for a seeded
                                 // spill roll.
-                                int ow = ci == 0 ? 1 : (ci == s.W - 1 ? s.W - 2 : ci);
-                                int oh = cj == 0 ? 1 : (cj == s.D - 1 ? s.D - 2 : cj);
-                                if (!IsPerimeter(s, ow, oh)) s.SpillAt[ow, oh] = true;
+                                int spillI = ci == 0 ? 1 : (ci == s.W - 1 ? s.W - 2 : ci);
+                                int spillJ = cj == 0 ? 1 : (cj == s.D - 1 ? s.D - 2 : cj);
+                                if (!IsPerimeter(s, spillI, spillJ)) s.SpillAt[spillI, spillJ] = true;
                             }
                         break;
                     }
@@ -573,8 +573,8 @@ namespace MELDENEX
                         bool nearBreach = NearGap(s, i, j);
                         // Stubs replace the base damage chance outright. Walls next to a gap add
                         // the bonus on top, e.g. worn 220+250 = 470 and 60+300 = 360 per mille.
-                        int d = s.Dam + (stub ? (StubDam - s.Dam) : (nearBreach ? NearGapDamBonus : 0));
-                        int cr = s.Crit + (stub ? (StubCrit - s.Crit) : (nearBreach ? NearGapCritBonus : 0));
+                        int dam = s.Dam + (stub ? (StubDam - s.Dam) : (nearBreach ? NearGapDamBonus : 0));
+                        int crit = s.Crit + (stub ? (StubCrit - s.Crit) : (nearBreach ? NearGapCritBonus : 0));
                         for (int y = 0; y < h; y++)
                         {
                             // Door cells stay open in rows 0..1, so a wall of full height WallH
@@ -582,7 +582,7 @@ namespace MELDENEX
                             if (s.Door[i, j] && y <= 1) continue;
                             if (s.Win[i, j] && y == 1) continue;
                             g.Set(x, y, z, Weathered(
-                                Cell.Make(CellClass.Block, s.Wall, 0, 0), s.Seed, x, y, z, d, cr));
+                                Cell.Make(CellClass.Block, s.Wall, 0, 0), s.Seed, x, y, z, dam, crit));
                         }
                     }
                     else
