@@ -113,12 +113,12 @@ namespace MELDENEX
 
         static Tree[] Place(int seed)
         {
-            var wood  = new List<Tree>(4096);
+            var trees = new List<Tree>(4096);
             const float Radius = 185f;
-            Sweep(seed, wood, Radius, 4.6f, true);
-            Sweep(seed, wood, Radius, 3.4f, false);
-            RoofSweep(seed, wood);
-            return wood.ToArray();
+            Sweep(seed, trees, Radius, 4.6f, true);
+            Sweep(seed, trees, Radius, 3.4f, false);
+            RoofSweep(seed, trees);
+            return trees.ToArray();
         }
 
         /// <summary>#wood# takes grown trees; !#wood# takes saplings. Fixed spacing with jittered
@@ -134,7 +134,7 @@ namespace MELDENEX
             // Compose. Keeping the bases far apart stops grown trees and saplings from sharing
             // draws in the same cell.
             uint salt = wood ? 0x7EE00U : 0x5A9100U;
-            uint roff = salt + 1;
+            uint jitterSalt = salt + 1;
 
             for (int gz = 0; gz < n; gz++)
             for (int gx = 0; gx < n; gx++)
@@ -142,8 +142,8 @@ namespace MELDENEX
                 // Each point is jittered within the middle 64% of its cell, from 0.18 to 0.82 of
                 // the spacing. Neighbouring trees are therefore always at least 0.36 * spacing
                 // apart. With wood spacing 4.6 that is about 1.66 m.
-                float sx = x0 + (gx + 0.18f + 0.64f * ScatterField.Roll(seed, gx, gz, roff)) * spacing;
-                float sz = x0 + (gz + 0.18f + 0.64f * ScatterField.Roll(seed, gx, gz, roff + 1)) * spacing;
+                float sx = x0 + (gx + 0.18f + 0.64f * ScatterField.Roll(seed, gx, gz, jitterSalt)) * spacing;
+                float sz = x0 + (gz + 0.18f + 0.64f * ScatterField.Roll(seed, gx, gz, jitterSalt + 1)) * spacing;
                 if (Mathf.Abs(sx) > radius - 2f || Mathf.Abs(sz) > radius - 2f) continue;
 
                 var s = ScatterField.At(seed, sx, sz, ScatterField.GridView.Baseline);
@@ -255,28 +255,28 @@ namespace MELDENEX
             // this fixed height instead of sampling the ground.
             float roofY = sheetY + 0.1f;
 
-            foreach (var ru in plan.Ruins)
+            foreach (var ruin in plan.Ruins)
             {
-                float thick = ru.Condition == WorldBlueprints.RuinCondition.Collapsed ? 0.05f
-                    : ru.Condition == WorldBlueprints.RuinCondition.Breached ? 0.16f : 0.26f;
-                for (int z = ru.Z; z < ru.Z + ru.D; z++)
-                for (int x = ru.X; x < ru.X + ru.W; x++)
+                float cover = ruin.Condition == WorldBlueprints.RuinCondition.Collapsed ? 0.05f
+                    : ruin.Condition == WorldBlueprints.RuinCondition.Breached ? 0.16f : 0.26f;
+                for (int z = ruin.Z; z < ruin.Z + ruin.D; z++)
+                for (int x = ruin.X; x < ruin.X + ruin.W; x++)
                 {
                     if (!Cell.IsSheet(baseline.Get(x, sheetY, z))) continue;
                     // Burned roofs carry about 5% cover, breached ones 16% and intact ones 26%.
-                    if (ScatterField.Roll(seed, x, z, RoofSalt) > thick) continue;
+                    if (ScatterField.Roll(seed, x, z, RoofSalt) > cover) continue;
                     float rx = x + 0.2f + 0.6f * ScatterField.Roll(seed, x, z, RoofSalt + 1),
                           rz = z + 0.2f + 0.6f * ScatterField.Roll(seed, x, z, RoofSalt + 2);
                     float pick = ScatterField.Roll(seed, x, z, RoofSalt + 3),
                           pickH = ScatterField.Roll(seed, x, z, RoofSalt + 4);
                     var sp = pick < 0.76f ? VisualFactory.TreeSpecies.Buddleia : VisualFactory.TreeSpecies.Birch;
                     float h = sp == VisualFactory.TreeSpecies.Buddleia ? 0.9f + 1.5f * pickH : 1.4f + 2.2f * pickH;
-                    float rr = TrunkRatio(sp) * h;
+                    float trunk = TrunkRatio(sp) * h;
 
                     into.Add(new Tree
                     {
                         Root = new Vector3(rx, roofY, rz),
-                        Species = sp, Height = h, TrunkRadius = rr,
+                        Species = sp, Height = h, TrunkRadius = trunk,
                         Yaw = pick * Mathf.PI * 2f,
                         LeanPitch = 0.16f + 0.26f * pickH, LeanYaw = pickH * Mathf.PI * 2f,
                         WidthMul = 0.85f + 0.3f * pick,
@@ -394,12 +394,12 @@ namespace MELDENEX
                     float d2 = dx * dx + dz * dz;
                     if (d2 >= best) continue;
                     // Hysteresis: a near chunk stays near a little longer.
-                    bool toChunk = _chunks.TryGetValue(kv.Key, out var have);
+                    bool hasChunk = _chunks.TryGetValue(kv.Key, out var have);
                     // A chunk that is already Near drops to Far only past 94 m rather than 85 m. A
                     // camera hovering near the edge would otherwise rebuild the chunk every frame.
-                    float far = toChunk && have.Lod == VisualFactory.TreeLod.Near ? ChunkDist + 9f : ChunkDist;
+                    float far = hasChunk && have.Lod == VisualFactory.TreeLod.Near ? ChunkDist + 9f : ChunkDist;
                     var lod = d2 < far * far ? VisualFactory.TreeLod.Near : VisualFactory.TreeLod.Far;
-                    if (toChunk && have.Lod == lod) continue;   // already current
+                    if (hasChunk && have.Lod == lod) continue;   // already current
                     best = d2; bestKey = kv.Key; bestLod = lod; found = true;
                 }
                 if (!found) break;
@@ -456,13 +456,13 @@ namespace MELDENEX
                 float y = t.Root.y;
                 // Vertices are stored relative to the chunk origin, because the chunk GameObject
                 // is placed at that origin.
-                var origin2 = new Vector3(t.Root.x - origin.x, y, t.Root.z - origin.z);
+                var rootLocal = new Vector3(t.Root.x - origin.x, y, t.Root.z - origin.z);
                 var rot = Quaternion.Euler(0f, t.Yaw * Mathf.Rad2Deg, 0f)
                         * Quaternion.AngleAxis(t.LeanPitch * Mathf.Rad2Deg,
                             new Vector3(Mathf.Cos(t.LeanYaw), 0f, Mathf.Sin(t.LeanYaw)));
                 float w = t.Height * t.WidthMul;
                 var scale = new Vector3(w, t.Height, w);
-                var m = Matrix4x4.TRS(origin2, rot, scale);
+                var m = Matrix4x4.TRS(rootLocal, rot, scale);
                 // The inverse transpose keeps normals perpendicular under the non-uniform scale,
                 // where width is height * WidthMul.
                 var nM = Matrix4x4.Transpose(m.inverse);
@@ -472,7 +472,7 @@ namespace MELDENEX
                 float phase = ScatterField.Roll(_seed, idx, 0, PhaseSalt);                  // one value per tree: UV0.x
                 // For example, a Roll of 0.5 gives a tint of 1.0. The full range is 0.84..1.16.
                 float tint = 0.84f + 0.32f * ScatterField.Roll(_seed, idx, 0, TintSalt);    // stands differ: a little
-                var tol = new Color(tint * (1f + 0.05f * (0.5f - t.Damp)), tint * (1f + 0.07f * (t.Damp - 0.4f)), tint * 0.98f, 1f);
+                var tintColor = new Color(tint * (1f + 0.05f * (0.5f - t.Damp)), tint * (1f + 0.07f * (t.Damp - 0.4f)), tint * 0.98f, 1f);
 
                 int baseIdx = _pos.Count;
                 var sp = src.Pos; var sn = src.Nrm; var sc = src.Col; var su = src.Uv; var su1 = src.Uv1;
@@ -481,7 +481,7 @@ namespace MELDENEX
                     var wp = m.MultiplyPoint3x4(sp[v]);
                     _pos.Add(wp);
                     _nrm.Add(nM.MultiplyVector(sn[v]).normalized);
-                    _col.Add(sc[v] * tol);
+                    _col.Add(sc[v] * tintColor);
                     // UV0 packs the wind phase, the source V coordinate, the root height, and a
                     // vigour term in 0.35..1.
                     _uv.Add(new Vector4(phase, su[v].y, y, 0.35f + 0.65f * t.Vigour));
@@ -576,11 +576,11 @@ namespace MELDENEX
         {
             // The size 5 assumes TreeSpecies has five values, since the species index is used
             // directly as an array index.
-            var sp = new int[5]; var withC = new int[5];
+            var bySpecies = new int[5]; var colliding = new int[5];
             int dead = 0, roof = 0;
-            foreach (var t in _trees) { sp[(int)t.Species]++; if (t.Collides) withC[(int)t.Species]++; if (t.Dead) dead++; if (t.OnRoof) roof++; }
+            foreach (var t in _trees) { bySpecies[(int)t.Species]++; if (t.Collides) colliding[(int)t.Species]++; if (t.Dead) dead++; if (t.OnRoof) roof++; }
             var sb = new StringBuilder("trees by species (colliding):");
-            for (int i = 0; i < sp.Length; i++) sb.Append($" {(VisualFactory.TreeSpecies)i} {sp[i]}({withC[i]})");
+            for (int i = 0; i < bySpecies.Length; i++) sb.Append($" {(VisualFactory.TreeSpecies)i} {bySpecies[i]}({colliding[i]})");
             sb.Append($" | dead {dead} | on roofs {roof}");
             return sb.ToString();
         }
@@ -611,14 +611,14 @@ namespace MELDENEX
             public bool Bought;
 
             public static TreeSource For(VisualFactory.TreeSpecies species, VisualFactory.TreeLod lod, int variant,
-                                         Material genericBark, Material generic)
+                                         Material genericBark, Material genericFoliage)
             {
                 // The key packs the species above bit 8, the LOD in bits 4..7 and the variant in
                 // the low 4 bits. The variant is masked to 0..15.
                 int key = ((int)species << 8) | ((int)lod << 4) | (variant & 0xF);
                 if (Cache.TryGetValue(key, out var hit)) return hit;
 
-                var mesh = VisualFactory.TreeMesh(species, lod, variant, out string fence);
+                var mesh = VisualFactory.TreeMesh(species, lod, variant, out string model);
                 // A failed mesh is not cached, so the next call asks the library again.
                 if (mesh == null) return null;
 
@@ -627,8 +627,8 @@ namespace MELDENEX
                 // sources never share the scratch arrays.
                 mesh.GetUVs(0, UvScratch); mesh.GetUVs(1, Uv1Scratch);
                 // A bought model brings its own materials; procedural meshes use the generic ones.
-                var foliage = fence != null ? VisualFactory.TreeLeafMat(fence, lod) : null;
-                var barkMat = fence != null ? VisualFactory.TreeBarkMat(fence) : null;
+                var foliage = model != null ? VisualFactory.TreeLeafMat(model, lod) : null;
+                var barkMat = model != null ? VisualFactory.TreeBarkMat(model) : null;
 
                 var src = new TreeSource
                 {
@@ -636,8 +636,8 @@ namespace MELDENEX
                     Uv = UvScratch.ToArray(), Uv1 = Uv1Scratch.ToArray(),
                     Bark = mesh.GetTriangles(0),
                     Leaf = mesh.subMeshCount > 1 ? mesh.GetTriangles(1) : System.Array.Empty<int>(),
-                    Foliage = foliage != null ? foliage : generic, BarkMat = barkMat != null ? barkMat : genericBark,
-                    Bought = fence != null,
+                    Foliage = foliage != null ? foliage : genericFoliage, BarkMat = barkMat != null ? barkMat : genericBark,
+                    Bought = model != null,
                 };
                 // Missing streams become neutral so the chunk format never branches.
                 if (src.Col == null || src.Col.Length != src.Pos.Length)
