@@ -134,26 +134,26 @@ namespace MELDENEX
             // the y axis.
             maxRadial = Mathf.Max(maxRadial, 0.001f);
 
-            Tier near_t = a.Near;
-            Tier far_t = a.Far;
+            Tier nearTier = a.Near;
+            Tier farTier = a.Far;
 
             int vc = near.Pos.Length;
-            near_t.Pos = new Vector3[vc];
-            near_t.Nrm = new Vector3[vc];
-            near_t.Col = new Color32[vc];
-            near_t.Sway = new float[vc];
-            near_t.Atlas = new Vector2[vc];
+            nearTier.Pos = new Vector3[vc];
+            nearTier.Nrm = new Vector3[vc];
+            nearTier.Col = new Color32[vc];
+            nearTier.Sway = new float[vc];
+            nearTier.Atlas = new Vector2[vc];
 
             for (int i = 0; i < vc; i++)
             {
                 var p = near.Pos[i] * scale;
-                near_t.Pos[i] = p;
-                near_t.Nrm[i] = near.Nrm[i].sqrMagnitude > 1e-8f ? near.Nrm[i].normalized : Vector3.up;
-                near_t.Col[i] = near.Col != null ? (Color32)near.Col[i] : new Color32(255, 255, 255, 255);
-                near_t.Atlas[i] = near.Uv != null ? near.Uv[i] : Vector2.zero;
+                nearTier.Pos[i] = p;
+                nearTier.Nrm[i] = near.Nrm[i].sqrMagnitude > 1e-8f ? near.Nrm[i].normalized : Vector3.up;
+                nearTier.Col[i] = near.Col != null ? (Color32)near.Col[i] : new Color32(255, 255, 255, 255);
+                nearTier.Atlas[i] = near.Uv != null ? near.Uv[i] : Vector2.zero;
                 // Sway is computed from unscaled positions with the unscaled maxRadial and height,
                 // so the ratios match the scaled mesh. Bark vertices never sway.
-                near_t.Sway[i] = leafVert[i] ? SwayFor(near.Pos[i], maxRadial, height) : 0f;
+                nearTier.Sway[i] = leafVert[i] ? SwayFor(near.Pos[i], maxRadial, height) : 0f;
             }
 
             var barkTri = new List<int>();
@@ -164,8 +164,8 @@ namespace MELDENEX
                 var dst = leaf ? leafTri : barkTri;
                 dst.AddRange(near.Submeshes[s]);
             }
-            near_t.Bark = barkTri.ToArray();
-            near_t.Leaf = leafTri.ToArray();
+            nearTier.Bark = barkTri.ToArray();
+            nearTier.Leaf = leafTri.ToArray();
 
             // Radii are sampled on unscaled bark vertices, then scaled. r0 comes from the 5-15%
             // height band and r1 from the 55-65% band. The fallbacks are 2% and 1.2% of height.
@@ -175,7 +175,7 @@ namespace MELDENEX
             r1 = Mathf.Min(r1, r0);
             a.TrunkRadius = r0;
 
-            BuildFar(far_t, billboard, scale, height, r0, r1);
+            BuildFar(farTier, billboard, scale, height, r0, r1);
             return a;
         }
 
@@ -363,16 +363,15 @@ namespace MELDENEX
 
         public static byte[] Serialize(Asset a)
         {
-            var wire = a;
             using (var ms = new MemoryStream())
             using (var w = new BinaryWriter(ms))
             {
                 w.Write(Magic);
                 w.Write(Version);
-                w.Write(wire.SourceHeight);
-                w.Write(wire.TrunkRadius);
-                WriteTier(w, wire.Near);
-                WriteTier(w, wire.Far);
+                w.Write(a.SourceHeight);
+                w.Write(a.TrunkRadius);
+                WriteTier(w, a.Near);
+                WriteTier(w, a.Far);
                 return ms.ToArray();
             }
         }
