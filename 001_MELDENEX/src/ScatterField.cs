@@ -217,8 +217,8 @@ namespace MELDENEX
             float footprint = Mathf.Clamp01(1f - wall / (5f + 9f * wallDecay)) * wallDecay;
 
             // The cell under the point, from the chosen grid.
-            var live = Grid(seed, view);
-            ushort cell = live.Get(Mathf.FloorToInt(x), 0, Mathf.FloorToInt(z));
+            var grid = Grid(seed, view);
+            ushort cell = grid.Get(Mathf.FloorToInt(x), 0, Mathf.FloorToInt(z));
             bool rubble = Cell.IsRubble(cell);
             bool walled = Cell.IsBlock(cell) || Cell.IsSheet(cell);
             s.OnRubble = rubble;
@@ -227,7 +227,7 @@ namespace MELDENEX
             float tended = Tended(x, z);
             float bank = Pond.Shore(x, z);
             // Shore is signed: negative inside the water. Beyond 1.2 m in counts as open water.
-            bool particular = bank < -1.2f;
+            bool openWater = bank < -1.2f;
             // Peaks at the edge (bank 0) and falls to 0 at 1.2 m into the water and 2.2 m onto
             // land.
             s.Shore = bank < 0f ? Mathf.Clamp01(1f + bank / 1.2f) : Mathf.Clamp01(1f - bank / 2.2f);
@@ -262,11 +262,11 @@ namespace MELDENEX
             float fieldband = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.46f, 1.02f, reachField));
             s.Hedge = Hedgerow(seed, x, z);
             // Only damp above 0.52 counts, reaching full at about 0.9.
-            float tendedGround = Mathf.Clamp01((s.Damp - 0.52f) * 2.6f);
+            float wetGround = Mathf.Clamp01((s.Damp - 0.52f) * 2.6f);
 
             // Wood keeps a band clear along the axes.
             float outskirts = Mathf.Clamp01(Mathf.InverseLerp(5f, 11f, reach));
-            s.Wood = Mathf.Clamp01((fieldband * 0.86f + s.Hedge * 0.92f + tendedGround * 0.4f + beachside * 0.55f + s.Soil * 0.22f)
+            s.Wood = Mathf.Clamp01((fieldband * 0.86f + s.Hedge * 0.92f + wetGround * 0.4f + beachside * 0.55f + s.Soil * 0.22f)
                 * (0.35f + 1.3f * breaks)) * outskirts * (1f - tended);
 
             float trail = Mathf.Clamp01(1f - Mathf.Abs(reach - 3.6f) / 1.5f);
@@ -276,7 +276,7 @@ namespace MELDENEX
             s.Vigour = Mathf.Max(s.Vigour, s.Shore);
 
             // Standing walled cells and open water hold no growing things.
-            if (walled || particular) { s.Wood = 0f; s.Sapling = 0f; s.Debris = 0f; s.Seam = 0f; s.Grass = 0f; }
+            if (walled || openWater) { s.Wood = 0f; s.Sapling = 0f; s.Debris = 0f; s.Seam = 0f; s.Grass = 0f; }
             // The shoreline keeps no wood, saplings or debris.
             else if (bank < 2f) { s.Wood = 0f; s.Sapling = 0f; s.Debris = 0f; }
             // Roads run clean of grass and of fallen wood.
