@@ -230,16 +230,16 @@ namespace MELDENEX
 
         private void EmitTuft(int gx, int gz, Vector3 root, ScatterField.Sample s, float vigour, VisualFactory.GrassProfile look)
         {
-            float u12 = ScatterField.Roll(_seed, gx, gz, 412251); // height u: vigour
-            float u13 = ScatterField.Roll(_seed, gx, gz, 412248); // clump size u
-            float u14 = ScatterField.Roll(_seed, gx, gz, 412249); // radial spread u
-            float u15 = ScatterField.Roll(_seed, gx, gz, 412250); // per-PATCH wind u
+            float heightU = ScatterField.Roll(_seed, gx, gz, 412251); // height u: vigour
+            float sizeU = ScatterField.Roll(_seed, gx, gz, 412248); // clump size u
+            float spreadU = ScatterField.Roll(_seed, gx, gz, 412249); // radial spread u
+            float windU = ScatterField.Roll(_seed, gx, gz, 412250); // per-PATCH wind u
             // vigour drives height; the 0.42 floor keeps weak clumps short but present
             float h = Mathf.Lerp(look.MinHeight, look.MaxHeight, Mathf.Pow(vigour, 0.75f)
-                * (0.42f + 0.70f * u12));
+                * (0.42f + 0.70f * heightU));
             // The clump has 4 to 9 blades; 9 is the ceiling the shore bonus is clamped to as well.
-            int n = Mathf.Clamp(4 + Mathf.RoundToInt(vigour * 3.5f + u13 * 2.2f), 4, 9);
-            float rad = look.ClumpRadius * (0.55f + 0.85f * u14);
+            int n = Mathf.Clamp(4 + Mathf.RoundToInt(vigour * 3.5f + sizeU * 2.2f), 4, 9);
+            float rad = look.ClumpRadius * (0.55f + 0.85f * spreadU);
             // shore land grows taller clumps with more blades, packed tighter;
             // inland (shore 0) is unchanged
             float sh = s.Shore;
@@ -279,7 +279,7 @@ namespace MELDENEX
                                 + T * (2f * blH * bend * t)).normalized;
                     Vector3 side = Vector3.Cross(nv, B).normalized;
                     float half = (w * BladeW[si]) * 0.5f;
-                    Vector4 uv = new Vector4(u15, t, root.y, vigour); // .x = patch wind u, .z = clump root height, .w = clump vigour
+                    Vector4 uv = new Vector4(windU, t, root.y, vigour); // .x = patch wind u, .z = clump root height, .w = clump vigour
                     if (si == BladeT.Length - 1)
                     {
                         _pos.Add(p); _nrm.Add(side); _col.Add(col); _uv.Add(uv); // apex: breadth 0
@@ -320,17 +320,17 @@ namespace MELDENEX
             _pos.Clear(); _nrm.Clear(); _col.Clear(); _uv.Clear(); _tri.Clear();
             VisualFactory.GrassProfile look = VisualFactory.GrassLook();
             int tufts = 0;
-            for (int cz2 = 0; cz2 < n; cz2++)
-                for (int cxi = 0; cxi < n; cxi++)
+            for (int iz = 0; iz < n; iz++)
+                for (int ix = 0; ix < n; ix++)
                 {
-                    int gx = gx0 + cxi, gz = gz0 + cz2;
+                    int gx = gx0 + ix, gz = gz0 + iz;
                     float rank = ScatterField.Roll(_seed, gx, gz, SaltRank);
                     // An early reject on rank alone: a cell above 1.3 × frac can never pass the
                     // later keep test, whose factor tops out at 1.3 when vigour is 1, so the
                     // costlier field sample is skipped.
                     if (rank >= frac * 1.3f) continue;   // cheap hash earns the probes
-                    float px = o.x + (cxi + 0.15f + 0.7f * ScatterField.Roll(_seed, gx, gz, 412246u)) * step;
-                    float pz = o.z + (cz2 + 0.15f + 0.7f * ScatterField.Roll(_seed, gx, gz, 412247u)) * step;
+                    float px = o.x + (ix + 0.15f + 0.7f * ScatterField.Roll(_seed, gx, gz, 412246u)) * step;
+                    float pz = o.z + (iz + 0.15f + 0.7f * ScatterField.Roll(_seed, gx, gz, 412247u)) * step;
                     var s = ScatterField.At(_seed, px, pz, ScatterField.GridView.Live);
                     // Where the seam weight beats grass the clump counts as track grass and gets
                     // its vigour cut to 55%.
@@ -377,10 +377,10 @@ namespace MELDENEX
                                   new Vector3(size + 2f, 4f, size + 2f));
             // Once this runs the mesh data cannot be read or edited from script.
             m.UploadMeshData(markNoLongerReadable: true);    // never read back -> free the CPU copy
-            var mesh = new GameObject("Mesh");
-            mesh.transform.SetParent(parent, false);
-            mesh.AddComponent<MeshFilter>().sharedMesh = m;
-            var mr = mesh.AddComponent<MeshRenderer>();
+            var go = new GameObject("Mesh");
+            go.transform.SetParent(parent, false);
+            go.AddComponent<MeshFilter>().sharedMesh = m;
+            var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = _mat;
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = true;
