@@ -20,13 +20,13 @@ public static class Pond {
     /// </summary>
     public static Vector2 Center => new Vector2(WorldGenerator.PondPos.x, WorldGenerator.PondPos.z);
 
-    public static float Radius => 14f;
-    public static float Depth => 1.2f;
+    public static float Radius => GameConfig.PondRadius;
+    public static float Depth => GameConfig.PondDepth;
     /// <summary>
     /// The water stands 0.35 m below ground level, so the centre holds 1.2 - 0.35 = 0.85 m of water
     /// and the outer part of the bowl is dry bank.
     /// </summary>
-    public static float WaterLevel => -0.35f;
+    public static float WaterLevel => GameConfig.PondWaterLevel;
 
     /// <summary>
     /// Rim radius at angle <paramref name="angle"/> (rad, atan2(z-Zc, x-Xc)), in m.
