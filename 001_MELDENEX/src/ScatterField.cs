@@ -114,9 +114,9 @@ namespace MELDENEX
             // Rect calls below.
             var prints = new Footprint[ruins.Count + 3];
             int n = 0;
-            prints[n++] = Rect(9, -20, 10, 8, 0.15f, CellMaterial.Stone);
-            prints[n++] = Rect(56, -78, 8, 6, 0.35f, CellMaterial.Stone);
-            prints[n++] = Rect(64, 56, 13, 9, 0.4f, CellMaterial.MetalLight);
+            prints[n++] = Rect(WorldBlueprints.HearthX, WorldBlueprints.HearthZ, WorldBlueprints.HearthW, WorldBlueprints.HearthD, 0.15f, CellMaterial.Stone);
+            prints[n++] = Rect(WorldBlueprints.HoldX, WorldBlueprints.HoldZ, WorldBlueprints.HoldW, WorldBlueprints.HoldD, 0.35f, CellMaterial.Stone);
+            prints[n++] = Rect(WorldBlueprints.WayCanopyX0, WorldBlueprints.WayCanopyZ0, WorldBlueprints.WayCanopyX1 - WorldBlueprints.WayCanopyX0 + 1, WorldBlueprints.WayCanopyZ1 - WorldBlueprints.WayCanopyZ0 + 1, 0.4f, CellMaterial.MetalLight);
             // What a ruin sheds grows with its damage.
             foreach (var r in ruins)
                 prints[n++] = Rect(r.X, r.Z, r.W, r.D, r.Condition == WorldBlueprints.RuinCondition.Collapsed ? 1f : r.Condition == WorldBlueprints.RuinCondition.Breached ? 0.7f : 0.45f, r.Shell);
