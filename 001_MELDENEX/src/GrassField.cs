@@ -341,7 +341,7 @@ namespace MELDENEX
                     // Since rank is fixed per cell, a nearer tier keeps every clump a farther tier
                     // keeps plus more, so tiers thin out rather than reshuffle.
                     if (rank >= frac * (0.7f + 0.6f * vigour)) continue;        // ring keep-rate
-                    if (ScatterField.Roll(_seed, gx, gz, 412245u) > g) continue;
+                    if (ScatterField.Roll(_seed, gx, gz, ScatterField.SaltGrassPick) > g) continue;
                     float y = GroundMesh.SurfaceY(_seed, px, pz);
                     // The root is stored relative to the chunk origin because the mesh lives in
                     // the chunk's local space.

@@ -133,7 +133,7 @@ namespace MELDENEX
             // Each sweep has its own salt base and uses salt, salt+1, salt+2 and salt+3..salt+8 in
             // Compose. Keeping the bases far apart stops grown trees and saplings from sharing
             // draws in the same cell.
-            uint salt = wood ? 0x7EE00U : 0x5A9100U;
+            uint salt = wood ? ScatterField.SaltWoodPick : ScatterField.SaltSapPick;
             uint jitterSalt = salt + 1;
 
             for (int gz = 0; gz < n; gz++)
@@ -250,7 +250,7 @@ namespace MELDENEX
             var baseline = WorldBlueprints.BaselineFor(seed);
             var plan     = WorldBlueprints.PlanFor(seed);
             const int sheetY = 3;
-            const uint RoofSalt = 0x2005E0U;
+            const uint RoofSalt = ScatterField.SaltRoofPick;
             // The roof surface is taken as 0.1 m above the sheet layer at y = 3. Roof trees use
             // this fixed height instead of sampling the ground.
             float roofY = sheetY + 0.1f;
