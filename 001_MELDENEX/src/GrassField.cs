@@ -127,7 +127,7 @@ namespace MELDENEX
             int maxZ = Mathf.FloorToInt((position.z + 100f) / size);
             // Chunks whose centre lies more than 195 m from the world origin on either axis are
             // skipped, which bounds the field no matter where the camera goes.
-            float extent = 185f + size;       // chunk centres beyond this are never built
+            float extent = GameConfig.PlayableRadius + size;       // chunk centres beyond this are never built
             float buildSq = 100f * 100f;
             // The keep radius of 128 m is wider than the 100 m build radius, so a chunk near the
             // edge is not dropped and rebuilt as the camera moves a little.

@@ -258,7 +258,7 @@ namespace MELDENEX
                 * (0.2f + 1.35f * breaks)) * (1f - tended);
 
             // Hedgerow country grows denser toward the field's reaches.
-            float reachField = Mathf.Max(Mathf.Abs(x), Mathf.Abs(z)) / 185f;
+            float reachField = Mathf.Max(Mathf.Abs(x), Mathf.Abs(z)) / GameConfig.PlayableRadius;
             float fieldband = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.46f, 1.02f, reachField));
             s.Hedge = Hedgerow(seed, x, z);
             // Only damp above 0.52 counts, reaching full at about 0.9.

@@ -114,7 +114,7 @@ namespace MELDENEX
         static Tree[] Place(int seed)
         {
             var trees = new List<Tree>(4096);
-            const float Radius = 185f;
+            const float Radius = GameConfig.PlayableRadius;
             Sweep(seed, trees, Radius, 4.6f, true);
             Sweep(seed, trees, Radius, 3.4f, false);
             RoofSweep(seed, trees);
