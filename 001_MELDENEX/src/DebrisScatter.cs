@@ -160,7 +160,7 @@ namespace MELDENEX
             int max_z = Mathf.FloorToInt((position.z + reach) / ChunkSide);
             // Chunk centres beyond 205 m from the origin on either axis are skipped, which caps
             // the debris field to a square around the world origin whatever the camera does.
-            float disc = 185f + ChunkSide;
+            float fieldEdge = 185f + ChunkSide;
             float keep_r2 = reach * reach;
             // The drop radius is wider than the keep radius, so a chunk built at up to 120 m stays
             // loaded until it passes 155 m and is not rebuilt every time the camera moves back and
@@ -190,10 +190,10 @@ namespace MELDENEX
             //    Always build at least one, or a slower machine would never
             //    finish the chunk it's standing on.
             int built = 0;
-            Stopwatch forbudget = Stopwatch.StartNew();
+            Stopwatch budgetClock = Stopwatch.StartNew();
             // With a budget of float.MaxValue this loop runs until the disc is full; with a finite
             // budget at least one chunk is built before the clock is checked.
-            while (built == 0 || forbudget.Elapsed.TotalMilliseconds < budgetMs)
+            while (built == 0 || budgetClock.Elapsed.TotalMilliseconds < budgetMs)
             {
                 float best = float.MaxValue;
                 long key = 0;
@@ -206,7 +206,7 @@ namespace MELDENEX
                         // either axis are never built.
                         float cx_cell = (x + 0.5f) * ChunkSide;
                         float cz_cell = (z + 0.5f) * ChunkSide;
-                        if (Mathf.Abs(cx_cell) > disc || Mathf.Abs(cz_cell) > disc)
+                        if (Mathf.Abs(cx_cell) > fieldEdge || Mathf.Abs(cz_cell) > fieldEdge)
                         {
                             continue;
                         }
@@ -309,18 +309,18 @@ namespace MELDENEX
         /// </summary>
         private Chunk Build(int cx, int cz)
         {
-            Stopwatch firstly = Stopwatch.StartNew();
+            Stopwatch buildClock = Stopwatch.StartNew();
 
             float origin_x = cx * ChunkSide;
             float origin_z = cz * ChunkSide;
             Vector3 root = new Vector3(origin_x, 0f, origin_z);
 
             // Cell size starts near 0.674 m, then subdiv is rounded (20 / 0.674 is about 29.7,
-            // giving 30) and margin is recomputed as 20 / 30, about 0.667 m, so a whole number of
+            // giving 30) and cellSize is recomputed as 20 / 30, about 0.667 m, so a whole number of
             // cells fits each chunk exactly.
-            float margin = 1f / Mathf.Sqrt(2.2f);
-            int subdiv = Mathf.RoundToInt(ChunkSide / margin);
-            margin = ChunkSide / subdiv;
+            float cellSize = 1f / Mathf.Sqrt(2.2f);
+            int subdiv = Mathf.RoundToInt(ChunkSide / cellSize);
+            cellSize = ChunkSide / subdiv;
             // Global cell indices make the (gx, gz) used for rolls the same no matter which chunk
             // builds the cell, so neighbouring chunks line up seamlessly.
             int abs_ox = cx * subdiv;
@@ -343,8 +343,8 @@ namespace MELDENEX
 
                     // The jitter keeps each piece between 12% and 88% of its cell, so pieces never
                     // share a cell edge.
-                    float x = root.x + ((sx + 0.12f + (0.76f * ScatterField.Roll(this._seed, gx, gz, SaltJitter))) * margin);
-                    float z = root.z + ((sz + 0.12f + (0.76f * ScatterField.Roll(this._seed, gx, gz, SaltJitter + 1U))) * margin);
+                    float x = root.x + ((sx + 0.12f + (0.76f * ScatterField.Roll(this._seed, gx, gz, SaltJitter))) * cellSize);
+                    float z = root.z + ((sz + 0.12f + (0.76f * ScatterField.Roll(this._seed, gx, gz, SaltJitter + 1U))) * cellSize);
                     ScatterField.Sample s = ScatterField.At(this._seed, x, z, ScatterField.GridView.Live);
                     // Very thin debris density is skipped outright before the roll, so near-zero
                     // areas stay empty.
@@ -390,7 +390,7 @@ namespace MELDENEX
             chunk.Mesh = this.Commit(go.transform, out int tris);
             chunk.Tris = tris;
 
-            double ms = firstly.Elapsed.TotalMilliseconds;
+            double ms = buildClock.Elapsed.TotalMilliseconds;
             this.BuildMs += ms;
             if (ms > this.WorstBuildMs)
             {
@@ -442,7 +442,7 @@ namespace MELDENEX
                 mesh.SetIndices(this._idx[i], MeshTopology.Triangles, sub, false);
                 // The material index is the CellMaterial value, so only the first MatCount
                 // material values can have debris.
-                mats[sub] = VisualFactory.DebrisMat((CellMaterial)(byte)i);
+                mats[sub] = VisualFactory.DebrisMat((CellMaterial)i);
                 tris += this._idx[i].Count / 3;
                 sub++;
             }
@@ -477,8 +477,8 @@ namespace MELDENEX
         private int EmitPile(int gx, int gz, Vector3 at, ScatterField.Sample s)
         {
             // Rounds a roll in [0, 3] and adds 3, giving 3 to 6 pieces.
-            int heaps = 3 + Mathf.RoundToInt(ScatterField.Roll(this._seed, gx, gz, 14594622u) * 3f);
-            for (int j = 0; j < heaps; j++)
+            int pieces = 3 + Mathf.RoundToInt(ScatterField.Roll(this._seed, gx, gz, 14594622u) * 3f);
+            for (int j = 0; j < pieces; j++)
             {
                 // Each heap piece uses three salts of its own, so piece j never reuses the rolls
                 // of piece j - 1.
@@ -487,15 +487,15 @@ namespace MELDENEX
                 float r = 0.1f + (0.42f * ScatterField.Roll(this._seed, gx, gz, salt + 1));
                 // Pieces nearer the pile centre can rise higher, up to 0.16 m at the centre and
                 // nothing at the 0.52 m outer edge.
-                float drop = (1f - (r / 0.52f)) * 0.16f * ScatterField.Roll(this._seed, gx, gz, salt + 2);
-                Vector3 c = at + new Vector3(Mathf.Cos(a) * r, drop, Mathf.Sin(a) * r);
+                float lift = (1f - (r / 0.52f)) * 0.16f * ScatterField.Roll(this._seed, gx, gz, salt + 2);
+                Vector3 c = at + new Vector3(Mathf.Cos(a) * r, lift, Mathf.Sin(a) * r);
 
                 // Variant j + 1 keeps pile pieces off the salts used for a lone piece, which uses
                 // variant 0.
                 this.EmitPiece(gx, gz, c, s, j + 1);
             }
 
-            return heaps;
+            return pieces;
         }
 
         private int EmitPiece(int gx, int gz, Vector3 at, ScatterField.Sample s, int variant)
