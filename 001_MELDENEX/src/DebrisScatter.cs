@@ -18,7 +18,7 @@ namespace MELDENEX
     {
         private const int MatCount = 8;
         private const uint SaltJitter = 14594720u;
-        private const float ChunkSide = 20f;
+        private const float ChunkSide = GameConfig.DebrisChunkSize;
 
         private static readonly int[,] Faces =
         {
@@ -103,7 +103,7 @@ namespace MELDENEX
                 return;
             }
 
-            this.Stream(cam.transform.position, 2f);
+            this.Stream(cam.transform.position, GameConfig.DebrisStreamBudgetMs);
         }
 
         /// <summary>Loads every chunk around <paramref name="position"/> without a time budget.</summary>
@@ -151,7 +151,7 @@ namespace MELDENEX
         {
             // Chunks load inside the keep disc and unload only past the wider
             // drop disc, so a chunk never flickers in and out as the player turns.
-            const float reach = 120f;
+            const float reach = GameConfig.DebrisBuildRadius;
             // The window spans the whole 120 m keep disc in chunk coordinates; at x = 5,
             // (5-120)/20 floors to -6 and (5+120)/20 floors to 6, so 13 columns are scanned.
             int min_x = Mathf.FloorToInt((position.x - reach) / ChunkSide);
@@ -160,12 +160,12 @@ namespace MELDENEX
             int max_z = Mathf.FloorToInt((position.z + reach) / ChunkSide);
             // Chunk centres beyond 205 m from the origin on either axis are skipped, which caps
             // the debris field to a square around the world origin whatever the camera does.
-            float fieldEdge = 185f + ChunkSide;
+            float fieldEdge = GameConfig.PlayableRadius + ChunkSide;
             float keep_r2 = reach * reach;
             // The drop radius is wider than the keep radius, so a chunk built at up to 120 m stays
             // loaded until it passes 155 m and is not rebuilt every time the camera moves back and
             // forth.
-            float drop_r2 = 155f * 155f;
+            float drop_r2 = GameConfig.DebrisEvictRadius * GameConfig.DebrisEvictRadius;
 
             // 1. Unload what's fallen out of reach; this is not budgeted.
             this._drop.Clear();
@@ -318,7 +318,7 @@ namespace MELDENEX
             // Cell size starts near 0.674 m, then subdiv is rounded (20 / 0.674 is about 29.7,
             // giving 30) and cellSize is recomputed as 20 / 30, about 0.667 m, so a whole number of
             // cells fits each chunk exactly.
-            float cellSize = 1f / Mathf.Sqrt(2.2f);
+            float cellSize = 1f / Mathf.Sqrt(GameConfig.DebrisPeakDensity);
             int subdiv = Mathf.RoundToInt(ChunkSide / cellSize);
             cellSize = ChunkSide / subdiv;
             // Global cell indices make the (gx, gz) used for rolls the same no matter which chunk
