@@ -754,7 +754,7 @@ namespace MELDENEX
         /// </summary>
         public List<StructureSave> RebuildFromSave(List<StructureSave> saves, int respawnBedIndex)
         {
-            var unknown = new List<StructureSave>();
+            var stampRows = new List<StructureSave>();
             _legacySavedIndexRemap = null;
             // remap maps each saved row to its ordinal among registered structures. For rows
             // [wall, stamp, bed] it becomes [0, -1, 1]. Unknown piece ids also map to -1 and are
@@ -769,7 +769,7 @@ namespace MELDENEX
                 {
                     // Stamps live in the structural grid; hand them back without
                     // registering a visual component.
-                    unknown.Add(saves[i]);
+                    stampRows.Add(saves[i]);
                     remap.Add(-1);
                     continue;
                 }
@@ -787,7 +787,7 @@ namespace MELDENEX
             // The remap is kept only when some row was dropped (a stamp row handed back or an
             // unknown piece id); otherwise StructureAtSavedIndex counts live structures directly.
             if (valid < saves.Count) _legacySavedIndexRemap = remap;
-            return unknown.Count > 0 ? unknown : null;
+            return stampRows.Count > 0 ? stampRows : null;
         }
 
         public int GetRespawnBedIndex()
