@@ -76,10 +76,10 @@ namespace MELDENEX
             who.Inv.ConsumeAll(recipe.Ingredients);
 
             // Same rule as pickups — a full inventory keeps what fits and puts the rest on the ground.
-            int left = who.Inv.Add(recipe.OutputItemId, recipe.OutputCount);
-            // This reads left as the count that fit, so spilled is the remainder, e.g. output 5
+            int added = who.Inv.Add(recipe.OutputItemId, recipe.OutputCount);
+            // Add returns the count that fit, so spilled is the remainder, e.g. output 5
             // with 3 fitting drops 2.
-            int spilled = recipe.OutputCount - left;
+            int spilled = recipe.OutputCount - added;
             if (spilled > 0) NetPickup.ServerSpawn(who.Position + Vector3.up * 0.5f + Vector3.forward * 0.8f, recipe.OutputItemId, spilled);
             reason = null;
             return true;
