@@ -14,7 +14,7 @@ namespace MELDENEX
 
         public int WorldDoorId = -1;
 
-        private Transform _leaf;
+        private Transform _hinge;
         private float _targetAngle;
         private float _currentAngle;
         private NavMeshObstacle _obstacle;
@@ -34,7 +34,7 @@ namespace MELDENEX
             // turning the parent swings the door about it.
             GameObject leaf = VisualFactory.Box(go.transform, new Vector3(width * 0.5f, 0f, 0f), new Vector3(width, height, 0.1f), color, "Leaf", true, false);
             // The parent transform is what turns, so the leaf and its obstacle swing together.
-            door._leaf = go.transform;
+            door._hinge = go.transform;
             door._obstacle = leaf.AddComponent<NavMeshObstacle>();
             door._obstacle.carving = true;
             door._obstacle.carveOnlyStationary = false;
@@ -115,7 +115,7 @@ namespace MELDENEX
 
             // At 240 degrees per second a full 105 degree swing takes about 0.44 s.
             this._currentAngle = Mathf.MoveTowards(this._currentAngle, this._targetAngle, 240f * Time.deltaTime);
-            this._leaf.localRotation = Quaternion.Euler(0f, this._currentAngle, 0f) * this._initialRot;
+            this._hinge.localRotation = Quaternion.Euler(0f, this._currentAngle, 0f) * this._initialRot;
         }
     }
 }
