@@ -43,7 +43,7 @@ namespace MELDENEX
             _surface = worldRoot.AddComponent<NavMeshSurface>();
             _surface.collectObjects = CollectObjects.All;
             _surface.useGeometry = UnityEngine.AI.NavMeshCollectGeometry.PhysicsColliders;
-            _surface.layerMask = ~(1 << 8); // everything but Player
+            _surface.layerMask = ~(1 << GameConfig.LayerCharacters); // everything but Player
             _surface.BuildNavMesh();
             LastNavBakeMs = sw.Elapsed.TotalMilliseconds;
             _navBaked = true;
@@ -59,7 +59,7 @@ namespace MELDENEX
         {
             // A negative time means nothing is pending; before InitNavMesh nothing is rebaked.
             if (_navDirtyAt < 0f || !_navBaked || _surface == null) return;
-            if (Time.time - _navDirtyAt < 0.9f) return; // settle multi-part placements
+            if (Time.time - _navDirtyAt < GameConfig.NavRebakeDebounce) return; // settle multi-part placements
             _navDirtyAt = -1f;
             _surface.UpdateNavMesh(_surface.navMeshData);
         }
@@ -222,8 +222,8 @@ namespace MELDENEX
             }
 
             var cam = Player.Local.Cam.transform;
-            int mask = ~(1 << 8);
-            if (!Physics.Raycast(cam.position, cam.forward, out var hit, 5.5f, mask, QueryTriggerInteraction.Ignore))
+            int mask = ~(1 << GameConfig.LayerCharacters);
+            if (!Physics.Raycast(cam.position, cam.forward, out var hit, GameConfig.BuildPlaceRange, mask, QueryTriggerInteraction.Ignore))
             {
                 _ghost.SetActive(false); _valid = false;
                 HudHint = GridHint("aim at a surface");
@@ -316,8 +316,8 @@ namespace MELDENEX
         private void UpdateGhost()
         {
             var cam = Player.Local.Cam.transform;
-            int mask = ~(1 << 8);
-            bool hit = Physics.Raycast(cam.position, cam.forward, out var rh, 5.5f, mask,
+            int mask = ~(1 << GameConfig.LayerCharacters);
+            bool hit = Physics.Raycast(cam.position, cam.forward, out var rh, GameConfig.BuildPlaceRange, mask,
                                        QueryTriggerInteraction.Ignore);
             if (!hit)
             {
@@ -334,7 +334,7 @@ namespace MELDENEX
             switch (CurrentPiece.Snap)
             {
                 case SnapKind.GroundGrid:
-                    float g = 2f;
+                    float g = GameConfig.BuildGridCell;
                     // Rounds to the 2 m lattice, e.g. x 3.1 -> 4. Height then comes from the
                     // ground sampled at the snapped point, not from the aim hit.
                     pos = new Vector3(Mathf.Round(pos.x / g) * g, 0f, Mathf.Round(pos.z / g) * g);
@@ -345,11 +345,11 @@ namespace MELDENEX
                     (pos, yaw) = SnapToCellEdge(rh.point);
                     break;
                 case SnapKind.TopGrid:
-                    float tg = 2f;
+                    float tg = GameConfig.BuildGridCell;
                     // Storeys are 2.4 m and never below the first: a hit at y 1.0 snaps to 2.4,
                     // one at 5.0 to 4.8.
-                    float level = Mathf.Max(1f, Mathf.Round(rh.point.y / 2.4f));
-                    pos = new Vector3(Mathf.Round(pos.x / tg) * tg, level * 2.4f,
+                    float level = Mathf.Max(1f, Mathf.Round(rh.point.y / GameConfig.BuildWallHeight));
+                    pos = new Vector3(Mathf.Round(pos.x / tg) * tg, level * GameConfig.BuildWallHeight,
                                        Mathf.Round(pos.z / tg) * tg);
                     yaw = 0f;
                     break;
@@ -414,11 +414,11 @@ namespace MELDENEX
 
         private (Vector3 pos, float yaw) SnapToCellEdge(Vector3 p)
         {
-            float cell = 2f;
+            float cell = GameConfig.BuildGridCell;
             var candidates = new Vector3[4];
             // The 0.2 bias moves the rounding threshold from 1.2 to 1.4 above a storey base, so a
             // hit at y 1.3 stays on storey 0.
-            float levelY = Mathf.Max(0f, Mathf.Round((p.y - 0.2f) / 2.4f)) * 2.4f;
+            float levelY = Mathf.Max(0f, Mathf.Round((p.y - 0.2f) / GameConfig.BuildWallHeight)) * GameConfig.BuildWallHeight;
             // wall tangent along X, on a boundary line between cells
             candidates[0] = new Vector3(Mathf.Round((p.x - cell * 0.5f) / cell) * cell + cell * 0.5f, 0, Mathf.Round(p.z / cell) * cell);
             // wall tangent along Z, on a boundary line
@@ -442,7 +442,7 @@ namespace MELDENEX
         {
             // Casting from 3 m above for 6 m finds ground up to 3 m above or below the snapped
             // point.
-            if (Physics.Raycast(cellCenter + Vector3.up * 3f, Vector3.down, out var h, 6f, ~(1 << 8),
+            if (Physics.Raycast(cellCenter + Vector3.up * 3f, Vector3.down, out var h, 6f, ~(1 << GameConfig.LayerCharacters),
                 QueryTriggerInteraction.Ignore))
                 return h.point.y;
             return fallback;
@@ -509,7 +509,7 @@ namespace MELDENEX
                 // The server passes no normal, so the ground is probed below the piece. If the
                 // probe misses, the zero normal fails the 0.6 test for every piece except doors.
                 Vector3 n = surfaceNormal ??
-                    (Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out var gh, 2f, ~(1 << 8), QueryTriggerInteraction.Ignore)
+                    (Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out var gh, 2f, ~(1 << GameConfig.LayerCharacters), QueryTriggerInteraction.Ignore)
                         ? gh.normal : Vector3.zero);
                 // Doors are exempt from the flat-ground rule.
                 if (n.y < 0.6f && def.Special != PieceSpecial.Door)
@@ -524,7 +524,7 @@ namespace MELDENEX
             {
                 // Something must lie within 0.55 m below pos: the ray starts 0.25 above and
                 // reaches 0.8 down.
-                bool below = Physics.Raycast(pos + Vector3.up * 0.25f, Vector3.down, 0.8f, ~(1 << 8),
+                bool below = Physics.Raycast(pos + Vector3.up * 0.25f, Vector3.down, 0.8f, ~(1 << GameConfig.LayerCharacters),
                     QueryTriggerInteraction.Ignore);
                 if (!below)
                 {
@@ -542,7 +542,7 @@ namespace MELDENEX
             float margin = def.Snap == SnapKind.Edge ? 0.35f : 0.12f;
             var center = pos + Quaternion.Euler(0f, yaw, 0f) * new Vector3(0f, (size.y + margin) * 0.5f + 0.02f, 0f);
             var half = new Vector3(size.x * 0.5f * 0.8f, (size.y - margin) * 0.5f * 0.9f, size.z * 0.5f * 0.8f);
-            var hits = Physics.OverlapBox(center, half, Quaternion.Euler(0f, yaw, 0f), ~(1 << 8), QueryTriggerInteraction.Ignore);
+            var hits = Physics.OverlapBox(center, half, Quaternion.Euler(0f, yaw, 0f), ~(1 << GameConfig.LayerCharacters), QueryTriggerInteraction.Ignore);
             foreach (var c in hits)
             {
                 // Colliders under ignoreRoot (the preview ghost) are skipped; the server passes
@@ -619,7 +619,7 @@ namespace MELDENEX
             who.Inv.ConsumeAll(def.Cost);
             var s = BuiltStructure.Create(def, pos, yaw);
             Register(s);
-            NoiseSystem.Emit(s.transform.position, 22f);
+            NoiseSystem.Emit(s.transform.position, GameConfig.NoiseBuildPlace);
             MarkNavDirty();
             reason = null;
             return true;
@@ -674,7 +674,7 @@ namespace MELDENEX
             var grid = g.Grid;
             // Each 2.4 m storey spans three grid layers, so a hit at y 2.5 rounds to storey 1 and
             // scans layer 3; the opening needs layers y and y+1 empty and a lintel at y+2.
-            int y = Mathf.Max(0, Mathf.RoundToInt(near.y / 2.4f)) * 3;
+            int y = Mathf.Max(0, Mathf.RoundToInt(near.y / GameConfig.BuildWallHeight)) * 3;
             int cx = Mathf.FloorToInt(near.x);
             int cz = Mathf.FloorToInt(near.z);
             // One cell beyond the radius; radius 1.6 gives r = 3, a 7 x 7 scan of columns around
