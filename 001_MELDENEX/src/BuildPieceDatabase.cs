@@ -53,7 +53,7 @@ namespace MELDENEX
             // Edge pieces use the width S so a wall spans one ground cell, and ground and roof
             // pieces are S by S. With S = 2, a foundation is 2 x 0.25 x 2 and a wall is 2 x 2.4 x
             // 0.18.
-            float S = 2f, H = 2.4f;   // wall footprint and height
+            float S = GameConfig.BuildGridCell, H = GameConfig.BuildWallHeight;   // wall footprint and height
             var wood = new Color(0.50f, 0.36f, 0.22f);
             var woodDk = new Color(0.40f, 0.29f, 0.18f);
             _pieces = new List<BuildPieceDef>

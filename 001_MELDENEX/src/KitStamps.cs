@@ -36,7 +36,7 @@ namespace MELDENEX
             cells.Clear();
             // Story index comes from height, clamped to 0 below ground. Example: pos.y = 2.4 gives
             // story 1, baseY = 3.
-            int baseY = Mathf.Max(0, Mathf.RoundToInt(pos.y / 2.4f)) * StoryCells;
+            int baseY = Mathf.Max(0, Mathf.RoundToInt(pos.y / GameConfig.BuildWallHeight)) * StoryCells;
             // Yaw is snapped to quarter turns; & 3 folds 360 back to 0. Example: yaw 270 gives q =
             // 3, so the piece runs along Z.
             int q = Mathf.RoundToInt(Mathf.Repeat(yaw, 360f) / 90f) & 3;
@@ -94,7 +94,7 @@ namespace MELDENEX
             if (s_costCache.TryGetValue(pieceId, out Ingredient[] cached)) return cached;
             // Roof cost is measured at story 1 to match where roofs sit; the cost does not depend
             // on position, since the cell count is the same.
-            Vector3 pos = pieceId == "roof" ? new Vector3(0f, 2.4f, 0f) : Vector3.zero;
+            Vector3 pos = pieceId == "roof" ? new Vector3(0f, GameConfig.BuildWallHeight, 0f) : Vector3.zero;
             CellsFor(pieceId, pos, 0f, s_scratch);
             var counts = new Dictionary<string, int>();
             foreach (StampCell c in s_scratch)
