@@ -314,7 +314,7 @@ namespace MELDENEX
             // be armed.
             if (Armed || !Net.ServerRole || _structure == null || _structure.IsDead) return;
             Armed = true;
-            _fuse = 5f;
+            _fuse = GameConfig.SatchelFuseSeconds;
             NetStructureSync.OnSatchelArmed(_structure);
             NoiseSystem.Emit(transform.position, 10f);
             if (!Net.Headless) ProceduralAudio.Play(Sfx.UiClick, transform.position, 0.8f);
@@ -333,7 +333,7 @@ namespace MELDENEX
             // float.MaxValue makes sure the satchel's own piece is destroyed before the blast is
             // raised.
             _structure.TakeDamage(float.MaxValue, null);
-            Explosion.ServerDetonate(at, 3.2f, 220, 90f, GameConfig.SatchelKnockback);
+            Explosion.ServerDetonate(at, GameConfig.SatchelRadius, GameConfig.SatchelBaseDamage, GameConfig.SatchelSplashDamage, GameConfig.SatchelKnockback);
         }
     }
 
