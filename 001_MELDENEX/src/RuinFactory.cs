@@ -81,7 +81,7 @@ namespace MELDENEX
             VisualFactory.Label(sign, "WAYSTATION\n« neutral ground »", new Color(0.9f, 0.8f, 0.55f), 3.4f);
 
             // The safe zone radius of 28 reaches well past the 16 by 12 pad.
-            gen.AddSafeZone(pos, 28f);
+            gen.AddSafeZone(pos, GameConfig.PaleSafeZoneRadius);
             // The returned point is just in front of the counter (z 1.6), in world space.
             return pos + new Vector3(0f, 0f, 2.8f);
         }
