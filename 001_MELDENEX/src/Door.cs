@@ -40,7 +40,7 @@ namespace MELDENEX
             door._obstacle.carveOnlyStationary = false;
             door._obstacle.shape = NavMeshObstacleShape.Box;
             door._obstacle.size = new Vector3(1f, 1f, 1.4f);
-            VisualFactory.SetLayerRecursive(go, 8);
+            VisualFactory.SetLayerRecursive(go, GameConfig.LayerCharacters);
             return door;
         }
 
