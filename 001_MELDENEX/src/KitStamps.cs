@@ -50,11 +50,10 @@ namespace MELDENEX
                     int px = Mathf.RoundToInt(pos.x);
                     int pz = Mathf.RoundToInt(pos.z);
                     ushort plate = Cell.Make(CellClass.Sheet, CellMaterial.WoodSoft, 0, 0);
-                    // The 2 x 2 slab covers cells px-1..px and pz-1..pz on the story's bottom row;
-                    // here y is the Z offset.
-                    for (int y = -1; y <= 0; y++)
-                        for (int x = -1; x <= 0; x++)
-                            cells.Add(new StampCell { X = px + x, Y = baseY, Z = pz + y, Value = plate });
+                    // The 2 x 2 slab covers cells px-1..px and pz-1..pz on the story's bottom row.
+                    for (int dz = -1; dz <= 0; dz++)
+                        for (int dx = -1; dx <= 0; dx++)
+                            cells.Add(new StampCell { X = px + dx, Y = baseY, Z = pz + dz, Value = plate });
                     break;
 
                 default:
