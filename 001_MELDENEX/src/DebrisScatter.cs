@@ -607,18 +607,18 @@ namespace MELDENEX
             {
                 // Signs from the bit pattern, so the 8 corners are the same
                 // 8 for every lump and only their amounts vary.
-                Vector3 sign = new Vector3(
+                Vector3 offset = new Vector3(
                     (i & 1) != 0 ? half.x : -half.x,
                     (i & 2) != 0 ? half.y : -half.y,
                     (i & 4) != 0 ? half.z : -half.z);
 
                 // Each corner moves by up to jitter times the half extent along each axis, so a
                 // jitter of 0.95 can almost fold a face flat.
-                sign.x += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3)) - 0.5f) * 2f * jitter * half.x;
-                sign.y += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3) + 1) - 0.5f) * 2f * jitter * half.y;
-                sign.z += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3) + 2) - 0.5f) * 2f * jitter * half.z;
+                offset.x += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3)) - 0.5f) * 2f * jitter * half.x;
+                offset.y += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3) + 1) - 0.5f) * 2f * jitter * half.y;
+                offset.z += (ScatterField.Roll(this._seed, gx, gz, salt + (uint)(i * 3) + 2) - 0.5f) * 2f * jitter * half.z;
 
-                this._corner[i] = centre + (rot * sign);
+                this._corner[i] = centre + (rot * offset);
             }
 
             // Six quads, wound per face, normal derived from the winding so
