@@ -261,7 +261,7 @@ namespace MELDENEX
                     ProceduralAudio.Play(Sfx.Place, place + Vector3.one * 0.5f);
             }
             else if (Input.GetKeyDown(KeyCode.X) && grid != null &&
-                     grid.ValidateRemove(extract.x, extract.y, extract.z, out string why))
+                     grid.ValidateRemove(extract.x, extract.y, extract.z, out _))
             {
                 if (Player.Local.Net.CmdRemoveCell(extract.x, extract.y, extract.z) && Net.ServerRole)
                     ProceduralAudio.Play(Sfx.Place, extract + Vector3.one * 0.5f, 0.7f);
