@@ -121,7 +121,7 @@ namespace MELDENEX
     {
         private NetStructure _shell;
         private void Awake() { _shell = GetComponent<NetStructure>(); }
-        public string GetPrompt(Player player) => $"Open storage crate";
+        public string GetPrompt(Player player) => "Open storage crate";
         public void Interact(Player player) { player.Net?.CmdOpenCrate(_shell); }
     }
 
