@@ -29,7 +29,7 @@ namespace MELDENEX
         private AttackOutcome ServerMelee(Vector3 origin, Vector3 dir, WeaponStats w, out string detail)
         {
             detail = null;
-            Character.SpendStamina(9f);
+            Character.SpendStamina(GameConfig.MeleeStaminaCost);
             NoiseSystem.Emit(Character.Position, w.NoiseRadius, transform);
 
             bool gridHit;
@@ -62,7 +62,7 @@ namespace MELDENEX
                 // The plank is consumed before Repair runs; without one nothing is repaired.
                 if (!Character.Inv.Remove("wood_plank", 1))
                 { detail = "Repairs need planks."; return AttackOutcome.RepairNoPlanks; }
-                repairStruct.Repair(50f);
+                repairStruct.Repair(GameConfig.RepairPerPlank);
                 ProceduralAudio.Play(Sfx.Place, repairStruct.transform.position, 0.7f);
                 detail = $"Repaired {repairStruct.Def.Name} ({Mathf.RoundToInt(repairStruct.Hp)}/{Mathf.RoundToInt(repairStruct.MaxHp)}).";
                 return AttackOutcome.Repaired;

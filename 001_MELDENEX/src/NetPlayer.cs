@@ -288,8 +288,8 @@ namespace MELDENEX
             _noiseStepDistance = 0f;
             // The radius is 2.5 below a speed of 3.15, 16 above 5.6, and 7 in between. For
             // example, a smoothed speed of 4 gives 7.
-            float radius = _noiseSmoothedSpeed < NoiseSpeedSlow ? 2.5f
-                : _noiseSmoothedSpeed > NoiseSpeedFast ? 16f : 7f;
+            float radius = _noiseSmoothedSpeed < NoiseSpeedSlow ? GameConfig.NoiseCrouch
+                : _noiseSmoothedSpeed > NoiseSpeedFast ? GameConfig.NoiseSprint : GameConfig.NoiseWalk;
             NoiseSystem.Emit(pos, radius, transform);
         }
         // ---------------- Identity & snapshots ----------------
@@ -406,7 +406,7 @@ namespace MELDENEX
             container.EnsureRolled();
             // Searching a container is loud, with a radius of 15, compared with 10 for crates and
             // pickups.
-            NoiseSystem.Emit(container.transform.position, 15f, transform);
+            NoiseSystem.Emit(container.transform.position, GameConfig.NoiseScavenge, transform);
             if (Owner.IsLocalClient) UIManager.Instance?.OpenContainer(container);
             else TargetOpenContainer(Owner, containerId, container.Contents.ToNetJson());
         }
@@ -430,7 +430,7 @@ namespace MELDENEX
             {
                 DenyOwner(deny); return;
             }
-            NoiseSystem.Emit(s.transform.position, 10f, transform);
+            NoiseSystem.Emit(s.transform.position, GameConfig.NoiseInteract, transform);
             if (Owner.IsLocalClient) UIManager.Instance?.OpenStorage(s.StorageInv, "Storage Crate");
             else TargetOpenCrate(Owner, shell, s.StorageInv.ToNetJson());
         }
@@ -612,7 +612,7 @@ namespace MELDENEX
             // smaller pickup.
             int added = Character.Inv.Add(pickup.ItemId, pickup.Count);
             if (added <= 0) { NotifyOwner("Inventory full."); return; }
-            NoiseSystem.Emit(pickup.transform.position, 10f, transform);
+            NoiseSystem.Emit(pickup.transform.position, GameConfig.NoiseInteract, transform);
             NotifyOwner($"+ {ItemDatabase.Get(pickup.ItemId)?.Name} x{added}", Sfx.Pickup);
             int leftover = pickup.Count - added;
             if (leftover <= 0)
@@ -638,7 +638,7 @@ namespace MELDENEX
             if (!InRange(pickup.transform.position, 5.5f)) return;
             int added = Character.Inv.Add(pickup.ItemId.Value, pickup.Count.Value);
             if (added <= 0) { NotifyOwner("Inventory full."); return; }
-            NoiseSystem.Emit(pickup.transform.position, 10f, transform);
+            NoiseSystem.Emit(pickup.transform.position, GameConfig.NoiseInteract, transform);
             NotifyOwner($"+ {ItemDatabase.Get(pickup.ItemId.Value)?.Name} x{added}", Sfx.Pickup);
             int leftover = pickup.Count.Value - added;
             if (leftover <= 0) pickup.Despawn();
@@ -678,7 +678,7 @@ namespace MELDENEX
             if (!WaterSource.AnyNear(Character.Position, 5.5f)) return;
             if (Character.Inv.Add("dirty_water", 1) <= 0)
             { NotifyOwner("Inventory full."); return; }
-            NoiseSystem.Emit(Character.Position, 10f, transform);
+            NoiseSystem.Emit(Character.Position, GameConfig.NoiseInteract, transform);
             NotifyOwner("+ Murky Water (boil it at a campfire)", Sfx.Drink);
         }
         /// <summary>The server decides whether the craft succeeds; on a client the
