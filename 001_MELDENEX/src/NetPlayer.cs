@@ -125,7 +125,7 @@ namespace MELDENEX
         {
             // Layer 8 is also applied to every child of the proxy body further down, so the whole
             // avatar sits on one layer.
-            gameObject.layer = 8;
+            gameObject.layer = GameConfig.LayerCharacters;
             if (IsOwner)
             {
                 Player local = Player.AttachLocalRig(gameObject);
@@ -160,7 +160,7 @@ namespace MELDENEX
                 () => Held.Value);
             body.transform.SetParent(transform, false);
             body.transform.localPosition = Vector3.zero;
-            foreach (var t in body.GetComponentsInChildren<Transform>()) t.gameObject.layer = 8;
+            foreach (var t in body.GetComponentsInChildren<Transform>()) t.gameObject.layer = GameConfig.LayerCharacters;
             _bodyHandle = body.GetComponent<PlayerBodyHandle>();
             _heldProp = body.GetComponent<PlayerHeldProp>();
             _bodyLastPos = transform.position;
@@ -326,7 +326,7 @@ namespace MELDENEX
             if (Owner == null || Owner.IsLocalClient) return;
             if (Time.time < _nextStatsPush) return;
             // Pushes are checked at most once per second, whatever the frame rate.
-            _nextStatsPush = Time.time + 1f;
+            _nextStatsPush = Time.time + GameConfig.PlayerStatsSyncSeconds;
             // Vitals must drift more than 0.5 from the last pushed values to be worth sending. A
             // death or revive is always sent.
             bool changed = Mathf.Abs(Character.Health - _pushedHealth) > 0.5f
@@ -354,12 +354,12 @@ namespace MELDENEX
         /// <summary>
         /// An sfx of -1 means no sound, because LocalNotify plays only non-negative values.
         /// </summary>
-        void NotifyOwner(string message, Sfx sfx = (Sfx)(-1))
+        void NotifyOwner(string message, Sfx sfx = Sfx.None)
         {
             if (Owner != null && Owner.IsLocalClient) LocalNotify(message, (int)sfx);
             else if (Owner != null) TargetNotify(Owner, message, (int)sfx);
         }
-        public void ServerNotify(string message, Sfx sfx = (Sfx)(-1)) { NotifyOwner(message, sfx); }
+        public void ServerNotify(string message, Sfx sfx = Sfx.None) { NotifyOwner(message, sfx); }
         /// <summary>
         /// Sets the owner's companion flag: directly on the host, via TargetRpc
         /// for a remote client.
