@@ -41,24 +41,21 @@ namespace MELDENEX
         [TargetRpc]
         private void TargetInventory(NetworkConnection conn, string json)
         {
-            Player lp = Player.Local;
-            lp?.Inventory.ApplyNetJson(json);
+            Player.Local?.Inventory.ApplyNetJson(json);
         }
 
         /// <summary>Tells this client its own health / meters, plus whether they are dead.</summary>
         [TargetRpc]
         private void TargetStats(NetworkConnection conn, float health, float hunger, float thirst, bool dead)
         {
-            Player lp = Player.Local;
-            lp?.Stats.ApplyServerStats(health, hunger, thirst, dead);
+            Player.Local?.Stats.ApplyServerStats(health, hunger, thirst, dead);
         }
 
         /// <summary>Tells this client its equipped slot and the magazine count of its equipped weapon.</summary>
         [TargetRpc]
         private void TargetLoadout(NetworkConnection conn, int equippedSlot, int magAmmo)
         {
-            Player lp = Player.Local;
-            lp?.Combat.ApplyLoadout(equippedSlot, magAmmo);
+            Player.Local?.Combat.ApplyLoadout(equippedSlot, magAmmo);
         }
 
         /// <summary>Places this client at a position with a facing — its spawn, or back where they were.</summary>
