@@ -238,10 +238,10 @@ namespace MELDENEX
 
         public Vector3 ServerRespawnPosition()
         {
-            BuiltStructure bedDef = Character != null ? Character.Bed : null;
+            BuiltStructure bed = Character != null ? Character.Bed : null;
             // The respawn point is 1.2 m above the bed and 0.8 m along its forward. A bed at (10,
             // 0, 5) facing +z gives (10, 1.2, 5.8).
-            if (bedDef != null) return bedDef.transform.position + Vector3.up * 1.2f + bedDef.transform.forward * 0.8f;
+            if (bed != null) return bed.transform.position + Vector3.up * 1.2f + bed.transform.forward * 0.8f;
             // Without a world generator the respawn falls back to the world origin.
             return WorldGenerator.Instance != null ? WorldGenerator.Instance.PlayerSpawn : Vector3.zero;
         }

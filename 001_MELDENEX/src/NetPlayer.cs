@@ -691,9 +691,9 @@ namespace MELDENEX
                 // When the recipe or the local player is missing, the client predicts success, and
                 // the server still decides the real outcome.
                 bool optimistic = true;
-                var hostRecipe = RecipeDatabase.At(recipeIndex);
-                if (hostRecipe != null && Player.Local != null)
-                    optimistic = CraftingSystem.CanCraft(hostRecipe, Player.Local, out _);
+                var recipe = RecipeDatabase.At(recipeIndex);
+                if (recipe != null && Player.Local != null)
+                    optimistic = CraftingSystem.CanCraft(recipe, Player.Local, out _);
                 RpcCraft(recipeIndex); return optimistic;
             }
         }
