@@ -18,7 +18,7 @@ namespace MELDENEX
     /// </summary>
     public class NetGrid : NetworkBehaviour
     {
-        private const int SnapshotCellsPerPage = 8192;
+        private const int SnapshotCellsPerPage = GameConfig.NetGridPageCells;
 
         public static NetGrid Instance { get; private set; }
 
@@ -81,28 +81,28 @@ namespace MELDENEX
             // The local client shares the server's runtime grid, so it needs no snapshot.
             if (gs == null || conn == null || conn.IsLocalClient) return;
             // Only cells that differ from the seed's baseline world ship.
-            int seed = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : 1337;
-            CellGrid epoch = WorldBlueprints.BaselineFor(seed);
+            int seed = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : GameConfig.DefaultSeed;
+            CellGrid baseline = WorldBlueprints.BaselineFor(seed);
             // ChunksFor currently yields every chunk, so this filter passes every change; it is a
             // per-connection hook.
             var allow = new HashSet<long>(ChunksFor(conn, gs.Grid));
-            var diff = GridDiff.ExtractCellDiff(gs.Grid, epoch);
+            var diff = GridDiff.ExtractCellDiff(gs.Grid, baseline);
             var filtered = new List<GridDiff.Change>(diff.Count);
             foreach (var ch in diff) if (allow.Contains(ch.ChunkKey)) filtered.Add(ch);
             int totalCells = filtered.Count;
             // Ceiling division: 20000 cells at 8192 per page gives 3 pages (8192, 8192, 3616);
             // zero cells gives zero pages, but the done ack still goes out.
-            int slices = (totalCells + SnapshotCellsPerPage - 1) / SnapshotCellsPerPage;
-            for (int s = 0; s < slices; s++)
+            int pages = (totalCells + SnapshotCellsPerPage - 1) / SnapshotCellsPerPage;
+            for (int page = 0; page < pages; page++)
             {
-                int start = s * SnapshotCellsPerPage;
+                int start = page * SnapshotCellsPerPage;
                 int count = Mathf.Min(SnapshotCellsPerPage, totalCells - start);
                 TargetSnapshotPage(conn, GridDiff.Serialize(filtered.GetRange(start, count)));
             }
             // The ack always follows the pages so the client can compare the cells it applied
             // against the total; a client with no diff still gets SnapshotComplete.
             TargetSnapshotDone(conn, totalCells);
-            Debug.Log($"[NetGrid] Snapshot to conn {conn.ClientId}: {totalCells} cell diff(s) in {slices} page(s).");
+            Debug.Log($"[NetGrid] Snapshot to conn {conn.ClientId}: {totalCells} cell diff(s) in {pages} page(s).");
         }
 
         public void ServerSendSnapshotToAll()
