@@ -32,7 +32,7 @@ namespace MELDENEX
             gameObject.name = "NetWorld";
             // With no generator present the server still publishes a fixed fallback seed of 1337,
             // so clients can always build something.
-            Seed.Value = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : 1337;
+            Seed.Value = WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed : GameConfig.DefaultSeed;
             PushClock();
         }
         public override void OnStartClient()
@@ -45,14 +45,14 @@ namespace MELDENEX
             _appliedEpoch = Epoch.Value;
             BuildClientWorld();
             Epoch.OnChange += OnEpochChanged;
-            Day.OnChange += OnClockChanged;
+            Day.OnChange += OnDayChanged;
             Hour.OnChange += OnHourChanged;
         }
         public override void OnStopClient()
         {
             if (IsServerInitialized) return;
             Epoch.OnChange -= OnEpochChanged;
-            Day.OnChange -= OnClockChanged;
+            Day.OnChange -= OnDayChanged;
             Hour.OnChange -= OnHourChanged;
         }
         /// <summary>
@@ -105,7 +105,7 @@ namespace MELDENEX
             GridSystem.Instance?.ClientReset();
             TimeManager.Instance?.SetTime(Day.Value, Hour.Value);
         }
-        void OnClockChanged(int prev, int next, bool asServer) { if (asServer) return; var tm = TimeManager.Instance; if (tm != null && tm.Day != next) tm.SetTime(next, Hour.Value); }
+        void OnDayChanged(int prev, int next, bool asServer) { if (asServer) return; var tm = TimeManager.Instance; if (tm != null && tm.Day != next) tm.SetTime(next, Hour.Value); }
         void OnHourChanged(float prev, float next, bool asServer)
         {
             if (asServer) return;
@@ -113,7 +113,7 @@ namespace MELDENEX
             // Compares hours as angles on a 24-hour circle (15 degrees per hour), so 23.98 vs 0.01
             // counts as 0.03 h apart instead of 23.97. A resync happens only past 0.05 h (3
             // minutes).
-            if (Mathf.Abs(Mathf.DeltaAngle(tm.Hour * 15f, next * 15f)) / 15f > 0.05f) tm.SetTime(Day.Value, next);
+            if (Mathf.Abs(Mathf.DeltaAngle(tm.Hour * 15f, next * 15f)) / 15f > GameConfig.TimeSyncTolerance) tm.SetTime(Day.Value, next);
         }
         [TargetRpc]
         void TargetApplyWorldDiff(NetworkConnection conn, string json)
