@@ -6,7 +6,7 @@ namespace MELDENEX
     public static class Net
     {
         public static NetMode Mode { get; private set; } = NetMode.Host;
-        public static ushort Port { get; private set; } = 7777;
+        public static ushort Port { get; private set; } = GameConfig.DefaultPort;
         public static string ConnectAddress { get; private set; } = "127.0.0.1";
         public static string SaveSlot { get; private set; }
         public static bool DevTools { get; private set; } = true;
@@ -159,7 +159,7 @@ namespace MELDENEX
             }
         }
 
-        static ushort _hostPort = 7777;
+        static ushort _hostPort = GameConfig.DefaultPort;
         static bool _parsed;
 
         /// <summary>True while a dedicated server (Headless) has no remote clients — the
@@ -185,7 +185,7 @@ namespace MELDENEX
             if (_parsed) return;
             _parsed = true;
             string[] a = Environment.GetCommandLineArgs();
-            string c = ArgValue(a, "-connect");
+            string connect = ArgValue(a, "-connect");
             // Automation/verification runs bypass the menu.
             Harness = HasArg(a, "-smoketest") || HasArg(a, "-artscrub") || HasArg(a, "-gridperf") || HasArg(a, "-mpsmoke") || HasArg(a, "-mpsmoke-wan");
             MenuShot = HasArg(a, "-menushot");
@@ -197,7 +197,7 @@ namespace MELDENEX
                 Mode = NetMode.Server;
                 ModeChosen = true; // a dedicated server is a build, not a menu choice
             }
-            else if (c != null)
+            else if (connect != null)
             {
                 Mode = NetMode.Client;
                 ModeChosen = true;
@@ -230,21 +230,21 @@ namespace MELDENEX
             }
 
             string port = ArgValue(a, "-port");
-            if (c != null)
+            if (connect != null)
             {
                 // "host:port" splits on the first colons; an empty host part keeps the default
                 // address, and a bad port keeps the current one.
-                var sp = c.Split(':');
-                if (sp[0].Length > 0) ConnectAddress = sp[0];
-                if (sp.Length > 1 && ushort.TryParse(sp[1], out var cp)) Port = cp;
+                var hostAndPort = connect.Split(':');
+                if (hostAndPort[0].Length > 0) ConnectAddress = hostAndPort[0];
+                if (hostAndPort.Length > 1 && ushort.TryParse(hostAndPort[1], out var connectPort)) Port = connectPort;
             }
-            if (port != null && ushort.TryParse(port, out var so)) Port = so;
+            if (port != null && ushort.TryParse(port, out var argPort)) Port = argPort;
             // Remembered so SetMode(Host) and ClearMode return to the launch port.
-            _hostPort = port != null && ushort.TryParse(port, out var hp) ? hp : (ushort)7777;
+            _hostPort = port != null && ushort.TryParse(port, out var launchPort) ? launchPort : GameConfig.DefaultPort;
 
             // A -connect address also becomes the remembered online host, so the menu's Join
             // defaults to the host that was actually given.
-            if (c != null) { OnlineHost = ConnectAddress; OnlinePort = Port; }
+            if (connect != null) { OnlineHost = ConnectAddress; OnlinePort = Port; }
             SaveSlot = ArgValue(a, "-save");
             InvulnerableFlag = HasArg(a, "-invuln");
             DevTools = !HasArg(a, "-nodevtools");
@@ -281,7 +281,7 @@ namespace MELDENEX
 
         /// <summary>The online server and port a Join connects to when no address is given.</summary>
         public static string OnlineHost { get; private set; } = "game-server.example";
-        public static ushort OnlinePort { get; private set; } = 7777;
+        public static ushort OnlinePort { get; private set; } = GameConfig.OnlinePort;
 
         /// <summary>In the editor, a run without a mode flag goes straight into solo play.</summary>
         public static bool EditorDefaultsToSolo = true;
