@@ -47,7 +47,7 @@ namespace MELDENEX
             // Values are set before Spawn so clients receive them with the spawn.
             np.ItemId.Value = itemId;
             // Clamped to fit a short; counts above 32767 are cut to 32767.
-            np.Count.Value = (short)Mathf.Clamp(count, 1, 32767);
+            np.Count.Value = (short)Mathf.Clamp(count, 1, short.MaxValue);
             manager.ServerManager.Spawn(go);
         }
 
