@@ -20,15 +20,15 @@ namespace MELDENEX
         bool _recruited;
         DialogueUI _ui;
 
-        /// <param name="canRecruit">The NPC is the asker's own companion: open its companion menu.</param>
-        /// <param name="canLeadCrew">The NPC is recruited (the IsRecruited/NotRecruited conditions).</param>
-        public void StartDialogue(string npcId, string treeId, string speakerName, bool canRecruit, bool canLeadCrew)
+        /// <param name="isOwnCompanion">The NPC is the asker's own companion: open its companion menu.</param>
+        /// <param name="isRecruited">The NPC is recruited (the IsRecruited/NotRecruited conditions).</param>
+        public void StartDialogue(string npcId, string treeId, string speakerName, bool isOwnCompanion, bool isRecruited)
         {
             // NPCs without a tree, such as bandits, have nothing to say.
             if (string.IsNullOrEmpty(treeId)) return;
-            var node = (canRecruit ? DialogueDatabase.GetNode(treeId, "companion") : null) ?? DialogueDatabase.GetNode(treeId, "start");
+            var node = (isOwnCompanion ? DialogueDatabase.GetNode(treeId, "companion") : null) ?? DialogueDatabase.GetNode(treeId, "start");
             if (node == null) return;
-            _npcId = npcId; _treeId = treeId; _recruited = canLeadCrew;
+            _npcId = npcId; _treeId = treeId; _recruited = isRecruited;
             SpeakerName = speakerName; CurrentNode = node; Active = true;
             if (_ui == null && !Net.Headless) _ui = new DialogueUI(UIFactory.CreateCanvas("DialogueCanvas", 20).transform);
             _ui?.Show();

@@ -65,10 +65,10 @@ namespace MELDENEX
 
         public void Interact(Player player)
         {
-            // Both flags require Recruited; canRecruit is also limited to the player who owns this
+            // Both flags require Recruited; isOwnCompanion is also limited to the player who owns this
             // companion.
             DialogueSystem.Instance.StartDialogue(NpcId, DialogueTreeId, DisplayName,
-                canRecruit: Recruited && OwnerNet == player.Net, canLeadCrew: Recruited);
+                isOwnCompanion: Recruited && OwnerNet == player.Net, isRecruited: Recruited);
         }
 
         // ================= 招募 / 同伴 =================

@@ -78,7 +78,7 @@ namespace MELDENEX.Tests
             Assert.Equal(2, Labels().Length);
 
             // Recruited by someone else: the stranger's opening no longer offers to join.
-            Dialogue.StartDialogue("dev", "dev", "Dev", canRecruit: false, canLeadCrew: true);
+            Dialogue.StartDialogue("dev", "dev", "Dev", isOwnCompanion: false, isRecruited: true);
             Assert.Equal(new[] { "I'll leave you be." }, Labels());
         }
 
