@@ -58,7 +58,7 @@ namespace MELDENEX
         {
             // Layer 8 is set on the shell and, for remote clients, on every body child so they
             // share one layer.
-            gameObject.layer = 8;
+            gameObject.layer = GameConfig.LayerCharacters;
 
             // Server keeps the plain shell. Every remote client gets a presentation-only
             // body, a weapon-aware animation feed and a name label.
@@ -72,7 +72,7 @@ namespace MELDENEX
                     "RemoteBody",
                     () => _twinSpeed,
                     () => AnimState.Value,
-                    () => PlayerAnim.IsArmed(AnimState.Value) ? (byte)3 : (byte)0);
+                    () => PlayerAnim.IsArmed(AnimState.Value) ? (byte)HeldKind.Pistol : (byte)0);
                 body.transform.SetParent(transform, false);
                 body.transform.localPosition = Vector3.zero;
                 _bodyHandle = body.GetComponent<PlayerBodyHandle>();
@@ -82,7 +82,7 @@ namespace MELDENEX
                     VisualFactory.Box(body.transform, new Vector3(0, 1.62f, 0), new Vector3(0.5f, 0.12f, 0.5f),
                         new Color(0.70f, 0.15f, 0.12f), "Bandana", false, false);
                 foreach (var t in body.GetComponentsInChildren<Transform>())
-                    t.gameObject.layer = 8;
+                    t.gameObject.layer = GameConfig.LayerCharacters;
 
                 HasTwinVisual = true;
                 _label = VisualFactory.Label(gameObject,

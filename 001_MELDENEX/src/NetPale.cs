@@ -38,7 +38,7 @@ namespace MELDENEX
 
         public override void OnStartClient()
         {
-            gameObject.layer = 8;
+            gameObject.layer = GameConfig.LayerCharacters;
 
             if (!IsServerInitialized)
             {
@@ -54,7 +54,7 @@ namespace MELDENEX
                 if (variant == PaleVariant.Withered)
                     body.transform.localScale = new Vector3(1.08f, 1.02f, 1.08f);
                 foreach (var t in body.GetComponentsInChildren<Transform>())
-                    t.gameObject.layer = 8;
+                    t.gameObject.layer = GameConfig.LayerCharacters;
                 _twinBody = body.transform;
                 _twinHandle = body.GetComponent<PaleBodyHandle>();
                 _lastPos = transform.position;
@@ -73,7 +73,7 @@ namespace MELDENEX
             if (asServer) return;
             // Byte 4 starts a one-shot lunge: a trigger on the animator plus a forward body offset
             // that decays here in Update.
-            if (next == 4)
+            if (next == (byte)PaleAnimState.Attack)
             {
                 _lungeT = 1f;
                 if (_twinHandle != null && _twinHandle.Animator != null)

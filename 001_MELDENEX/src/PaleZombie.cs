@@ -40,7 +40,7 @@ namespace MELDENEX
             var sex = Random.value < 0.5f ? PaleSex.Male : PaleSex.Female;
             var go = new GameObject("Pale_" + v);
             go.transform.SetPositionAndRotation(pos, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
-            go.layer = 8;
+            go.layer = GameConfig.LayerCharacters;
             var z = go.AddComponent<PaleZombie>();
             z.Variant = v; z.Sex = sex;
             z._speedMult = v == PaleVariant.Fresh ? GameConfig.FreshSpeedMult : v == PaleVariant.Withered ? GameConfig.WitheredSpeedMult : 1f;
