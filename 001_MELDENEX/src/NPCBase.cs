@@ -46,7 +46,7 @@ namespace MELDENEX
         /// The held-item byte is 3 only while Armed, so the visible weapon disappears on its own
         /// once the 2.5 s window lapses.
         /// </summary>
-        public byte HeldByte { get => Armed ? (byte)3 : (byte)0; }
+        public byte HeldByte { get => Armed ? (byte)HeldKind.Pistol : (byte)0; }
 
         /// <summary>
         /// Keeps the weapon showing for 2.5 s after the latest call; each call pushes the end time
@@ -85,7 +85,7 @@ namespace MELDENEX
             BodyHandle = body.GetComponent<PlayerBodyHandle>();
 
             // Kinematic rigidbody on the root.
-            gameObject.layer = 8;
+            gameObject.layer = GameConfig.LayerCharacters;
             // Kinematic, so physics never pushes the NPC; the NavMeshAgent alone moves it.
             Rigidbody rb = gameObject.AddComponent<Rigidbody>();
             rb.isKinematic = true;
@@ -163,8 +163,8 @@ namespace MELDENEX
             if (AttackCooldown > 0) return false;
             // Squared distance compared with squared range avoids a square root: range 1.9 gives
             // 3.61.
-            float dist = (targetPos - transform.position).sqrMagnitude;
-            if (dist > MeleeRange * MeleeRange) return false;
+            float sqrDist = (targetPos - transform.position).sqrMagnitude;
+            if (sqrDist > MeleeRange * MeleeRange) return false;
             AttackCooldown = MeleeCooldownTime;
             target.TakeDamage(MeleeDamage, transform);
             NoiseSystem.Emit(transform.position, 12f, transform);
