@@ -50,7 +50,7 @@ namespace MELDENEX {
         private float _speedSm;          // speed the pose USES
         private float AttackSeconds() {
             // the attack clip from its 0.25 s start offset, at play speed 1.5
-            float len = (float)_clips[4].GetAnimationClip().length;
+            float len = _clips[Attack].GetAnimationClip().length;
             // The attack clip plays from 0.25 s at 1.5x speed, so this returns its real duration.
             // A 1.25 s clip gives (1.25 - 0.25) / 1.5 ≈ 0.67 s. The 0.05 s floor keeps very short
             // clips from giving zero or a negative value.
@@ -162,10 +162,10 @@ namespace MELDENEX {
             var output = AnimationPlayableOutput.Create(_graph, "Player", animator);
             _mixer = AnimationMixerPlayable.Create(_graph, ClipCount);
             var gripR = animator.GetBoneTransform(HumanBodyBones.RightIndexDistal);
-            bool plug = gripR != null;
+            bool hasRightIndex = gripR != null;
             // The grip layers need both a right index finger bone and an attack clip to sample
             // from. Without them, layers 1 and 2 stay unconnected.
-            _hasGrip = plug && attack != null;
+            _hasGrip = hasRightIndex && attack != null;
             _layers = AnimationLayerMixerPlayable.Create(_graph, 4);   // +ShootLayer (upper override)
             // Layer 0 is the locomotion mixer at full weight. Layers 1 and 2 are the right and
             // left grips, and layer 3 is the shoot override.
@@ -199,7 +199,7 @@ namespace MELDENEX {
                 _shoot.SetSpeed(1);
                 _shoot.SetTime(0);
                 _shoot.Pause();
-                _shootLen = Mathf.Max(0.05f, (float)shoot.length);
+                _shootLen = Mathf.Max(0.05f, shoot.length);
                 _graph.Connect(_shoot, 0, _layers, ShootLayer);
                 _layers.SetLayerMaskFromAvatarMask((uint)ShootLayer, MaskUpper());
                 _layers.SetLayerAdditive((uint)ShootLayer, false);
@@ -225,7 +225,7 @@ namespace MELDENEX {
             // clip.
             _clips[Attack].SetSpeed(1.5);
             _clips[Attack].SetTime(0.25);
-            _clips[4].Pause();
+            _clips[Attack].Pause();
 
             // no idle clip: hold the walk clip still near its first frame
             if (_heldIdle) { _clips[Idle].SetTime(0.017f); _clips[Idle].SetSpeed(0); }
@@ -287,7 +287,7 @@ namespace MELDENEX {
             var m = new AvatarMask { name = "ZG_UpperBody" };
             // All 13 humanoid body parts are cleared first, so only the parts switched on after
             // this are active.
-            for (int p = 0; p < 13; p++) m.SetHumanoidBodyPartActive((AvatarMaskBodyPart)p, false);
+            for (int p = 0; p < (int)AvatarMaskBodyPart.LastBodyPart; p++) m.SetHumanoidBodyPartActive((AvatarMaskBodyPart)p, false);
             foreach (var part in new[] { AvatarMaskBodyPart.Body, AvatarMaskBodyPart.Head,
                      AvatarMaskBodyPart.LeftArm, AvatarMaskBodyPart.LeftFingers,
                      AvatarMaskBodyPart.RightArm, AvatarMaskBodyPart.RightFingers })
@@ -297,7 +297,7 @@ namespace MELDENEX {
         }
         private static AvatarMask FingersMask(AvatarMaskBodyPart part) {
             var m = new AvatarMask { name = "ZG_" + part };
-            for (int p = 0; p < 13; p++) m.SetHumanoidBodyPartActive((AvatarMaskBodyPart)p, false);
+            for (int p = 0; p < (int)AvatarMaskBodyPart.LastBodyPart; p++) m.SetHumanoidBodyPartActive((AvatarMaskBodyPart)p, false);
             m.SetHumanoidBodyPartActive(part, true);
             return m;
         }
@@ -322,12 +322,12 @@ namespace MELDENEX {
             //   jog  <-> run  centred 5.6,  1.4 m/s ramp
             float walkK = Mathf.Clamp01((_speedSm - 0.15f) / 0.45f);
             float bandWJ = 3.15f, bandJR = 5.6f;
-            float uWM = Mathf.Clamp01((_speedSm - (bandWJ - 0.5f)) / 1.0f);
-            float uRT = Mathf.Clamp01((_speedSm - (bandJR - 0.7f)) / 1.4f);
+            float walkJogK = Mathf.Clamp01((_speedSm - (bandWJ - 0.5f)) / 1.0f);
+            float jogRunK = Mathf.Clamp01((_speedSm - (bandJR - 0.7f)) / 1.4f);
             _target[Idle] = 1f - walkK;
-            _target[Walk] = walkK * (1f - uWM);
-            _target[Jog] = walkK * uWM * (1f - uRT);
-            _target[Run] = walkK * uRT;
+            _target[Walk] = walkK * (1f - walkJogK);
+            _target[Jog] = walkK * walkJogK * (1f - jogRunK);
+            _target[Run] = walkK * jogRunK;
 
             // clip play speed follows the movement speed
             float maxS = 1.8f;
@@ -339,7 +339,7 @@ namespace MELDENEX {
 
             // armed: the locomotion weights move over to the armed slots
             int heldValue = _held != null ? _held() : -1;
-            bool armed = _hasArmedClips && (heldValue == 3 || PlayerAnim.IsArmed(st));
+            bool armed = _hasArmedClips && (heldValue == (int)HeldKind.Pistol || PlayerAnim.IsArmed(st));
             // The armed blend takes a full 0.25 s to go from 0 to 1 or back.
             _armedK = Mathf.MoveTowards(_armedK, armed ? 1f : 0f, dt / Mathf.Max(0.01f, 0.25f));
             if (_armedK > 0f) {
@@ -355,10 +355,9 @@ namespace MELDENEX {
             }
 
             int act = PlayerAnim.Action(st);
-            bool seeded = _actionSeeded;
             // On the first frame the current action is only recorded. Without this, whatever
             // action value is present at spawn would fire an attack or shot right away.
-            if (!seeded) { _actionSeeded = true; _lastAction = act; }   // first frame: seat, don't replay
+            if (!_actionSeeded) { _actionSeeded = true; _lastAction = act; }   // first frame: seat, don't replay
             else if (act != _lastAction) {
                 _lastAction = act;
                 // A shot is chosen over a swing only while armed and a shoot clip exists.
@@ -483,11 +482,11 @@ namespace MELDENEX {
             }
             // first person hides head and neck by scale; third person restores them
             if (_owner && _head != null) {
-                bool show = fp;
-                var target = show ? Vector3.zero : Vector3.one;
+                bool hide = fp;
+                var target = hide ? Vector3.zero : Vector3.one;
                 _head.localScale = target;
                 if (_neck != null) _neck.localScale = target;
-                HeadHidden = show;
+                HeadHidden = hide;
             }
         }
         private void Tilt(Transform bone, float degrees) {
