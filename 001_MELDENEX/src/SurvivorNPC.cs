@@ -164,9 +164,9 @@ namespace MELDENEX
             // Squared distances: 100 is 10 units from the owner, 36 is 6 units from the companion.
             // A hostile within the 11-unit search but outside both is ignored so the companion
             // stays near the owner.
-            bool chase = dmgTarget != null && (tPos - op).sqrMagnitude < 100f;
-            bool self = dmgTarget != null && (tPos - transform.position).sqrMagnitude < 36f;
-            if (dmgTarget != null && (chase || self)) { EngageTarget(dmgTarget, tRoot, tPos); return; }
+            bool nearOwner = dmgTarget != null && (tPos - op).sqrMagnitude < 100f;
+            bool nearSelf = dmgTarget != null && (tPos - transform.position).sqrMagnitude < 36f;
+            if (dmgTarget != null && (nearOwner || nearSelf)) { EngageTarget(dmgTarget, tRoot, tPos); return; }
 
             // Beyond 9 units it runs at 5.6, otherwise 3.6; the goal is 1.4 units behind the
             // owner, and inside 3.5 units it stops.
@@ -298,11 +298,11 @@ namespace MELDENEX
                 Recruited = true; Mode = (NpcMode)s.mode;
                 RecruitmentSystem.Register(this);
                 if (Label != null) Label.text = DisplayName + " — Companion";
-                NetPlayer on = null;
+                NetPlayer ownerPlayer = null;
                 // Only players already initialized on the server are matched; anyone else is left
                 // pending until TryBindPending runs on reconnect.
-                foreach (var p in NetPlayer.All) if (p != null && p.IsServerInitialized && p.PlayerId == owner) { on = p; break; }
-                if (on != null) BindOwner(on);
+                foreach (var p in NetPlayer.All) if (p != null && p.IsServerInitialized && p.PlayerId == owner) { ownerPlayer = p; break; }
+                if (ownerPlayer != null) BindOwner(ownerPlayer);
                 else { PendingOwnerId = owner; if (Mode == NpcMode.Follow) Mode = NpcMode.Wait; } // 主人尚未上线/重连
                 NetAISync.RefreshNpc(this);
             }
