@@ -178,10 +178,10 @@ namespace MELDENEX {
 
             // ---- 2. Rebuild the transform hierarchy under the holder. Every node
             //         takes its world position and rotation, with unit scale.
-            var preview = new GameObject(src.name.Replace("_src", ""));
-            preview.transform.SetParent(Holder().transform, false);
+            var template = new GameObject(src.name.Replace("_src", ""));
+            template.transform.SetParent(Holder().transform, false);
 
-            var map = new Dictionary<Transform, Transform> { [src.transform] = preview.transform };
+            var map = new Dictionary<Transform, Transform> { [src.transform] = template.transform };
             var stack = new Stack<Transform>();
             // Children are pushed in reverse so they pop in their authored order, which keeps
             // sibling order in the copy.
@@ -246,13 +246,13 @@ namespace MELDENEX {
 
             // ---- 4. One renderer on the rebuilt skeleton.
             var meshHost = new GameObject("Mesh");
-            meshHost.transform.SetParent(preview.transform, false);
+            meshHost.transform.SetParent(template.transform, false);
             var newSmr = meshHost.AddComponent<SkinnedMeshRenderer>();
             newSmr.sharedMesh = clean;
             newSmr.bones = cleanBones;
             // The root bone is the template root, which sits at identity under the holder,
             // matching the space the mesh was baked into.
-            newSmr.rootBone = preview.transform;
+            newSmr.rootBone = template.transform;
             newSmr.quality = SkinQuality.Bone4;
 
             // ---- 5. Humanoid map by name.
@@ -312,18 +312,18 @@ namespace MELDENEX {
             if (missing.Count > 0)
             {
                 // The rebuilt copy is dropped, so a failed run leaves nothing under the holder.
-                UnityEngine.Object.Destroy(preview);
+                UnityEngine.Object.Destroy(template);
                 UnityEngine.Object.Destroy(clean);
                 throw new InvalidOperationException($"[RigNormalizer] {body.Model}: human bones unmapped: {string.Join(",", missing)} (extend RigNormalizer.BoneTable)");
             }
 
             // ---- 6. Capture the authored rest pose BEFORE anything touches it.
-            var realLocal = new Dictionary<Transform, (Vector3, Quaternion)>();
+            var restPose = new Dictionary<Transform, (Vector3, Quaternion)>();
             // Only the rebuilt nodes are recorded. The "Mesh" host is not in the map and is never
             // posed.
             foreach (var kv in map)
                 if (kv.Key != src.transform)
-                    realLocal[kv.Value] = (kv.Value.localPosition, kv.Value.localRotation);
+                    restPose[kv.Value] = (kv.Value.localPosition, kv.Value.localRotation);
 
             // ---- 7. Straighten into a T-pose for the avatar build.
             EnforceTPose(humanToBone);
@@ -333,7 +333,7 @@ namespace MELDENEX {
             // The skeleton list is taken from the T-posed hierarchy, and AvatarBuilder reads the
             // rest pose from it. It must therefore be collected after EnforceTPose and before the
             // pose is restored.
-            CollectSkeleton(preview.transform, skeleton);
+            CollectSkeleton(template.transform, skeleton);
 
             var human = new List<HumanBone>();
             foreach (var pair in humanToBone) {
@@ -350,7 +350,7 @@ namespace MELDENEX {
                 upperArmTwist = 0.5f, lowerArmTwist = 0.5f, upperLegTwist = 0.5f, lowerLegTwist = 0.5f,
                 feetSpacing = 0, hasTranslationDoF = false,
             };
-            var avatar = AvatarBuilder.BuildHumanAvatar(preview, desc);
+            var avatar = AvatarBuilder.BuildHumanAvatar(template, desc);
             avatar.name = body.Model + "_rigAvatar";
             // An invalid or non-human avatar is only logged, not thrown. The template is still
             // returned.
@@ -358,14 +358,14 @@ namespace MELDENEX {
                 Debug.LogWarning($"[RigNormalizer] {body.Model}: built avatar valid={avatar.isValid} human={avatar.isHuman}");
 
             // ---- 9. Restore the authored rest pose; the T-pose lives only in the avatar.
-            foreach (var kv in realLocal) {
+            foreach (var kv in restPose) {
                 kv.Key.localPosition = kv.Value.Item1;
                 kv.Key.localRotation = kv.Value.Item2;
             }
 
             // The template is already inactive through its holder. It is also deactivated itself
             // so that it stays inactive if it is later moved out from under the holder.
-            preview.SetActive(false);
+            template.SetActive(false);
 
             Debug.Log($"[RigNormalizer] {body.Model}: {cleanBones.Length} bones, {humanToBone.Count} human bones mapped, " +
                       $"{clean.vertexCount:n0} verts, " +
@@ -373,7 +373,7 @@ namespace MELDENEX {
                       $"avatar valid={avatar.isValid} human={avatar.isHuman}");
 
             return new Result {
-                Template = preview,
+                Template = template,
                 Mesh = clean,
                 Avatar = avatar,
                 BoneCount = cleanBones.Length,
