@@ -101,7 +101,7 @@ namespace MELDENEX
             return k0;
         }
 
-        private static readonly Dictionary<PaleSex, CharacterBody> Bodies = new Dictionary<PaleSex, CharacterBody>();
+        private static readonly Dictionary<PaleSex, CharacterBody> PaleBodies = new Dictionary<PaleSex, CharacterBody>();
 
         /// <summary>Player bodies in catalogue order; a missing body keeps a null slot.</summary>
         private static readonly List<CharacterBody> Players = new List<CharacterBody>();
@@ -147,7 +147,7 @@ namespace MELDENEX
             Pump();
             if (!_loaded) return false;
 
-            if (!Bodies.TryGetValue(sex, out body)) return false;
+            if (!PaleBodies.TryGetValue(sex, out body)) return false;
             return true;
         }
 
@@ -282,7 +282,7 @@ namespace MELDENEX
             return Npcs.TryGetValue(model, out body);
         }
 
-        public static int BodyCount => Bodies.Count + Players.Count + Npcs.Count;
+        public static int BodyCount => PaleBodies.Count + Players.Count + Npcs.Count;
         public static int ClipCount => Clips.Count;
         public static bool Loaded => _loaded;
 
@@ -397,7 +397,7 @@ namespace MELDENEX
                 };
                 if (c.Kind == CharacterKind.Player) Players.Add(body);
                 else if (c.Kind == CharacterKind.Npc) Npcs[c.Model] = body;
-                else Bodies[c.Sex] = body;
+                else PaleBodies[c.Sex] = body;
             }
         }
     }
