@@ -27,8 +27,7 @@ namespace MELDENEX
             _body = UIFactory.Label("Body", panel.transform, "", 18, UIFactory.TextMain,
                 new Vector2(0, 1), new Vector2(0, 1), new Vector2(26, -50), new Vector2(930, 120));
 
-            var host = UIFactory.Rect("Options", panel.transform, new Vector2(0, 0), new Vector2(0, 0), new Vector2(26, 16), new Vector2(930, 150));
-            _optionsHost = host;
+            _optionsHost = UIFactory.Rect("Options", panel.transform, new Vector2(0, 0), new Vector2(0, 0), new Vector2(26, 16), new Vector2(930, 150));
             _root.SetActive(false);
         }
 
