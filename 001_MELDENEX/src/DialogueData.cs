@@ -60,10 +60,10 @@ namespace MELDENEX
             _trees = new Dictionary<string, Dictionary<string, DialogueNode>>();
 
             // ---------------- MARIA — Waystation trader ----------------
-            const string T1 = "maria";
+            const string MariaTree = "maria";
             // The "lore", "lore2" and "advice" nodes all lead back to "start", so this tree only
             // ends through the End action or OpenTrade.
-            AddTree(T1,
+            AddTree(MariaTree,
                 new DialogueNode { Id="start",
                     Text = "Easy there — hands where I can see them. ...You're new. This is the Waystation. Neutral ground, Free Companies rules: no blades out, no debts unpaid. You buying or selling?",
                     Options = {
@@ -90,10 +90,10 @@ namespace MELDENEX
                     }});
 
             // ---------------- DEV — the recruit stranger ----------------
-            const string T2 = "dev";
+            const string DevTree = "dev";
             // The recruit path runs start, then wary2, then joined. "companion" is not reached
             // from "start", so it has to be opened directly by id.
-            AddTree(T2,
+            AddTree(DevTree,
                 new DialogueNode { Id="start",
                     Text = "STOP. Don't— don't come closer. I've got a bar and nothing to lose. ...You're not one of Kruger's. They don't knock.",
                     Options = {
