@@ -57,8 +57,8 @@ namespace MELDENEX
 			_stamina = Mathf.Min(100f, _stamina + 15f * dt);
 			// Counts the empty vitals, 0 to 2, so starving and dehydrated together take 2.8 health
 			// per second.
-			int hungry = (_hunger <= 0f ? 1 : 0) + (_thirst <= 0f ? 1 : 0);
-			if (hungry > 0) Damage(1.4f * hungry * dt);
+			int emptyVitals = (_hunger <= 0f ? 1 : 0) + (_thirst <= 0f ? 1 : 0);
+			if (emptyVitals > 0) Damage(1.4f * emptyVitals * dt);
 			else if (_hunger > 55f && _thirst > 55f) _health = Mathf.Min(100f, _health + 0.7f * dt);
 		}
 
