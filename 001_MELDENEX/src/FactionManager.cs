@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace MELDENEX
 {
-    // Static rep + hostility matrix (no Unity objects—F5 conventions).
+    // Static rep + hostility matrix (no Unity objects).
     public static class FactionManager
     {
         private static readonly Dictionary<Faction, int> RepWithPlayer = new Dictionary<Faction, int>();
