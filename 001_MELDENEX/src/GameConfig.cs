@@ -174,7 +174,7 @@ namespace MELDENEX
         public const int SaveVersion = 5;
         public const float AutosaveSeconds = 300f;
 
-        // Structural grid (R1)
+        // Structural grid
         public const int NetGridPageCells = 8192;        // cells/page for "grid.pages"
         public const float GridSolverBudgetMs = 2f;      // per-tick supervisor budget
         public const float GridRemeshBudgetMs = 3f;      // client remesh budget per frame
@@ -205,7 +205,7 @@ namespace MELDENEX
         /// </summary>
         public const bool GridSolverLogStats = true;     // ~20 Hz summary line
 
-        // Explosives & fire (R2)
+        // Explosives & fire
         public const float SatchelFuseSeconds = 5f;
         public const float SatchelRadius = 3.2f;
         public const int SatchelBaseDamage = 220;
@@ -227,7 +227,7 @@ namespace MELDENEX
         public const float MolotovSplashDamage = 30f;
         public const float MolotovNoiseRadius = 30f;
 
-        // Weather & networking (R2, R3)
+        // Weather & networking
         public const int StormDayPercent = 25;
         public const float StormDurationHours = 3f;
         public const int StormWeatherMult = 4;
