@@ -15,13 +15,13 @@ namespace MELDENEX
         /// <summary>In singleplayer the host can open the pause menu — freeze the world clock while the game is paused.</summary>
         public static bool ClockFrozen;
 
-        public float Hour { get; private set; } = 8f;
+        public float Hour { get; private set; } = GameConfig.StartHour;
         public int Day { get; private set; } = 1;
 
         /// <summary>
         /// Night runs from 21:30 up to, but not including, 05:30.
         /// </summary>
-        public bool IsNight => Hour >= 21.5f || Hour < 5.5f;
+        public bool IsNight => Hour >= GameConfig.NightStartHour || Hour < GameConfig.NightEndHour;
         /// <summary>
         /// The fraction of the hour is shown as minutes: 8.75 shows as 08:45.
         /// </summary>
@@ -32,7 +32,7 @@ namespace MELDENEX
         /// Prefers the local generator's seed, then the networked seed, then 1337.
         /// </summary>
         public static int WorldSeedSafe => WorldGenerator.Instance != null ? WorldGenerator.Instance.Seed
-               : NetWorld.Instance != null ? NetWorld.Instance.Seed.Value : 1337;
+               : NetWorld.Instance != null ? NetWorld.Instance.Seed.Value : GameConfig.DefaultSeed;
 
         private Light _sun;
         private Material _skybox;
@@ -94,7 +94,7 @@ namespace MELDENEX
             if (ClockFrozen) return;   // singleplayer pause menu — the world pauses with you
             // 24/900 hours per real second makes one day last 900 s (15 minutes), so 60 s advances
             // the clock 1.6 hours.
-            Hour += 24f / 900f * Time.deltaTime;
+            Hour += 24f / GameConfig.DayLengthSeconds * Time.deltaTime;
             if (Hour >= 24f)
             {
                 Hour -= 24f;
@@ -122,7 +122,7 @@ namespace MELDENEX
         {
             // Before 05:30 the day has already rolled over at midnight, and OnNewDay with it, so
             // only a sleep begun before midnight starts a new day here.
-            bool newDay = Hour >= 5.5f;
+            bool newDay = Hour >= GameConfig.NightEndHour;
             if (newDay) Day++;
             Hour = 6f;
             if (newDay) OnNewDay?.Invoke();
