@@ -14,7 +14,7 @@ namespace MELDENEX
         void Awake()
         {
             Instance = this;
-            _autosaveAt = Time.time + 300f;
+            _autosaveAt = Time.time + GameConfig.AutosaveSeconds;
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace MELDENEX
             if (Time.time < _autosaveAt) return;
             // The deadline advances even while the player is dead, so a skipped save waits another
             // full 300 seconds instead of firing on revive.
-            _autosaveAt = Time.time + 300f;
+            _autosaveAt = Time.time + GameConfig.AutosaveSeconds;
             if (!PlayerDead) SaveManager.Save(); // never checkpoint a corpse
         }
 
