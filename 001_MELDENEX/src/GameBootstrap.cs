@@ -81,7 +81,7 @@ namespace MELDENEX
             Debug.Log($"[Boot] {Net.Mode} session on port {Net.Port}" + (Net.Mode == NetMode.Client ? $", joining {Net.ConnectAddress}" : ""));
             SaveManager.ClearKnownRecords();
             var pending = PendingSave();
-            if (pending != null) Debug.Log($"[Boot] continuing the save {SaveManager.FileNameOverride ?? "save1.json"} (day {pending.day}).");
+            if (pending != null) Debug.Log($"[Boot] continuing the save {SaveManager.FileNameOverride ?? GameConfig.SaveFileName} (day {pending.day}).");
             // A client's card must be up before NetBoot.Start so its dial waits for the art.
             LoadingScreen.Create(pending);
 

@@ -77,7 +77,7 @@ namespace MELDENEX
         /// Saves written by this code carry 5; JsonUtility leaves this default in place when a file
         /// omits the field.
         /// </summary>
-        public int version = 5;
+        public int version = GameConfig.SaveVersion;
         public int seed;
         public int day;
         public float hour;
@@ -108,7 +108,7 @@ namespace MELDENEX
     public static class SaveManager
     {
         static string SavePath =>
-            Path.Combine(Application.persistentDataPath, FileNameOverride ?? "save1.json");
+            Path.Combine(Application.persistentDataPath, FileNameOverride ?? GameConfig.SaveFileName);
 
         public static bool HasSave => File.Exists(SavePath);
 
