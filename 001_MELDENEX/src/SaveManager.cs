@@ -221,9 +221,9 @@ namespace MELDENEX
             foreach (var np in NetPlayer.All)
             {
                 if (np == null || np.Character == null || string.IsNullOrEmpty(np.PlayerId)) continue;
-                var cpr = new PlayerSave { id = np.PlayerId };
-                np.Character.WriteRecord(cpr);
-                CacheRecord(np.PlayerId, cpr);
+                var record = new PlayerSave { id = np.PlayerId };
+                np.Character.WriteRecord(record);
+                CacheRecord(np.PlayerId, record);
             }
 
             var data = new SaveData
