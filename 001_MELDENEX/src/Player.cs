@@ -24,7 +24,7 @@ namespace MELDENEX
 		public static Player AttachLocalRig(GameObject go)
 		{
 			// Layer 8 is set before the body is built and parented.
-			go.layer = 8;
+			go.layer = GameConfig.LayerCharacters;
 			var cc = go.AddComponent<CharacterController>();
 			cc.height = 1.65f;
 			cc.radius = 0.35f;
