@@ -75,13 +75,13 @@ namespace MELDENEX
 
             var aimUp = transform.up;
             var pos = transform.position + aimUp * 1f + transform.right * 0.38f + transform.forward * 0.2f;
-            var zero = HeldItem.PointsUp(Current) ? aimUp : transform.forward;
-            var one  = HeldItem.PointsUp(Current) ? transform.forward : aimUp;
+            var fwd = HeldItem.PointsUp(Current) ? aimUp : transform.forward;
+            var up  = HeldItem.PointsUp(Current) ? transform.forward : aimUp;
             // LookRotation needs an up hint not parallel to forward. Right is always perpendicular
             // to both, so it can replace a near-parallel hint.
-            if (Mathf.Abs(Vector3.Dot(zero, one)) > 0.98f) one = transform.right;   // avoid a degenerate up vector
+            if (Mathf.Abs(Vector3.Dot(fwd, up)) > 0.98f) up = transform.right;   // avoid a degenerate up vector
 
-            Prop.SetPositionAndRotation(pos, Quaternion.LookRotation(zero, one));
+            Prop.SetPositionAndRotation(pos, Quaternion.LookRotation(fwd, up));
         }
     }
 }
