@@ -15,7 +15,7 @@ namespace MELDENEX
             if (_r == null) return;
             var cam = Camera.main;
             if (cam == null) return;
-            const float R2 = 35f * 35f;
+            const float R2 = GameConfig.LabelViewDistance * GameConfig.LabelViewDistance;
             // Squared distance against 35*35 avoids a square root each frame.
             bool near = (transform.position - cam.transform.position).sqrMagnitude <= R2;
             // Writes only on change, so an unchanged label is left alone.
