@@ -150,7 +150,7 @@ namespace MELDENEX
         {
             // Integer halving: for example, 120 max integrity repairs 60 per swing. The value only
             // matches RepairSwingsFromZero when the integrity is even.
-            int hp = MaxIntegrity(cell) / 2;
+            int hp = MaxIntegrity(cell) / RepairSwingsFromZero;
             // Every swing repairs at least 1, so a zero-integrity entry such as index 0 still
             // makes progress.
             return hp < 1 ? 1 : hp;
