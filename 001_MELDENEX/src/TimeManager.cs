@@ -140,7 +140,7 @@ namespace MELDENEX
             // The sun sits on the horizon at 06:00 (0°), overhead at 12:00 (90°) and below the
             // horizon before 06:00 (03:00 gives -45°).
             float sunPitch = (Hour - 6f) / 12f * 180f;
-            float pitchStep = 0.1f;
+            float pitchStep = GameConfig.SunAngleQuantumDeg;
             // Snaps the pitch to 0.1° steps, so 37.46° becomes 37.5°.
             if (pitchStep > 0f) sunPitch = Mathf.Round(sunPitch / pitchStep) * pitchStep;
             _sun.transform.rotation = Quaternion.Euler(sunPitch, 35f, 0f);
@@ -160,7 +160,7 @@ namespace MELDENEX
             float direct = Mathf.Pow(Mathf.Max(0f, sunAltitude), 0.55f) * horizonFade;
             // Full cover leaves 22% of direct sunlight.
             float cloudDim = Mathf.Lerp(1f, 0.22f, cover);
-            _sun.intensity = 0.98f * direct * cloudDim;
+            _sun.intensity = GameConfig.SunPeakIntensity * direct * cloudDim;
 
             var lowSunColor = new Color(0.99f, 0.66f, 0.42f);
             var highSunColor = new Color(1f, 0.95f, 0.87f);
@@ -169,11 +169,11 @@ namespace MELDENEX
             _sun.shadowStrength = Mathf.Lerp(0.9f, 0.3f, cover);
 
             float dayLevel = Mathf.Pow(df, 0.85f);
-            float ambient = 0.52f * dayLevel * Mathf.Lerp(1.06f, 1.15f, cover);
+            float ambient = GameConfig.AmbientDayScale * dayLevel * Mathf.Lerp(1.06f, 1.15f, cover);
             if (storm) ambient *= 0.55f;
             // The computed ambient peaks at 0.52 × 1.15 ≈ 0.60, so any floor above that sets the
             // ambient level on its own.
-            float nightFloor = NightFloorOverride >= 0f ? NightFloorOverride : 1.05f;
+            float nightFloor = NightFloorOverride >= 0f ? NightFloorOverride : GameConfig.NightValueFloor;
             ambient = Mathf.Max(ambient, nightFloor);
 
             var clearSky = new Color(0.66f, 0.72f, 0.84f);
@@ -188,7 +188,7 @@ namespace MELDENEX
             // This is set on every call, so after the first ApplyLighting it replaces the
             // Exponential mode set in Awake.
             RenderSettings.fogMode = FogMode.ExponentialSquared;
-            RenderSettings.fogDensity = storm ? 0.026f : night ? 0.01f : Mathf.Lerp(0.0065f, 0.0135f, cover);
+            RenderSettings.fogDensity = storm ? GameConfig.FogDensityStorm : night ? GameConfig.FogDensityNight : Mathf.Lerp(GameConfig.FogDensityClear, GameConfig.FogDensityOvercast, cover);
             Color dayHaze = Color.Lerp(new Color(0.72f, 0.77f, 0.85f), new Color(0.75f, 0.76f, 0.77f), cover);
             Color haze = Color.Lerp(new Color(0.1f, 0.12f, 0.17f), dayHaze, Mathf.Pow(df, 0.7f));
             // Peaks at sun altitude 0.16 and is zero below -0.01 or above 0.33. Full cover leaves
