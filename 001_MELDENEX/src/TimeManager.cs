@@ -342,11 +342,11 @@ namespace MELDENEX
         }
 
         // Pale tuning tied to the clock: they see further and chase faster at night.
-        public float PaleSight => IsNight ? 23f : 15f;
-        public float PaleChaseSpeed => IsNight ? 4.4f : 3.3f;
+        public float PaleSight => IsNight ? GameConfig.PaleSightNight : GameConfig.PaleSightDay;
+        public float PaleChaseSpeed => IsNight ? GameConfig.PaleChaseSpeedNight : GameConfig.PaleChaseSpeedDay;
         /// <summary>How well a Pale hears: better at night, worse during a storm.</summary>
-        public float PaleHearingMult => (IsNight ? 1.35f : 1f) * (StormActive ? 0.6f : 1f);
-        public int PaleCap => IsNight ? 42 : 28;   // more come out after dark
+        public float PaleHearingMult => (IsNight ? GameConfig.PaleHearingNightMult : 1f) * (StormActive ? GameConfig.StormHearingMult : 1f);
+        public int PaleCap => IsNight ? GameConfig.PaleCapNight : GameConfig.PaleCapDay;   // more come out after dark
 
         /// <summary>
         /// Starting at -1 makes sure the first frame always publishes the wind state.
