@@ -293,9 +293,9 @@ namespace MELDENEX
             _skybox.SetColor("_CloudLitColor", Color.Lerp(new Color(1f, 0.96f, 0.9f), Color.white, sunHigh));
             _skybox.SetColor("_CloudDarkColor", Color.Lerp(day, haze, 0.55f) * Mathf.Lerp(0.34f, 0.66f, cover));
 
-            float elevation = Mathf.Clamp01(sunAltitude / 0.1f);
-            float hazeFactor = Mathf.Pow(Mathf.Max(0f, sunAltitude), 0.55f) * elevation;
-            _skybox.SetFloat("_SunDiscIntensity", 16f * hazeFactor * (1f - cover * 0.92f));
+            float horizonFade = Mathf.Clamp01(sunAltitude / 0.1f);
+            float direct = Mathf.Pow(Mathf.Max(0f, sunAltitude), 0.55f) * horizonFade;
+            _skybox.SetFloat("_SunDiscIntensity", 16f * direct * (1f - cover * 0.92f));
             // 0 at altitude -0.15, rising to 1 at 0.3, so the glow starts before sunrise.
             float lowSun = Mathf.Clamp01((sunAltitude + 0.15f) / 0.45f);
             _skybox.SetFloat("_SunGlow", 0.55f * lowSun * (1f - cover * 0.82f));
