@@ -310,7 +310,7 @@ namespace MELDENEX
         static void Build()
         {
             // Recipes without a Station craft from the inventory; the rest need their station.
-            var list = new List<Recipe>
+            _recipes = new List<Recipe>
             {
                 new Recipe { Id = "r_bandage", OutputItemId = "bandage",
                     Ingredients = new[] { new Ingredient("cloth", 2) } },
@@ -331,7 +331,6 @@ namespace MELDENEX
                 new Recipe { Id = "r_molotov", OutputItemId = "molotov", Station = CraftStation.Campfire,
                     Ingredients = new[] { new Ingredient("cloth", 2), new Ingredient("gunpowder", 1), new Ingredient("scrap", 1) } },
             };
-            _recipes = list;
         }
     }
 
