@@ -11,7 +11,7 @@ namespace MELDENEX
             if (day < 1) return false;
             // Hash % 100 below 25 makes roughly a quarter of days stormy, and days before 1 never
             // are.
-            return Hash(seed, day) % 100u < 25u;
+            return Hash(seed, day) % 100u < GameConfig.StormDayPercent;
         }
 
         /// <summary>Hour the storm breaks on a stormy day (during daylight).</summary>
@@ -27,7 +27,7 @@ namespace MELDENEX
             if (!StormOnDay(seed, day)) return false;
             float start = StormStartHour(seed, day);
             // A storm lasts three hours from its start, and the end hour itself is already clear.
-            return hour >= start && hour < start + 3f;
+            return hour >= start && hour < start + GameConfig.StormDurationHours;
         }
 
         /// <summary>The day's overcast — rain or fair. Every client picks the same number for the same world.</summary>
@@ -39,7 +39,7 @@ namespace MELDENEX
         // How much of the sky a fair day covers. Most days are bright; some are heavy and flat.
         private static float FairCover(int seed, int day)
         {
-            if (day < 1) return 0.06f;
+            if (day < 1) return GameConfig.OvercastBase;
             // Two draws averaged and squared tilts toward clear days — most days are bright and only some
             // close in.
             float a = (float)(Hash(seed, day * 13 + 5) % 1000u) / 999f;
@@ -47,7 +47,7 @@ namespace MELDENEX
             float u = (a + b) * 0.5f;
             // Squaring the averaged draw pushes cover low, e.g. u = 0.5 gives 0.25 and cover 0.06
             // + 0.44 * 0.25 = 0.17.
-            return Mathf.Lerp(0.06f, 0.50f, u * u);
+            return Mathf.Lerp(GameConfig.OvercastBase, GameConfig.OvercastFairMax, u * u);
         }
 
         /// <summary>
@@ -58,15 +58,15 @@ namespace MELDENEX
         {
             if (!StormOnDay(seed, day)) return FairCover(seed, day);
             // The front ARRIVES — the sky thickens for two and a half hours before it breaks — and CLEARS after.
-            float s = StormStartHour(seed, day), e = s + 3f;
+            float s = StormStartHour(seed, day), e = s + GameConfig.StormDurationHours;
             float fair = FairCover(seed, day);
             // The ramp starts 2.5 hours before the storm, e.g. with start 12 cover climbs from
             // fair at 9.5 to 0.95 at 12.
-            if (hour < s) return Mathf.Lerp(fair, 0.95f, Mathf.Clamp01((hour - (s - 2.5f)) / 2.5f));
+            if (hour < s) return Mathf.Lerp(fair, 0.95f, Mathf.Clamp01((hour - (s - GameConfig.StormCloudLeadHours)) / GameConfig.StormCloudLeadHours));
             if (hour < e) return 0.95f;
             // After the storm, cover returns to the fair value over two hours and then stays
             // there.
-            return Mathf.Lerp(0.95f, fair, Mathf.Clamp01((hour - e) / 2f));
+            return Mathf.Lerp(0.95f, fair, Mathf.Clamp01((hour - e) / GameConfig.StormCloudTailHours));
         }
 
         private static uint Hash(int seed, int n)
