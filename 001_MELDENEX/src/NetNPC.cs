@@ -18,7 +18,7 @@ namespace MELDENEX
         public readonly SyncVar<byte> Mood = new SyncVar<byte>();
         /// PlayerId of the owner while Mood==1 (replicated for the shell's label).
         public readonly SyncVar<string> CompanionOwner = new SyncVar<string>();
-        /// CharacterRig.AnimState byte of the twin (Attack is one-shot).
+        /// PlayerAnim byte of the twin (Attack is one-shot).
         public readonly SyncVar<byte> AnimState = new SyncVar<byte>();
 
         public NPCBase ServerNpc;

@@ -551,7 +551,6 @@ namespace MELDENEX
             // A null result means the slot was empty or invalid, and nothing moves.
             var taken = src.TakeSlot(slotIndex);
             if (taken == null) return;
-            // Whatever the destination can't hold goes back to the source.
             int added = dst.Add(taken.itemId, taken.count);
             // Whatever the destination cannot hold goes back into the source, so no items are
             // lost. For example, 10 taken and 7 added returns 3.

@@ -121,7 +121,7 @@ namespace MELDENEX
             return trees.ToArray();
         }
 
-        /// <summary>#wood# takes grown trees; !#wood# takes saplings. Fixed spacing with jittered
+        /// <summary><paramref name="wood"/> takes grown trees; !<paramref name="wood"/> takes saplings. Fixed spacing with jittered
         /// positions: every candidate depends only on (seed, cell).</summary>
         static void Sweep(int seed, List<Tree> into, float radius, float spacing, bool wood)
         {
