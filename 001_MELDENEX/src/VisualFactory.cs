@@ -1284,10 +1284,10 @@ namespace MELDENEX
         /// </summary>
         internal static PaleAnimator AttachBoughtRig(GameObject root, CharacterBody body, PaleVariant variant, PaleSex sex)
         {
-            var dress = body.EnsureRig();
-            if (dress == null) return null;
+            var normalized = body.EnsureRig();
+            if (normalized == null) return null;
 
-            var rig = Object.Instantiate(dress.Template, root.transform, false);
+            var rig = Object.Instantiate(normalized.Template, root.transform, false);
             rig.name = "Rig";
             rig.transform.localPosition = Vector3.zero;
             rig.transform.localRotation = Quaternion.identity;
@@ -1296,7 +1296,7 @@ namespace MELDENEX
 
             var animator = rig.GetComponent<Animator>();
             if (animator == null) animator = rig.AddComponent<Animator>();
-            animator.avatar = dress.Avatar;
+            animator.avatar = normalized.Avatar;
             animator.runtimeAnimatorController = null;
             animator.applyRootMotion = false;
             // Pale rigs skip bone updates while offscreen. Player rigs use AlwaysAnimate instead.
@@ -1397,10 +1397,10 @@ namespace MELDENEX
         internal static PlayerAnimator AttachPlayerRig(GameObject root, CharacterBody body, bool owner,
             string clipSet = "player")
         {
-            var dress = body.EnsureRig();
-            if (dress == null) return null;
+            var normalized = body.EnsureRig();
+            if (normalized == null) return null;
 
-            var rig = Object.Instantiate(dress.Template, root.transform, false);
+            var rig = Object.Instantiate(normalized.Template, root.transform, false);
             rig.name = "Rig";
             // Player rigs sit slightly lower; the owner's rig is pulled back a little.
             float rigY = body.Kind == CharacterKind.Player ? -0.08f : 0f;
@@ -1412,7 +1412,7 @@ namespace MELDENEX
 
             var animator = rig.GetComponent<Animator>();
             if (animator == null) animator = rig.AddComponent<Animator>();
-            animator.avatar = dress.Avatar;
+            animator.avatar = normalized.Avatar;
             animator.runtimeAnimatorController = null;
             animator.applyRootMotion = false;
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
