@@ -432,8 +432,8 @@ namespace MELDENEX
             // Grass/soil/gravel blend mode
             m.SetFloat("_TexMode", 1f);
             m.SetFloat("_TexTiling", 3.5f);
-            m.SetFloat("_TexGain", 1.5f);
-            m.SetFloat("_TexNormalStrength", 1f);
+            m.SetFloat("_TexGain", GameConfig.TexGainGround);
+            m.SetFloat("_TexNormalStrength", GameConfig.TexNormalStrength);
             m.SetTexture("_TexA", grass);  m.SetTexture("_NrmA", grassNorm);
             m.SetTexture("_TexB", soil);   m.SetTexture("_NrmB", soilNorm);
             m.SetTexture("_TexC", gravel); m.SetTexture("_NrmC", gravelNorm);
@@ -701,10 +701,10 @@ namespace MELDENEX
             m.name = "ZG_TreeBark_" + model;
             m.SetFloat("_Textured", 1f);
             m.SetFloat("_TexMode", 0f);
-            m.SetFloat("_TexGain", 1.8f);
+            m.SetFloat("_TexGain", GameConfig.TexGainBark);
             // The normal map is optional. Its strength is zeroed when it is missing, so the empty
             // slot contributes nothing.
-            m.SetFloat("_TexNormalStrength", normal != null ? 1f : 0f);
+            m.SetFloat("_TexNormalStrength", normal != null ? GameConfig.TexNormalStrength : 0f);
             m.SetTexture("_TexA", albedo);
             if (normal != null) m.SetTexture("_NrmA", normal);
             BarkMatCache[model] = m;
@@ -797,9 +797,9 @@ namespace MELDENEX
             m.CopyPropertiesFromMaterial(foliage);
             m.EnableKeyword("_ZG_LEAFCARD");
             m.SetTexture("_LeafAtlas", leafTex);
-            m.SetFloat("_Cutoff", 0.33f);
-            m.SetFloat("_AtlasGain", 2.6f);
-            m.SetFloat("_AtlasHue", lod == TreeLod.Far ? 0.55f : 0.35f);
+            m.SetFloat("_Cutoff", GameConfig.TreeLeafCutoff);
+            m.SetFloat("_AtlasGain", GameConfig.TreeLeafAtlasGain);
+            m.SetFloat("_AtlasHue", lod == TreeLod.Far ? 0.55f : GameConfig.TreeLeafAtlasHue);
             LeafMatCache[key] = m;
             return m;
         }
