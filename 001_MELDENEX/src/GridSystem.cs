@@ -194,7 +194,7 @@ public class GridSystem : MonoBehaviour
         // Place cells as they become supported; cells that lean on a
         // neighbour wait until it is in. If some never get support, every
         // placed cell is restored and the cost refunded. Never half a
-        // structure (D-012).
+        // structure.
         _stampPlaced.Clear();
         _stampPending.Clear();
         _stampPending.AddRange(_stampScratch);
@@ -1079,7 +1079,7 @@ public class GridSystem : MonoBehaviour
         // The baseline is written first, since the saved diff is relative to it.
         WriteBaselineCells(Grid, seed);
         // A saved grid diff is relative to the baseline we just wrote. A list
-        // of legacy kit pieces is rasterized on top (save migration, D-012).
+        // of legacy kit pieces is rasterized on top (save migration).
         if (data != null && !string.IsNullOrEmpty(data.gridDiffB64))
         {
             var changed = new HashSet<long>();
