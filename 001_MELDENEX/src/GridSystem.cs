@@ -536,7 +536,7 @@ public class GridSystem : MonoBehaviour
             _fire[key] = fc;
             message = "You beat at the flames.";
         }
-        NoiseSystem.Emit(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), 10f);
+        NoiseSystem.Emit(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), GameConfig.NoiseInteract);
         return true;
     }
 
