@@ -435,7 +435,7 @@ namespace MELDENEX
                     // would hand every body the final value.
                     int idx = i;
                     // Cell 0 the survivor, the others the wanderer's held kind.
-                    byte heldKind = i == 0 ? (byte)0 : (byte)1;
+                    byte heldKind = i == 0 ? (byte)HeldKind.Fists : (byte)HeldKind.Bat;
                     b = VisualFactory.PlayerBody(at, () => idx, string.Format("ArtScrub_Player_{0}", i),
                         false, null, null, false, () => heldKind);
                 }
@@ -445,7 +445,7 @@ namespace MELDENEX
                     byte armedByte = PlayerAnim.Pack(false, false, false, 0, true);
                     b = VisualFactory.NpcBody(at, model, new Color(0.25f, 0.40f, 0.50f),
                         new Color(0.78f, 0.62f, 0.50f), "ArtScrub_Npc_" + model,
-                        null, () => armedByte, () => (byte)3);
+                        null, () => armedByte, () => (byte)HeldKind.Pistol);
                 }
                 b.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
                 b.transform.SetParent(root.transform, true);
