@@ -1089,14 +1089,14 @@ namespace MELDENEX
         RectInt GhostRect(Vector3 start, Vector3 end)
         {
             const float S = 0.8f;
-            const float H2 = 2.0f;
+            const float Top = 2.0f;
             Vector2 lo = new Vector2(float.MaxValue, float.MaxValue), hi = new Vector2(float.MinValue, float.MinValue);
             foreach (Vector3 centre in new[] { start, end })
                 for (int i = 0; i < 8; i++)
                 {
                     // x and z span +/-0.8 around a 1.2 m box whose half-size is 0.6. y runs from
                     // 0.8 below the centre to 2.0 above it.
-                    Vector3 c = centre + new Vector3((i & 1) == 0 ? -S : S, (i & 2) == 0 ? -S : H2, (i & 4) == 0 ? -S : S);
+                    Vector3 c = centre + new Vector3((i & 1) == 0 ? -S : S, (i & 2) == 0 ? -S : Top, (i & 4) == 0 ? -S : S);
                     Vector3 p = _cam.WorldToScreenPoint(c);
                     // Corners behind the camera are left out. A point with z <= 0 projects to
                     // meaningless screen coordinates.
