@@ -52,7 +52,7 @@ namespace MELDENEX
         /// Keeps the weapon showing for 2.5 s after the latest call; each call pushes the end time
         /// out rather than adding to it.
         /// </summary>
-        protected void SetArmed() { _armedUntil = Time.time + 2.5f; }
+        protected void SetArmed() { _armedUntil = Time.time + GameConfig.NpcArmedHoldSeconds; }
 
         public bool HasBodyVisual { get => BodyHandle != null && BodyHandle.Attached; }
 
