@@ -69,7 +69,7 @@ namespace MELDENEX
         private void Awake()
         {
             Instance = this;
-            Shader.SetGlobalVector("_ZGGrassFade", new Vector4(78f, 100f, 0f, 0f));
+            Shader.SetGlobalVector("_ZGGrassFade", new Vector4(GameConfig.GrassFadeStart, GameConfig.GrassBuildRadius, 0f, 0f));
             Shader.SetGlobalVector("_ZGWind", new Vector4(0.82f, 0.57f, 0f, 1f));
             Shader.SetGlobalFloat("_ZGWindPhase", 0f);
             Shader.SetGlobalVector("_ZGWindPrev", new Vector4(0.82f, 0.57f, 0f, 1f));
@@ -103,7 +103,7 @@ namespace MELDENEX
             Camera cam = Camera.main;
             if (cam == null) return;
             // Each frame spends about 4 ms of building time around the camera.
-            Stream(cam.transform.position, 4f);
+            Stream(cam.transform.position, GameConfig.GrassStreamBudgetMs);
         }
 
         /// <summary>Builds everything in range around a position at once (no time budget).</summary>
@@ -120,18 +120,18 @@ namespace MELDENEX
         // ---- streaming ---------------------------------------------------------------------
         private int Stream(Vector3 position, float budgetMs)
         {
-            float size = 10f;
-            int minX = Mathf.FloorToInt((position.x - 100f) / size);
-            int maxX = Mathf.FloorToInt((position.x + 100f) / size);
-            int minZ = Mathf.FloorToInt((position.z - 100f) / size);
-            int maxZ = Mathf.FloorToInt((position.z + 100f) / size);
+            float size = GameConfig.GrassChunkSize;
+            int minX = Mathf.FloorToInt((position.x - GameConfig.GrassBuildRadius) / size);
+            int maxX = Mathf.FloorToInt((position.x + GameConfig.GrassBuildRadius) / size);
+            int minZ = Mathf.FloorToInt((position.z - GameConfig.GrassBuildRadius) / size);
+            int maxZ = Mathf.FloorToInt((position.z + GameConfig.GrassBuildRadius) / size);
             // Chunks whose centre lies more than 195 m from the world origin on either axis are
             // skipped, which bounds the field no matter where the camera goes.
             float extent = GameConfig.PlayableRadius + size;       // chunk centres beyond this are never built
-            float buildSq = 100f * 100f;
+            float buildSq = GameConfig.GrassBuildRadius * GameConfig.GrassBuildRadius;
             // The keep radius of 128 m is wider than the 100 m build radius, so a chunk near the
             // edge is not dropped and rebuilt as the camera moves a little.
-            float keepSq = 128f * 128f;
+            float keepSq = GameConfig.GrassEvictRadius * GameConfig.GrassEvictRadius;
 
             // evict chunks out of range or in the wrong ring
             _drop.Clear();
@@ -306,7 +306,7 @@ namespace MELDENEX
         private Chunk Build(int cx, int cz, int tier)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            float size = 10f;
+            float size = GameConfig.GrassChunkSize;
             Vector3 o = new Vector3(cx * size, 0f, cz * size);   // world origin of the chunk
             float frac = TierFraction[tier];
             // The pitch is about 0.354 m, so RoundToInt(10 / 0.354) = 28 cells per side and the
@@ -372,7 +372,7 @@ namespace MELDENEX
             m.SetVertices(_pos); m.SetNormals(_nrm); m.SetColors(_col); m.SetUVs(0, _uv);
             m.SetIndices(_tri, MeshTopology.Triangles, 0, false);
             // bounds pad the chunk edge and cover the blade height
-            float size = 10f;
+            float size = GameConfig.GrassChunkSize;
             m.bounds = new Bounds(new Vector3(size * 0.5f, 0.6f, size * 0.5f),
                                   new Vector3(size + 2f, 4f, size + 2f));
             // Once this runs the mesh data cannot be read or edited from script.
