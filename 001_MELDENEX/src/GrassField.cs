@@ -246,7 +246,7 @@ namespace MELDENEX
             h *= 1f + 1.1f * sh;
             n = Mathf.Min(9, n + Mathf.RoundToInt(sh * 3f));
             rad *= 1f - 0.35f * sh;
-            Color dry = Color.Lerp(look.DryTint, look.DampTint, s.Damp);
+            Color tint = Color.Lerp(look.DryTint, look.DampTint, s.Damp);
             for (int k = 0; k < n; k++)
             {
                 // Each blade takes five consecutive salts (a to a+4), so blade k never shares a
@@ -264,7 +264,7 @@ namespace MELDENEX
                 // This reuses the a+1 roll that set blade height, so taller blades also lean
                 // towards one end of the tint range.
                 float cv = ScatterField.Roll(_seed, gx, gz, a + 1) * 0.3f - 0.15f;              // living tint
-                Color col = new Color(dry.r * (1f + cv * 0.9f), dry.g * (1f + cv * 0.25f), dry.b * (1f - cv * 0.7f), 1f);
+                Color col = new Color(tint.r * (1f + cv * 0.9f), tint.g * (1f + cv * 0.25f), tint.b * (1f - cv * 0.7f), 1f);
 
                 // Every blade appends 7 vertices: a left/right pair at the three lower stations
                 // and a single apex.
@@ -293,9 +293,9 @@ namespace MELDENEX
                 // two quads up the blade, then the tip triangle
                 for (int f = 0; f < 2; f++)
                 {
-                    int a4 = q0 + f * 2;
-                    _tri.Add(a4); _tri.Add(a4 + 2); _tri.Add(a4 + 1);
-                    _tri.Add(a4 + 1); _tri.Add(a4 + 2); _tri.Add(a4 + 3);
+                    int v0 = q0 + f * 2;
+                    _tri.Add(v0); _tri.Add(v0 + 2); _tri.Add(v0 + 1);
+                    _tri.Add(v0 + 1); _tri.Add(v0 + 2); _tri.Add(v0 + 3);
                 }
                 // The apex triangle uses the top pair (q0+4, q0+5) and the apex vertex at q0+6.
                 int t0 = q0 + 4; _tri.Add(t0); _tri.Add(t0 + 2); _tri.Add(t0 + 1);
