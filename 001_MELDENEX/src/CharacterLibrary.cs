@@ -349,7 +349,7 @@ namespace MELDENEX
         {
             var prefabs = new Dictionary<string, GameObject>();
             var avatars = new Dictionary<string, Avatar>();
-            var albedos = new Dictionary<string, Texture2D>();
+            var textures = new Dictionary<string, Texture2D>();
             foreach (var a in assets)
             {
                 if (a == null) continue;
@@ -358,7 +358,7 @@ namespace MELDENEX
                 if (a is AnimationClip clip) { if (!clip.name.StartsWith("__preview__") && clip.length > 0.01f) Clips[clip.name] = clip; }
                 else if (a is GameObject go) { prefabs[go.name] = go; Prefabs[go.name] = go; }
                 else if (a is Avatar av) avatars[av.name] = av;
-                else if (a is Texture2D tex) { albedos[tex.name] = tex; Textures[tex.name] = tex; }
+                else if (a is Texture2D tex) { textures[tex.name] = tex; Textures[tex.name] = tex; }
                 else if (a is TextAsset ta) Blobs[ta.name] = ta.bytes;
             }
 
@@ -386,8 +386,8 @@ namespace MELDENEX
                     var anim = prefab.GetComponent<Animator>();
                     if (anim != null) avatar = anim.avatar;
                 }
-                albedos.TryGetValue(c.Model + "_albedo", out var albedo);
-                albedos.TryGetValue(c.Model + "_normal", out var normal);
+                textures.TryGetValue(c.Model + "_albedo", out var albedo);
+                textures.TryGetValue(c.Model + "_normal", out var normal);
 
                 var body = new CharacterBody
                 {
