@@ -455,7 +455,7 @@ namespace MELDENEX
                 return false;
             }
             itemId = pick.itemId; gained = added;
-            NoiseSystem.Emit(transform.position, 15f, harvester);
+            NoiseSystem.Emit(transform.position, GameConfig.NoiseScavenge, harvester);
             ProceduralAudio.Play(Sfx.MeleeHit, transform.position, 0.5f);
             ApplyDepletionVisual();
             return true;
