@@ -115,8 +115,8 @@ namespace MELDENEX
         {
             var trees = new List<Tree>(4096);
             const float Radius = GameConfig.PlayableRadius;
-            Sweep(seed, trees, Radius, 4.6f, true);
-            Sweep(seed, trees, Radius, 3.4f, false);
+            Sweep(seed, trees, Radius, GameConfig.TreeWoodSpacing, true);
+            Sweep(seed, trees, Radius, GameConfig.TreeSaplingSpacing, false);
             RoofSweep(seed, trees);
             return trees.ToArray();
         }
@@ -205,7 +205,7 @@ namespace MELDENEX
 
             // Trunks thinner than 0.1 m get no collider. Most saplings and small hedges stay
             // walk-through.
-            bool collides = trunk >= 0.1f && !s.OnRoad && ClearOfStructure(seed, x, z) && ClearOfAnchors(x, z);
+            bool collides = trunk >= GameConfig.TreeColliderMinRadius && !s.OnRoad && ClearOfStructure(seed, x, z) && ClearOfAnchors(x, z);
 
             return new Tree
             {
@@ -302,7 +302,7 @@ namespace MELDENEX
                 if (!t.Collides) continue;
                 var c = new GameObject("Trunk");
                 c.transform.SetParent(holder.transform, false);
-                float height = Mathf.Min(t.Height, 3f);    // below the canopy
+                float height = Mathf.Min(t.Height, GameConfig.TreeColliderHeight);    // below the canopy
                 // The Root sits 0.5 m above the capsule base, so the trunk is sunk half a metre
                 // into the ground. The capsule height is capped at 3 m so it only spans the bare
                 // trunk.
@@ -328,7 +328,7 @@ namespace MELDENEX
             if (_barkMat == null || _foliageMat == null) return;   // generated assets missing: colliders only
 
             // Buckets, once: 28 m squares of tree indices.
-            const float S = 28f;
+            const float S = GameConfig.TreeChunkSize;
             for (int i = 0; i < _trees.Length; i++)
             {
                 // Floor, not truncation, so a tree at x = -3 lands in cell -1, not cell 0. Bucket
@@ -351,7 +351,7 @@ namespace MELDENEX
             if (_buckets.Count == 0) return;
             var cam = Camera.main;
             if (cam == null) return;
-            Stream(cam.transform.position, 3f);
+            Stream(cam.transform.position, GameConfig.TreeStreamBudgetMs);
         }
 
         /// <summary>Streams chunks around a given position within a budget.</summary>
@@ -371,7 +371,7 @@ namespace MELDENEX
             if (!TreeLibrary.Ready) return 0;
             int baked = 0;
             var sw = Stopwatch.StartNew();
-            const float ChunkDist = 85f, BucketSize = 28f;
+            const float ChunkDist = GameConfig.TreeNearRadius, BucketSize = GameConfig.TreeChunkSize;
 
             // The test runs before the budget check, so at least one chunk is baked per call even
             // when a bake takes longer than the budget. Warm passes float.MaxValue and loops until
@@ -397,7 +397,7 @@ namespace MELDENEX
                     bool hasChunk = _chunks.TryGetValue(kv.Key, out var have);
                     // A chunk that is already Near drops to Far only past 94 m rather than 85 m. A
                     // camera hovering near the edge would otherwise rebuild the chunk every frame.
-                    float far = hasChunk && have.Lod == VisualFactory.TreeLod.Near ? ChunkDist + 9f : ChunkDist;
+                    float far = hasChunk && have.Lod == VisualFactory.TreeLod.Near ? ChunkDist + GameConfig.TreeTierHysteresis : ChunkDist;
                     var lod = d2 < far * far ? VisualFactory.TreeLod.Near : VisualFactory.TreeLod.Far;
                     if (hasChunk && have.Lod == lod) continue;   // already current
                     best = d2; bestKey = kv.Key; bestLod = lod; found = true;
@@ -430,7 +430,7 @@ namespace MELDENEX
         private Chunk Build(long key, VisualFactory.TreeLod lod)
         {
             var sw = Stopwatch.StartNew();
-            const float S = 28f;
+            const float S = GameConfig.TreeChunkSize;
             int cx = (int)(key >> 32), cz = (int)(uint)key;
             var origin = new Vector3(cx * S, 0f, cz * S);
             var ids = _buckets[key];
