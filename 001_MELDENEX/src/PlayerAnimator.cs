@@ -54,7 +54,7 @@ namespace MELDENEX {
             // The attack clip plays from 0.25 s at 1.5x speed, so this returns its real duration.
             // A 1.25 s clip gives (1.25 - 0.25) / 1.5 ≈ 0.67 s. The 0.05 s floor keeps very short
             // clips from giving zero or a negative value.
-            return Mathf.Max(0.05f, len - 0.25f) / Mathf.Max(0.1f, 1.5f);
+            return Mathf.Max(0.05f, len - GameConfig.PlayerAttackClipStart) / Mathf.Max(0.1f, GameConfig.PlayerAttackClipSpeed);
         }
         private float _swingT;           // remaining CODE swing, 1 -> 0
         private float _crouchK;          // smoothed forward lean for the crouch state
@@ -180,7 +180,7 @@ namespace MELDENEX {
                     p.SetApplyPlayableIK(false);
                     // The grip overlay is a single frozen frame of the attack clip at 0.42 s.
                     // Speed 0 together with Pause keeps the graph from advancing it.
-                    p.SetTime(0.42f);
+                    p.SetTime(GameConfig.PlayerGripPoseTime);
                     p.SetSpeed(0);
                     p.Pause();
                     _graph.Connect(p, 0, _layers, 1 + i);
@@ -196,8 +196,8 @@ namespace MELDENEX {
                 _shoot = AnimationClipPlayable.Create(_graph, shoot);
                 _shoot.SetApplyFootIK(false);
                 _shoot.SetApplyPlayableIK(false);
-                _shoot.SetSpeed(1);
-                _shoot.SetTime(0);
+                _shoot.SetSpeed(GameConfig.PlayerShootClipSpeed);
+                _shoot.SetTime(GameConfig.PlayerShootClipStart);
                 _shoot.Pause();
                 _shootLen = Mathf.Max(0.05f, shoot.length);
                 _graph.Connect(_shoot, 0, _layers, ShootLayer);
@@ -223,12 +223,12 @@ namespace MELDENEX {
             // The speed and start time here must match the 0.25 s and 1.5 used in AttackSeconds
             // and in the replay in Update. If they differ, _attackLeft will not line up with the
             // clip.
-            _clips[Attack].SetSpeed(1.5);
-            _clips[Attack].SetTime(0.25);
+            _clips[Attack].SetSpeed(GameConfig.PlayerAttackClipSpeed);
+            _clips[Attack].SetTime(GameConfig.PlayerAttackClipStart);
             _clips[Attack].Pause();
 
             // no idle clip: hold the walk clip still near its first frame
-            if (_heldIdle) { _clips[Idle].SetTime(0.017f); _clips[Idle].SetSpeed(0); }
+            if (_heldIdle) { _clips[Idle].SetTime(GameConfig.PlayerIdleHoldTime); _clips[Idle].SetSpeed(0); }
 
             _w[Idle] = 1f;
             for (int i = 0; i < ClipCount; i++) _mixer.SetInputWeight(i, _w[i]);
@@ -330,18 +330,18 @@ namespace MELDENEX {
             _target[Run] = walkK * jogRunK;
 
             // clip play speed follows the movement speed
-            float maxS = 1.8f;
+            float maxS = GameConfig.PlayerClipRateMax;
             // Play speed is movement speed over each clip's reference speed, clamped to 0.5..1.8.
             // At 2.52 m/s the walk clip would run at 2.0, so it is capped at 1.8.
-            _clips[Walk].SetSpeed(Mathf.Clamp(_speedSm / 1.26f, 0.5f, maxS));
-            _clips[Jog].SetSpeed(Mathf.Clamp(_speedSm / 2.58f, 0.5f, maxS));
-            _clips[Run].SetSpeed(Mathf.Clamp(_speedSm / 5.05f, 0.5f, maxS));
+            _clips[Walk].SetSpeed(Mathf.Clamp(_speedSm / GameConfig.PlayerWalkClipRefSpeed, 0.5f, maxS));
+            _clips[Jog].SetSpeed(Mathf.Clamp(_speedSm / GameConfig.PlayerJogClipRefSpeed, 0.5f, maxS));
+            _clips[Run].SetSpeed(Mathf.Clamp(_speedSm / GameConfig.PlayerRunClipRefSpeed, 0.5f, maxS));
 
             // armed: the locomotion weights move over to the armed slots
             int heldValue = _held != null ? _held() : -1;
             bool armed = _hasArmedClips && (heldValue == (int)HeldKind.Pistol || PlayerAnim.IsArmed(st));
             // The armed blend takes a full 0.25 s to go from 0 to 1 or back.
-            _armedK = Mathf.MoveTowards(_armedK, armed ? 1f : 0f, dt / Mathf.Max(0.01f, 0.25f));
+            _armedK = Mathf.MoveTowards(_armedK, armed ? 1f : 0f, dt / Mathf.Max(0.01f, GameConfig.PlayerArmedBlendSeconds));
             if (_armedK > 0f) {
                 // The armed slots take their share out of the unarmed slots, so the total target
                 // weight is unchanged. Walk and jog both map to ArmedWalk, because there is no
@@ -350,8 +350,8 @@ namespace MELDENEX {
                 _target[ArmedWalk] = (_target[Walk] + _target[Jog]) * _armedK;
                 _target[ArmedRun] = _target[Run] * _armedK;
                 for (int i = 0; i < 4; i++) _target[i] *= 1f - _armedK;
-                _clips[ArmedWalk].SetSpeed(Mathf.Clamp(_speedSm / 2.53f, 0.5f, maxS));
-                _clips[ArmedRun].SetSpeed(Mathf.Clamp(_speedSm / 2.98f, 0.5f, maxS));
+                _clips[ArmedWalk].SetSpeed(Mathf.Clamp(_speedSm / GameConfig.PlayerPistolWalkClipRefSpeed, 0.5f, maxS));
+                _clips[ArmedRun].SetSpeed(Mathf.Clamp(_speedSm / GameConfig.PlayerPistolRunClipRefSpeed, 0.5f, maxS));
             }
 
             int act = PlayerAnim.Action(st);
@@ -364,12 +364,12 @@ namespace MELDENEX {
                 // Otherwise the attack clip plays, and with no attack clip the code swing in
                 // LateUpdate runs.
                 if (armed && _hasShoot) {
-                    _shoot.SetTime(0);
+                    _shoot.SetTime(GameConfig.PlayerShootClipStart);
                     _shoot.Play();
                     _shootLeft = _shootLen;
                 }
                 else if (_hasAttackClip) {
-                    _clips[Attack].SetTime(0.25);
+                    _clips[Attack].SetTime(GameConfig.PlayerAttackClipStart);
                     _clips[Attack].Play();
                     _attackLeft = AttackSeconds();
                 }
@@ -377,7 +377,7 @@ namespace MELDENEX {
             }
             if (_attackLeft > 0f) {
                 _attackLeft -= dt;
-                float aw = 0.85f;
+                float aw = GameConfig.PlayerAttackClipWeight;
                 // Attack takes 0.85 and every other target is scaled to 15% of its value. If the
                 // targets summed to 1 before, they still sum to 1 afterwards.
                 for (int i = 0; i < ClipCount; i++) if (i != Attack) _target[i] *= 1f - aw;
@@ -402,7 +402,7 @@ namespace MELDENEX {
             // Each weight moves at most dt/0.15 per frame, so a full 0-to-1 change takes 0.15 s.
             // While weights are moving their raw sum can differ from 1, so they are normalised
             // below.
-            float slew = dt / Mathf.Max(0.01f, 0.15f);
+            float slew = dt / Mathf.Max(0.01f, GameConfig.PlayerClipBlendSeconds);
             float sum = 0f;
             for (int i = 0; i < ClipCount; i++) {
                 _w[i] = Mathf.MoveTowards(_w[i], _target[i], slew);
@@ -418,14 +418,14 @@ namespace MELDENEX {
                 // A held value that is out of range or -1 gives a grip weight of 0.
                 float wr = heldVal >= 0 && heldVal < GameConfig.PlayerGripRight.Length ? GameConfig.PlayerGripRight[heldVal] : 0f;
                 float wl = heldVal >= 0 && heldVal < GameConfig.PlayerGripLeft.Length ? GameConfig.PlayerGripLeft[heldVal] : 0f;
-                float gs = dt / Mathf.Max(0.01f, 0.25f);
+                float gs = dt / Mathf.Max(0.01f, GameConfig.PlayerGripBlendSeconds);
                 _gripR = Mathf.MoveTowards(_gripR, wr, gs);
                 _gripL = Mathf.MoveTowards(_gripL, wl, gs);
                 _layers.SetInputWeight(1, _gripR);
                 _layers.SetInputWeight(2, _gripL);
             }
             // The code swing counts down from 1 to 0 over 0.45 s.
-            if (_swingT > 0f) _swingT = Mathf.Max(0f, _swingT - dt / Mathf.Max(0.05f, 0.45f));
+            if (_swingT > 0f) _swingT = Mathf.Max(0f, _swingT - dt / Mathf.Max(0.05f, GameConfig.PlayerActionSeconds));
             // the crouch lean smooths, so the state change isn't a pop
             float crouch = PlayerAnim.IsCrouch(st) ? 1f : 0f;
             // The crouch lean takes 0.22 s to blend fully in or out.
@@ -441,7 +441,7 @@ namespace MELDENEX {
         private void LateUpdate() {
             if (!_graph.IsValid()) return;
             if (_crouchK > 0.001f) {
-                float lean = 28f * _crouchK;   // peak lean, degrees
+                float lean = GameConfig.PlayerCrouchBendDeg * _crouchK;   // peak lean, degrees
                 Tilt(_spine, lean * 0.45f);
                 Tilt(_chest, lean * 0.35f);
                 Tilt(_upperChest, lean * 0.2f);
@@ -469,7 +469,7 @@ namespace MELDENEX {
                 // The first-person arm lift eases in over 0.10 s and out over the final 0.20 s of
                 // the attack, so it peaks in the middle of the swing.
                 FpLiftK = Mathf.Clamp01(Mathf.Min(el / 0.10f, _attackLeft / 0.20f));   // eased in/out impulse
-                _rUpperArm.rotation = Quaternion.AngleAxis(-45f * FpLiftK, transform.right) * _rUpperArm.rotation;
+                _rUpperArm.rotation = Quaternion.AngleAxis(-GameConfig.PlayerFpPunchLiftDeg * FpLiftK, transform.right) * _rUpperArm.rotation;
             }
             AimPitchApplied = 0f;
             if (fp && _armedK > 0.001f && Player.Local != null && Player.Local.Controller != null) {
