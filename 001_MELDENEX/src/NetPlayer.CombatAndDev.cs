@@ -398,7 +398,7 @@ namespace MELDENEX
             // of 15.0 gives 14.75, and a start of 5.0 gives 6.0.
             tm.SetTime(day, Mathf.Max(6f, start - 0.25f));
             // The end shown in the message is the start plus 3 hours.
-            NotifyOwner($"[dev] Day {day} — storm {DevTools.FmtHour(start)}–{DevTools.FmtHour(start + 3f)}.", Sfx.None);
+            NotifyOwner($"[dev] Day {day} — storm {DevTools.FmtHour(start)}–{DevTools.FmtHour(start + GameConfig.StormDurationHours)}.", Sfx.None);
         }
 
         /// <summary>Spawn a specific Pale variant 10 m ahead of the caller, on
