@@ -147,11 +147,11 @@ namespace MELDENEX
                 if (Mathf.Abs(sx) > radius - 2f || Mathf.Abs(sz) > radius - 2f) continue;
 
                 var s = ScatterField.At(seed, sx, sz, ScatterField.GridView.Baseline);
-                float y = wood ? s.Wood : s.Sapling;
-                if (y <= 0.04f) continue;                   // nothing grows here at all
+                float density = wood ? s.Wood : s.Sapling;
+                if (density <= 0.04f) continue;             // nothing grows here at all
                 // The field value doubles as a keep probability. For example, a cell with Wood 0.5
                 // keeps its tree about half the time.
-                if (ScatterField.Roll(seed, gx, gz, salt) > y) continue;  // a thin field thins the crop
+                if (ScatterField.Roll(seed, gx, gz, salt) > density) continue;  // a thin field thins the crop
 
                 var t = Compose(seed, gx, gz, sx, sz, s, wood, salt + 3);
                 if (t.Height <= 0f) continue;
