@@ -451,14 +451,14 @@ namespace MELDENEX {
                 // Sin of _swingT·π rises from 0 to a peak of 1 at the midpoint and falls back to
                 // 0.
                 float sw = Mathf.Sin(_swingT * Mathf.PI);      // arc: 0->1->0
-                var fwd = transform.right;
+                var right = transform.right;
                 var up = transform.up;
                 if (_chest != null)
                     _chest.rotation = Quaternion.AngleAxis(-22f * sw, up) * _chest.rotation;     // torso rotates into the strike
                 if (_rUpperArm != null)
-                    _rUpperArm.rotation = Quaternion.AngleAxis(-75f * sw, fwd) * _rUpperArm.rotation;
+                    _rUpperArm.rotation = Quaternion.AngleAxis(-75f * sw, right) * _rUpperArm.rotation;
                 if (_rLowerArm != null)
-                    _rLowerArm.rotation = Quaternion.AngleAxis(-35f * sw, fwd) * _rLowerArm.rotation;  // elbow leads
+                    _rLowerArm.rotation = Quaternion.AngleAxis(-35f * sw, right) * _rLowerArm.rotation;  // elbow leads
             }
             // first person: the override, or the owner's camera being enabled
             bool fp = FpLiftOverride ?? (_owner && Player.Local != null && Player.Local.Cam != null && Player.Local.Cam.enabled);
