@@ -220,7 +220,7 @@ namespace MELDENEX
             var leafTri = new List<int>();
 
             // Trunk: open tapered hexagonal prism, not swayed.
-            float taper = 0.7f;
+            float trunkHeight = 0.7f;
             int bottom = pos.Count;
             int sides = FarTrunkSides;
             for (int k = 0; k < sides; k++)
@@ -234,7 +234,7 @@ namespace MELDENEX
             {
                 float t = k * Mathf.PI * 2f / sides;
                 var n = new Vector3(Mathf.Cos(t), 0f, Mathf.Sin(t));
-                pos.Add(n * r1 + Vector3.up * taper); nrm.Add(n); col.Add(new Color32(255, 255, 255, 255)); sway.Add(0f); atlas.Add(Vector2.zero);
+                pos.Add(n * r1 + Vector3.up * trunkHeight); nrm.Add(n); col.Add(new Color32(255, 255, 255, 255)); sway.Add(0f); atlas.Add(Vector2.zero);
             }
             for (int k = 0; k < sides; k++)
             {
