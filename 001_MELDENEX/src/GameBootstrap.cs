@@ -209,7 +209,7 @@ namespace MELDENEX
             }
         }
 
-        // ---- main menu (Bootstrap.ShowMainMenu in Net's notes) ----
+        // ---- main menu (GameBootstrap.ShowMainMenu in Net's notes) ----
 
         void ShowMainMenu()
         {

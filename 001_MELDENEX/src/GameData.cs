@@ -163,7 +163,7 @@ namespace MELDENEX
             if (i <= 0 || i >= UpgradeTarget.Length) return null;
             CellMaterial t = UpgradeTarget[i];
             // Terrain in the upgrade table means there is no next step. Index 0 maps to Terrain,
-            // and Metal (index 6) sits at the top.
+            // and MetalHeavy (index 6) sits at the top.
             return t == CellMaterial.Terrain ? (CellMaterial?)null : t;
         }
 

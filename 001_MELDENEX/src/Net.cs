@@ -17,7 +17,7 @@ namespace MELDENEX
         public static void SetDevTools(bool on) => DevTools = on;
 
         /// <summary>Has THIS client session been told what to do?
-        /// Runtime.Core owns that decision: the in-game menu (`Bootstrap.ShowMainMenu`) makes it
+        /// Runtime.Core owns that decision: the in-game menu (`GameBootstrap.ShowMainMenu`) makes it
         /// through `SetMode`. The flag lets a menu answer "Play" distinctly from "a port was taken,
         /// keep probing".</summary>
         public static bool ModeChosen { get; private set; }
