@@ -99,12 +99,12 @@ namespace MELDENEX
             for (int i = 0; i < 2; i++)
             {
                 float sx = i == 0 ? -3.5f : 3.5f;
-                var tent = VisualFactory.Box(camp.transform, new Vector3(sx - 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
+                var tentA = VisualFactory.Box(camp.transform, new Vector3(sx - 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
                                              new Color(0.35f, 0.32f, 0.28f), "TentA");
-                tent.transform.localRotation = Quaternion.Euler(0, 0, -35);
-                var tent2 = VisualFactory.Box(camp.transform, new Vector3(sx + 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
+                tentA.transform.localRotation = Quaternion.Euler(0, 0, -35);
+                var tentB = VisualFactory.Box(camp.transform, new Vector3(sx + 0.9f, 1f, -2f), new Vector3(0.15f, 2.6f, 3f),
                                               new Color(0.33f, 0.3f, 0.26f), "TentB");
-                tent2.transform.localRotation = Quaternion.Euler(0, 0, 35);
+                tentB.transform.localRotation = Quaternion.Euler(0, 0, 35);
             }
 
             Container(gen, camp.transform, new Vector3(0, 0, -4f), 0, "Bandit Stash", "stash",
@@ -282,9 +282,9 @@ namespace MELDENEX
             // Water level is turned into a height relative to the pond root. Headless servers skip
             // only the visual; the collider and water source below are still made so server logic
             // can detect water.
-            if (!Net.Headless) VisualFactory.WaterSurface(pond.transform, Pond.WaterLevel - pos.y, Pond.Radius * 1.21f);
+            if (!Net.Headless) VisualFactory.WaterSurface(pond.transform, Pond.WaterLevel - pos.y, Pond.Radius * Pond.RimMax);
             // collider covering the whole basin footprint
-            float s = Pond.Radius * 1.21f * 2f + 2f;
+            float s = Pond.Radius * Pond.RimMax * 2f + 2f;
             var col = pond.AddComponent<BoxCollider>();
             col.size = new Vector3(s, 3f, s);
             col.center = new Vector3(0, 0, 0);
