@@ -203,11 +203,11 @@ namespace MELDENEX
             // A ramp peaking at 1 where the nearer axis is 5.1 m away and reaching 0 at 1.7 m and
             // 8.5 m, which greens the verges beside the axis roads.
             float roadBand = Mathf.Clamp01(1f - Mathf.Abs(reach - 5.1f) / 3.4f);
-            float gridScale = s.OnRoad ? RoadCrackScale : GroundCrackScale;
-            float gridWidth = s.OnRoad ? RoadCrackWidth : GroundCrackWidth;
-            float gridBase = s.OnRoad ? RoadCrackBase : GroundCrackBase;
-            float gridCracks = Cracks(seed, x, z, gridScale, gridWidth, SaltCrack);
-            s.Seam = Mathf.Clamp01(gridCracks * (gridBase * 1.6f + 0.35f));
+            float crackScale = s.OnRoad ? RoadCrackScale : GroundCrackScale;
+            float crackWidth = s.OnRoad ? RoadCrackWidth : GroundCrackWidth;
+            float crackBase = s.OnRoad ? RoadCrackBase : GroundCrackBase;
+            float cracks = Cracks(seed, x, z, crackScale, crackWidth, SaltCrack);
+            s.Seam = Mathf.Clamp01(cracks * (crackBase * 1.6f + 0.35f));
 
             // Footprints: near the ruins, the fall is theirs.
             NearestWall(seed, x, z, out float wall, out float wallDecay, out CellMaterial wallShell);
@@ -251,7 +251,7 @@ namespace MELDENEX
             s.Seam = Mathf.Clamp01(s.Seam * (0.55f + 0.75f * breaks)) * (1f - tended);
 
             // Saplings along the cracks near the axes, round the footprints and in damp soil.
-            float seamRim = Mathf.Clamp01(1f - reach / 1.6f) * gridCracks;
+            float seamRim = Mathf.Clamp01(1f - reach / 1.6f) * cracks;
             // reach is under 1.6 only right on an axis, so seamRim puts saplings in the road
             // cracks themselves.
             s.Sapling = Mathf.Clamp01((seamRim * 0.4f + footprint * 0.38f + proximity * 0.22f + s.Damp * soil * 0.3f)
