@@ -52,14 +52,14 @@ namespace MELDENEX
 			if (_hostBound || _dead) return;
 			// Drain per second: a full 100 hunger empties in about 714 s and thirst in about 526
 			// s.
-			_hunger = Mathf.Max(0f, _hunger - 0.14f * dt);
-			_thirst = Mathf.Max(0f, _thirst - 0.19f * dt);
-			_stamina = Mathf.Min(100f, _stamina + 15f * dt);
+			_hunger = Mathf.Max(0f, _hunger - GameConfig.HungerPerSecond * dt);
+			_thirst = Mathf.Max(0f, _thirst - GameConfig.ThirstPerSecond * dt);
+			_stamina = Mathf.Min(GameConfig.MaxStamina, _stamina + GameConfig.StaminaRegen * dt);
 			// Counts the empty vitals, 0 to 2, so starving and dehydrated together take 2.8 health
 			// per second.
 			int emptyVitals = (_hunger <= 0f ? 1 : 0) + (_thirst <= 0f ? 1 : 0);
-			if (emptyVitals > 0) Damage(1.4f * emptyVitals * dt);
-			else if (_hunger > 55f && _thirst > 55f) _health = Mathf.Min(100f, _health + 0.7f * dt);
+			if (emptyVitals > 0) Damage(GameConfig.StarveDamagePerSecond * emptyVitals * dt);
+			else if (_hunger > GameConfig.RegenNeedsThreshold && _thirst > GameConfig.RegenNeedsThreshold) _health = Mathf.Min(GameConfig.MaxHealth, _health + GameConfig.RegenPerSecond * dt);
 		}
 
 		public void Damage(float amount, Transform source = null, bool bypassInvulnerable = false)
