@@ -14,7 +14,7 @@ namespace MELDENEX
     {
         public readonly SyncVar<string> NpcId = new SyncVar<string>();
         public readonly SyncVar<bool> Dead = new SyncVar<bool>();
-        /// NpcMood as byte: 0 Normal / 1 Companion / 2 Hostile.
+        /// Mood as byte, set by NetAISync.RefreshNpc: 0 Normal / 1 Companion / 2 Hostile.
         public readonly SyncVar<byte> Mood = new SyncVar<byte>();
         /// PlayerId of the owner while Mood==1 (replicated for the shell's label).
         public readonly SyncVar<string> CompanionOwner = new SyncVar<string>();

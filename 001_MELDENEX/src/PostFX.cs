@@ -58,7 +58,7 @@ namespace MELDENEX
             vignette.smoothness.Override(0.35f);
             vol.profile = profile;
 
-            // Night Volume — weight driven by Weather.Apply.
+            // Night Volume — weight driven by TimeManager.ApplyLighting.
             var goNight = new GameObject("PostFX_Night");
             goNight.transform.SetParent(host.transform, false);
             _nightVolume = goNight.AddComponent<Volume>();
