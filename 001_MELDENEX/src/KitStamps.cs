@@ -58,8 +58,8 @@ namespace MELDENEX
 
                 default:
                     // Two columns of hard wood along the piece's line.
-                    byte top = alongX ? (byte)2 : (byte)1;
-                    ushort woodHard = Cell.Make(CellClass.Sheet, CellMaterial.WoodHard, top, 0);
+                    byte orient = alongX ? (byte)2 : (byte)1;
+                    ushort woodHard = Cell.Make(CellClass.Sheet, CellMaterial.WoodHard, orient, 0);
                     int oxL, ozL, oxR, ozR;
                     if (alongX)
                     {
