@@ -136,20 +136,20 @@ namespace MELDENEX
             byte state = Cell.State(v);
             // Precedence runs from worst to best. Burst from either the cell or the solver wins,
             // then loaded or suspended, then compressed.
-            if (state == 3) return 3;
+            if (state == Cell.StateCollapsing) return 3;
 
             GridSolver s = gs.Solver;
             byte stress = s.GetStress(x, y, z);
-            if (stress == 3) return 3;
+            if (stress == GridSolver.StressDoomed) return 3;
 
             byte support = s.GetSupport(x, y, z);
-            bool loaded = state == 2 || stress == 2;
+            bool loaded = state == Cell.StateCritical || stress == GridSolver.StressUnstable;
             // Zero support does not count as suspended. Only values 1 to 11 do, so 12 or more
             // reads as fully supported.
-            bool suspended = support > 0 && support < 12;
+            bool suspended = support > 0 && support < GameConfig.CriticalSupport;
             if (loaded || suspended) return 2;
 
-            if (state == 1 || stress == 1) return 1;
+            if (state == Cell.StateDamaged || stress == GridSolver.StressStressed) return 1;
             return 0;
         }
 
