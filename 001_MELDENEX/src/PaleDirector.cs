@@ -56,7 +56,7 @@ namespace MELDENEX
                     nearest = Mathf.Min(nearest, (z.transform.position - pp).sqrMagnitude);
                 // Distances are squared, so the limit is 16900. The break removes at most one pale
                 // per pass.
-                if (nearest > 130f * 130f) { Destroy(z.gameObject); break; } // cull pass
+                if (nearest > GameConfig.PaleDespawnDistance * GameConfig.PaleDespawnDistance) { Destroy(z.gameObject); break; } // cull pass
             }
         }
 
@@ -66,11 +66,11 @@ namespace MELDENEX
             for (int attempt = 0; attempt < 6; attempt++)
             {
                 float a = Random.value * Mathf.PI * 2f;
-                float d = Random.Range(45f, 85f);
+                float d = Random.Range(GameConfig.PaleSpawnRingMin, GameConfig.PaleSpawnRingMax);
                 // Candidates lie 45–85m out on the horizontal plane at the player's height. The
                 // NavMesh sample snaps them within 5m.
                 Vector3 cand = center + new Vector3(Mathf.Cos(a) * d, 0f, Mathf.Sin(a) * d);
-                if (Mathf.Abs(cand.x) > 185f || Mathf.Abs(cand.z) > 185f) continue;
+                if (Mathf.Abs(cand.x) > GameConfig.PlayableRadius || Mathf.Abs(cand.z) > GameConfig.PlayableRadius) continue;
                 if (WorldGenerator.Instance != null && WorldGenerator.Instance.IsInSafeZone(cand)) continue;
                 if (!NavMesh.SamplePosition(cand, out var hit, 5f, NavMesh.AllAreas)) continue;
                 PaleZombie.Spawn(hit.position, RollVariant());
