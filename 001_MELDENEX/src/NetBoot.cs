@@ -42,7 +42,7 @@ namespace MELDENEX
                 go.AddComponent<NetPlayerSpawner>();
                 // The server is capped at 60 frames per second only when headless. A listen host
                 // keeps the normal render rate.
-                if (Net.Headless) Manager.ServerManager.SetFrameRate(60);
+                if (Net.Headless) Manager.ServerManager.SetFrameRate(GameConfig.ServerFrameRate);
                 // The server starts before the client, so a host's loopback client below has
                 // something to connect to.
                 Manager.ServerManager.StartConnection();
