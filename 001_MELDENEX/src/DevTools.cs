@@ -2,7 +2,7 @@ namespace MELDENEX
 {
     using UnityEngine;
 
-    // Real logic behind the DevCheats buttons (no Unity objects).
+    // Real logic behind the DevPanelUI buttons (no Unity objects).
     public static class DevTools
     {
         // ---- Which storm is coming? (deterministic via Weather.StormOnDay) ----
@@ -46,7 +46,7 @@ namespace MELDENEX
                 ("mre", 6), ("water_bottle", 6), ("medkit", 4), ("bandage", 6) } },
         };
 
-        // Full forecast line for DevInfo
+        // Full forecast line for the DevPanelUI clock line
         public static string StormForecast()
         {
             var t = TimeManager.Instance;
